@@ -1,0 +1,10 @@
+using Godot;
+namespace Valberex.UI.Menu; public partial class TutorialHintPanel:PanelContainer{ public event System.Action DismissRequested; public Button CloseButton{get;private set;}
+ /// <summary>
+ /// The panel does not hide itself: the close button only raises DismissRequested, and whoever
+ /// listens must close it and remember the choice. Without a listener, pressing it does nothing.
+ /// </summary>
+ public override void _Ready(){Theme=Valberex.UI.Design.FantasyTheme.Get();using var panel=Valberex.UI.Design.FantasyTheme.Panel(Valberex.UI.Design.PanelKind.Dialogue,null,18);AddThemeStyleboxOverride("panel",panel);var c=new VBoxContainer{Name="Content"};c.AddThemeConstantOverride("separation",10);AddChild(c);var heading=new HBoxContainer();c.AddChild(heading);var title=new Label{Text="PIERWSZE KROKI"};Valberex.UI.Design.FantasyTheme.StyleLabel(title,Valberex.UI.Design.TextRole.Metadata,Valberex.UI.Design.FantasyTokens.GoldBright);title.SizeFlagsHorizontal=Control.SizeFlags.ExpandFill;heading.AddChild(title);CloseButton=new Button{Name="CloseHelpButton",Text="×",CustomMinimumSize=new Vector2(48,48),TooltipText="Zamknij pomoc i nie pokazuj jej po ponownym uruchomieniu",MouseDefaultCursorShape=Control.CursorShape.PointingHand};Valberex.UI.Design.FantasyTheme.StyleButton(CloseButton,Valberex.UI.Design.ButtonVariant.CompactIcon);heading.AddChild(CloseButton);CloseButton.Pressed+=()=>DismissRequested?.Invoke();var label=new Label{Text="Wybierz GRAJ, aby stworzyć EOS i poznać walkę krok po kroku.\n\nMasz już zapis? Wybierz WCZYTAJ GRĘ, aby wrócić do swojej opowieści."};Valberex.UI.Design.FantasyTheme.StyleLabel(label,Valberex.UI.Design.TextRole.Body);label.Name="HelpText";label.AutowrapMode=TextServer.AutowrapMode.WordSmart;c.AddChild(label);
+  // The note promises the closing is remembered, so the listener must persist the dismissal for
+  // this text to hold.
+  var info=new Label{Text="Zamknięcie zapamiętamy. Pomoc włączysz ponownie przyciskiem poniżej menu."};Valberex.UI.Design.FantasyTheme.StyleLabel(info,Valberex.UI.Design.TextRole.Caption);info.AutowrapMode=TextServer.AutowrapMode.WordSmart;c.AddChild(info);}}

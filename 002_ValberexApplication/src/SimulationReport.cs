@@ -1,0 +1,1 @@
+namespace Valberex.Application; public sealed record SimulationReport(int Battles,int Completed,int Aborted,double AverageTurns,int MaxTurns,int WinsSideA,int WinsSideB,int Draws,double AverageDamage,long AbilityUsage,long StatusUsage,long SkippedTurns,uint Seed,int SafetyMaxTurns,string FirstAbortReason);
