@@ -46,7 +46,7 @@ public sealed class CampaignProgress
             _ => false
         };
         return IsRegionUnlocked(node.Region) && requirementMet
-            ? CampaignNodeState.Available
+            ? CampaignNodeState.Unlocked
             : CampaignNodeState.Locked;
     }
 

@@ -3,7 +3,7 @@ namespace Valberex.Domain;
 public sealed record VictorySurvivor(Guid DefinitionId, int Health);
 
 /// <summary>
-/// Record of a won battle; only Battle or Rival campaign nodes qualify.
+/// Record of a won battle; only Battle or Boss campaign nodes qualify.
 /// </summary>
 public sealed class BattleVictoryCheckpoint
 {
@@ -17,7 +17,7 @@ public sealed class BattleVictoryCheckpoint
     {
         // GetNode runs before the other checks, so an unknown node ID fails there first.
         var node = CampaignCatalog.GetNode(nodeId);
-        if (node.Type is not (CampaignNodeType.Battle or CampaignNodeType.Rival) || turns < 1 || totalDamage < 0 || abilityUses < 0)
+        if (node.Type is not (CampaignNodeType.Battle or CampaignNodeType.Boss) || turns < 1 || totalDamage < 0 || abilityUses < 0)
             throw new ArgumentException("Invalid victory checkpoint.");
         ArgumentNullException.ThrowIfNull(survivors);
         var source = survivors.ToArray();

@@ -95,7 +95,7 @@ public sealed class CombatEngine
     /// If both teams are out at the same time, for example through status damage, the outcome is a
     /// Draw.
     /// </summary>
-    private void CheckVictory(){bool sideA=State.SideA.Members.Any(c=>!c.IsKnockedOut),sideB=State.SideB.Members.Any(c=>!c.IsKnockedOut);if(sideA&&sideB)return;State.Result=new BattleResult(sideA?BattleOutcome.SideAVictory:sideB?BattleOutcome.SideBVictory:BattleOutcome.Draw,_turnNumber,"Team defeated.");}
+    private void CheckVictory(){bool sideA=State.SideA.Members.Any(c=>!c.IsKnockedOut),sideB=State.SideB.Members.Any(c=>!c.IsKnockedOut);if(sideA&&sideB)return;State.Result=new BattleResult(sideA?BattleOutcome.SideAWins:sideB?BattleOutcome.SideBWins:BattleOutcome.Draw,_turnNumber,"Team defeated.");}
     public void Abort(string reason){if(State.Result.Outcome==BattleOutcome.InProgress)State.Result=new BattleResult(BattleOutcome.SafetyAbort,_turnNumber,Guard.Name(reason,nameof(reason)));}
     private bool ValidateStoneAction(BattleAction action,Combatant actor,Combatant target,out string error)
     {

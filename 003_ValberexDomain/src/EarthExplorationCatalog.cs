@@ -102,6 +102,14 @@ public sealed class EarthExplorationState
 
     public EarthExplorationState WithPose(ExplorationPose pose) => Copy(pose: pose);
     /// <summary>
+    /// Entering keeps the last pose and the ledger, clears any pending encounter, and adds the zone
+    /// encounters already completed on the campaign map.
+    /// </summary>
+    public EarthExplorationState Enter(IEnumerable<string> completedNodeIds) => new(
+        ZoneId, true, Pose, CollectedShardIds, MemoryDiscovered,
+        CompletedEncounterIds.Concat(completedNodeIds.Where(EarthExplorationCatalog.EncounterIds.Contains)).Distinct().ToArray(),
+        CheckpointId, PortalCompleted, null);
+    /// <summary>
     /// Collecting a shard already held throws because of the duplicate check, so callers must test
     /// first.
     /// </summary>

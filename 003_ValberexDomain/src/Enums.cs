@@ -178,6 +178,10 @@ public enum TutorialEvent
     WorldMapOpened = 6,
 }
 
+/// <summary>
+/// The order is meaningful because Advance moves forward with Step + 1. Reordering or inserting
+/// members changes the tutorial sequence.
+/// </summary>
 public enum TutorialStep
 {
     Welcome = 0,

@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace Valberex.Domain;
 
 /// <summary>
@@ -5,7 +7,7 @@ namespace Valberex.Domain;
 /// </summary>
 internal static class Guard
 {
-    internal static Guid Id(Guid value, string parameterName)
+    internal static Guid Id(Guid value, [CallerArgumentExpression("value")] string? parameterName = null)
     {
         if (value == Guid.Empty) throw new ArgumentException("An ID cannot be empty.", parameterName);
         return value;
@@ -21,13 +23,13 @@ internal static class Guard
     /// <summary>
     /// Rejects casts of integers that have no matching Element member.
     /// </summary>
-    internal static Element Element(Element value, string parameterName)
+    internal static Element Element(Element value, [CallerArgumentExpression("value")] string? parameterName = null)
     {
         if (!Enum.IsDefined(value)) throw new ArgumentOutOfRangeException(parameterName, value, "Unknown element.");
         return value;
     }
 
-    internal static int Positive(int value, string parameterName)
+    internal static int Positive(int value, [CallerArgumentExpression("value")] string? parameterName = null)
     {
         // Positive rejects zero as well as negatives; NonNegative below allows zero.
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(value, parameterName);

@@ -133,10 +133,10 @@ public sealed class JourneyState
         if (ids.Length > 32 || ids.Any(id => string.IsNullOrWhiteSpace(id) || id.Length > 80) ||
             ids.Distinct(StringComparer.Ordinal).Count() != ids.Length)
             throw new ArgumentException("Invalid bot encounter markers.");
-        // GetNode's result is used directly, so the pending node must resolve to a Normal or Boss
+        // GetNode's result is used directly, so the pending node must resolve to a Battle or Boss
         // node, not any other campaign node type.
         if (pendingCampaignBattleNodeId is not null &&
-            CampaignCatalog.GetNode(pendingCampaignBattleNodeId).Type is not (CampaignNodeType.Normal or CampaignNodeType.Boss))
+            CampaignCatalog.GetNode(pendingCampaignBattleNodeId).Type is not (CampaignNodeType.Battle or CampaignNodeType.Boss))
             throw new ArgumentException("Pending encounter must be an existing campaign battle.");
         FirstVictory = firstVictory;
         CompletedBotEncounterIds = Array.AsReadOnly(ids);
@@ -152,7 +152,7 @@ public sealed class JourneyState
     /// A stored victory survives only when the same node is set again. Switching nodes drops it,
     /// because it would no longer match.
     /// </summary>
-    public JourneyState WithPendingBattle(string nodeId) => new(FirstVictory, CompletedBotEncounterIds, nodeId,
+    public JourneyState WithPendingBattle(string? nodeId) => new(FirstVictory, CompletedBotEncounterIds, nodeId,
         nodeId == PendingCampaignBattleNodeId ? PendingVictory : null);
     public JourneyState WithVictory(BattleVictoryCheckpoint victory) => new(FirstVictory,
         CompletedBotEncounterIds, PendingCampaignBattleNodeId, victory);
@@ -283,10 +283,3 @@ public sealed record ElementStoneReward : Reward
         ArgumentNullException.ThrowIfNull(stone); Stone = stone;
     }
 }
-
-/// <summary>
-/// The order is meaningful because Advance moves forward with Step + 1. Reordering or inserting
-/// members changes the tutorial sequence.
-/// </summary>
-public enum TutorialStep { Welcome, SelectCard, BasicAttack, MatchStones, UseAbility, WinBattle, OpenWorldMap, Complete }
-public enum TutorialEvent { WelcomeAcknowledged, CardSelected, BasicAttackPerformed, StonesMatched, AbilityUsed, BattleWon, WorldMapOpened }

@@ -1,7 +1,7 @@
 namespace Valberex.Domain;
 
 /// <summary>Immutable result of resolving a (3-5)-stone chain into an effect.</summary>
-public sealed record StoneResolveResult(bool Accepted, string Error, StoneResolution Effect);
+public sealed record StoneResolveResult(bool Accepted, string Error, StoneResolution? Effect);
 
 /// <summary>Specification values for attack/health/magic/element stones and the fixed chain multipliers.</summary>
 public sealed class StoneRules
