@@ -31,11 +31,11 @@ public static class CombatSimulation
             var state = engine.State;
             switch (state.Result.Outcome)
             {
-                case BattleOutcome.Ai1Victory: ai1Wins++; wins++; break;
-                case BattleOutcome.Ai2Victory: ai2Wins++; wins++; break;
-                // Equilibrium counts toward wins, so wins means battles that finished without an
+                case BattleOutcome.SideAWins: ai1Wins++; wins++; break;
+                case BattleOutcome.SideBWins: ai2Wins++; wins++; break;
+                // A draw counts toward wins, so wins means battles that finished without an
                 // abort.
-                case BattleOutcome.Equilibrium: equilibria++; wins++; break;
+                case BattleOutcome.Draw: equilibria++; wins++; break;
                 // Only the first failing battle is kept, with its seed so it can be reproduced.
                 default: losses++; if (firstError.Length == 0) firstError = $"Battle {index + 1}, seed {seed + (uint)index}: {state.Result.Reason}"; break;
             }

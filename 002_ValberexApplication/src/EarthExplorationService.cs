@@ -12,10 +12,10 @@ public EarthExplorationState State=>_session.Current.Exploration;
 /// </summary>
 bool CanExplore=>State.InZone&&State.PendingEncounterId is null&&_session.Current.Journey.PendingCampaignBattleNodeId is null;
 /// <summary>
-/// Entry needs the tutorial zone step, a completed "earth-1" node, and no pending battle or card
+/// Entry needs the completed tutorial, a completed "earth-1" node, and no pending battle or card
 /// reveal.
 /// </summary>
-public OnboardingResult Enter(){var p=_session.Current;if(p.TutorialStep!=TutorialStep.InTutorialZone||p.Campaign.GetState("earth-1")!=CampaignNodeState.Completed||p.Journey.PendingCampaignBattleNodeId is not null||p.PendingCardReveal is not null)return new(false,"Najpierw zakończ opowieść Szept kamienia i bieżące spotkanie.");return Commit(State.Enter(p.Campaign.CompletedNodeIds));}
+public OnboardingResult Enter(){var p=_session.Current;if(p.TutorialStep!=TutorialStep.Complete||p.Campaign.GetState("earth-1")!=CampaignNodeState.Completed||p.Journey.PendingCampaignBattleNodeId is not null||p.PendingCardReveal is not null)return new(false,"Najpierw zakończ opowieść Szept kamienia i bieżące spotkanie.");return Commit(State.Enter(p.Campaign.CompletedNodeIds));}
 public OnboardingResult SavePose(ExplorationPose pose)=>CanExplore?Commit(State.WithPose(pose)):new(false,"Najpierw zakończ próbę.");
 /// <summary>
 /// Unknown shard ids are rejected; collecting an already held shard succeeds without saving again.

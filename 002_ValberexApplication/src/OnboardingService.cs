@@ -96,7 +96,7 @@ public sealed class OnboardingService
         // Without given opponents, the first RequiredCards pool definitions are the enemies.
         var enemies = opponents ?? _pool.DefinitionIds.Take(_rules.RequiredCards);
         return new CombatEngine(_content, ownedDefinitions, enemies, rules, null,
-            board ?? new StoneBoard(5, 1, Enumerable.Repeat<Stone>(new Stone.Basic(StoneType.Balance), 5)), null);
+            board ?? new StoneBoard(5, 1, Enumerable.Repeat<Stone>(new Stone.Basic(StoneType.Attack), 5)), null);
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ public sealed class PlayableSession
     /// </summary>
     public bool CheckpointPending =>
         _pending.Count > 0 ||
-        (_campaignNodeId is not null && Battle?.Result.Outcome == BattleOutcome.Victory && VictoryCheckpoint is null &&
+        (_campaignNodeId is not null && Battle?.Result.Outcome == BattleOutcome.SideAWins && VictoryCheckpoint is null &&
          LastSave?.Success != true);
     public bool CanConfirmStarters => _draft.Count == StarterRules.RequiredCards;
     /// <summary>
@@ -78,14 +78,14 @@ public sealed class PlayableSession
         {
             // Once a battle has ended and nothing is left to save, no command is offered, so input
             // after a win or loss is ignored.
-            if (!CheckpointPending && Battle?.Result.Outcome is not (null or BattleOutcome.Undecided)) return TutorialCommands.None;
+            if (!CheckpointPending && Battle?.Result.Outcome is not (null or BattleOutcome.InProgress)) return TutorialCommands.None;
             if (CampaignBattleActive) return TutorialCommands.Attack | TutorialCommands.Ability | TutorialCommands.Stones;
             return Profile.TutorialStep switch
             {
-                TutorialStep.Attack => TutorialCommands.Attack,
-                TutorialStep.Stones => TutorialCommands.Stones,
-                TutorialStep.Ability => TutorialCommands.Ability,
-                TutorialStep.Victory => TutorialCommands.Attack | TutorialCommands.Ability | TutorialCommands.Stones,
+                TutorialStep.BasicAttack => TutorialCommands.Attack,
+                TutorialStep.MatchStones => TutorialCommands.Stones,
+                TutorialStep.UseAbility => TutorialCommands.Ability,
+                TutorialStep.WinBattle => TutorialCommands.Attack | TutorialCommands.Ability | TutorialCommands.Stones,
                 _ => TutorialCommands.None
             };
         }
@@ -138,7 +138,7 @@ public sealed class PlayableSession
         // Without retry an existing engine is kept, so calling this again does not restart a
         // battle already in progress.
         if (_engine is not null && !retry) return;
-        if (retry && Battle?.Result.Outcome == BattleOutcome.Undecided) throw new InvalidOperationException("Cannot retry an active battle.");
+        if (retry && Battle?.Result.Outcome == BattleOutcome.InProgress) throw new InvalidOperationException("Cannot retry an active battle.");
         _engine = _onboarding.CreateTutorialBattle(opponents: _opponents, board: CreateBattleBoard());
         _ai = new(Content, new SeededRandom(4242));
         SetOpponent(_customOpponents ? null : Roster.Tutorial);
@@ -151,8 +151,8 @@ public sealed class PlayableSession
     {
         Stone[] opening =
         {
-            new Stone.Basic(StoneType.Sword), new Stone.Basic(StoneType.Shield), new Stone.Basic(StoneType.Spell),
-            new Stone.Elemental(Element.Light), new Stone.Basic(StoneType.Sword)
+            new Stone.Basic(StoneType.Attack), new Stone.Basic(StoneType.Health), new Stone.Basic(StoneType.Magic),
+            new Stone.Elemental(Element.Ether), new Stone.Basic(StoneType.Attack)
         };
         // Each of the five opening stones is repeated five times, giving 25 stones for a 5 by 5
         // board; the second argument is the row width taken from the opening array, so adding or
@@ -171,12 +171,12 @@ public sealed class PlayableSession
             var node = CampaignCatalog.GetNode(nodeId);
             if (node.Type is not (CampaignNodeType.Battle or CampaignNodeType.Boss))
                 return new(false, "Ten etap nie jest walką.");
-            if (Profile.Campaign.GetState(nodeId) != CampaignNodeState.Available)
+            if (Profile.Campaign.GetState(nodeId) != CampaignNodeState.Unlocked)
                 return new(false, "Ten etap kampanii jest zablokowany.");
-            if (_campaignNodeId is not null && _campaignNodeId != nodeId && Battle?.Result.Outcome == BattleOutcome.Undecided)
+            if (_campaignNodeId is not null && _campaignNodeId != nodeId && Battle?.Result.Outcome == BattleOutcome.InProgress)
                 return new(false, "Najpierw zakończ bieżącą walkę.");
-            if (!retry && _campaignNodeId == nodeId && Battle?.Result.Outcome == BattleOutcome.Victory) return new(true, "");
-            if (retry && Battle?.Result.Outcome == BattleOutcome.Undecided)
+            if (!retry && _campaignNodeId == nodeId && Battle?.Result.Outcome == BattleOutcome.SideAWins) return new(true, "");
+            if (retry && Battle?.Result.Outcome == BattleOutcome.InProgress)
                 return new(false, "Nie można ponowić aktywnej walki.");
             if (Profile.PendingCardReveal is not null) return new(false, "Najpierw obejrzyj odkrytą kartę.");
             if (Profile.Journey.PendingVictory is not null) return new(false, "Najpierw odbierz wynik zwycięstwa.");
@@ -236,7 +236,7 @@ public sealed class PlayableSession
         if (ActiveCampaignNodeId is null) return new(false, "Brak aktywnego spotkania kampanii.");
         // Completion is allowed either from a saved victory checkpoint after a reload, or from a
         // live battle that ended in victory.
-        if (VictoryCheckpoint is null && (Battle is not { Result.Outcome: BattleOutcome.Victory }))
+        if (VictoryCheckpoint is null && (Battle is not { Result.Outcome: BattleOutcome.SideAWins }))
             return new(false, "Etap można ukończyć dopiero po zwycięstwie.");
         var nodeId = ActiveCampaignNodeId!;
         var profile = Profile;
@@ -277,18 +277,18 @@ public sealed class PlayableSession
         ProfileSession.Replace(payload); return new(true, "");
     }
 
-    public OnboardingResult Welcome() => Signal(TutorialStep.Welcome, TutorialEvent.Continue);
+    public OnboardingResult Welcome() => Signal(TutorialStep.Welcome, TutorialEvent.WelcomeAcknowledged);
 
     public OnboardingResult SelectActor(string id)
     {
-        if (_engine is null || Battle!.Turn.ActorId != id || Battle.Turn.Side != BattleSide.SideA)
+        if (_engine is null || Battle!.Turn.ActorId != id || Battle.Turn.Side != BattleSide.A)
             return new(false, "Wybierz aktywną istotę swojej drużyny.");
-        return Signal(TutorialStep.Select, TutorialEvent.SelectCreature);
+        return Signal(TutorialStep.SelectCard, TutorialEvent.CardSelected);
     }
 
     private OnboardingResult Signal(TutorialStep expected, TutorialEvent signal)
     {
-        if (CheckpointPending || Battle is null || Battle.Result.Outcome != BattleOutcome.Undecided ||
+        if (CheckpointPending || Battle is null || Battle.Result.Outcome != BattleOutcome.InProgress ||
             Profile.TutorialStep != expected) return new(false, "Nieaktualny krok tutoriala.");
         _pending.Enqueue((expected, signal));
         return RetryCheckpoint();
@@ -305,21 +305,21 @@ public sealed class PlayableSession
             if (Battle is null || CurrentAbility is null) return "";
             return CurrentAbility.TargetType switch
             {
-                AbilityTargetType.SingleEnemy => Battle.SideB.Members.FirstOrDefault(c => !c.IsKnockedOut)?.Id ?? "",
+                AbilityTargetType.Enemy => Battle.SideB.Members.FirstOrDefault(c => !c.IsKnockedOut)?.Id ?? "",
                 _ => Battle.Turn.ActorId
             };
         }
     }
     public ActionResult Attack(string target) =>
-        Execute(TutorialCommands.Attack, t => new BasicAttackAction(t.Number, t.ActorId, target), TutorialEvent.Attack);
+        Execute(TutorialCommands.Attack, t => new BasicAttackAction(t.Number, t.ActorId, target), TutorialEvent.BasicAttackPerformed);
     public ActionResult UseAbility(string target) =>
-        Execute(TutorialCommands.Ability, t => new UseAbilityAction(t.Number, t.ActorId, target, CurrentAbility?.Id ?? Guid.Empty), TutorialEvent.UseAbility);
+        Execute(TutorialCommands.Ability, t => new UseAbilityAction(t.Number, t.ActorId, target, CurrentAbility?.Id ?? Guid.Empty), TutorialEvent.AbilityUsed);
     public ActionResult MatchStones(IEnumerable<int> indices, string target) =>
-        Execute(TutorialCommands.Stones, t => new StoneChainAction(t.Number, t.ActorId, target, new(indices)), TutorialEvent.MatchStones);
+        Execute(TutorialCommands.Stones, t => new StoneChainAction(t.Number, t.ActorId, target, new(indices)), TutorialEvent.StonesMatched);
 
     private ActionResult Execute(TutorialCommands command, Func<TurnState, BattleAction> action, TutorialEvent signal)
     {
-        if (_engine is null || !Commands.HasFlag(command) || Battle!.Turn.Side != BattleSide.SideA)
+        if (_engine is null || !Commands.HasFlag(command) || Battle!.Turn.Side != BattleSide.A)
             return new(false, "Wykonaj bieżący krok lub ponów zapis.", Battle?.Turn.Number ?? 0, Array.Empty<DamageResult>());
         // Health, magic and the total element charge of each combatant are captured before acting,
         // so the feedback line can show differences such as HP -7 or MP +2.
@@ -338,9 +338,9 @@ public sealed class PlayableSession
         }).Where(text => text.Length > 0));
         if (LastFeedback.Length == 0) LastFeedback = "Akcja przyjęta · brak zmiany zasobów.";
         LogAction("Gracz", result, command.ToString()); AddLog(LastFeedback);
-        // Only the Attack, Stones and Ability steps move forward on a player action; in other
+        // Only the BasicAttack, MatchStones and UseAbility steps move forward on a player action; in other
         // steps the action is accepted without advancing the tutorial.
-        if (step is TutorialStep.Attack or TutorialStep.Stones or TutorialStep.Ability)
+        if (step is TutorialStep.BasicAttack or TutorialStep.MatchStones or TutorialStep.UseAbility)
             _pending.Enqueue((step, signal));
         RetryCheckpoint(); return result;
     }
@@ -353,7 +353,7 @@ public sealed class PlayableSession
         while (_pending.TryPeek(out var entry))
         {
             var result = _onboarding.AdvanceTutorial(entry.Expected, entry.Signal,
-                entry.Signal == TutorialEvent.Victory ? RecordVictory(Profile.Journey) : null);
+                entry.Signal == TutorialEvent.BattleWon ? RecordVictory(Profile.Journey) : null);
             LastSave = result.Success ? new SaveWriteResult(true, result.Error) : new(false, result.Error);
             if (!result.Success) return result;
             _pending.Dequeue();
@@ -361,7 +361,7 @@ public sealed class PlayableSession
         if (_engine is null) return new(true, "");
         // Side B keeps acting until the turn returns to side A or the battle ends; the bot AI is
         // preferred when an encounter is set, otherwise the seeded tutorial AI acts.
-        while (Battle!.Result.Outcome == BattleOutcome.Undecided && Battle.Turn.Side == BattleSide.SideB)
+        while (Battle!.Result.Outcome == BattleOutcome.InProgress && Battle.Turn.Side == BattleSide.B)
         {
             var action = _botAi?.ChooseAction(_engine) ?? _ai!.ChooseAction(_engine);
             var result = ExecutePresented(action);
@@ -370,16 +370,16 @@ public sealed class PlayableSession
             if (!result.Accepted) { _engine.Abort("AI action rejected: " + result.Error); break; }
             LogAction("Strażnik", result, action is UseAbilityAction ? "Ability" : "Attack");
         }
-        // The victory signal is queued only while the profile sits on the Victory tutorial step,
+        // The victory signal is queued only while the profile sits on the WinBattle tutorial step,
         // and the recursive call saves it through the same queue as every other signal.
-        if (Battle.Result.Outcome == BattleOutcome.Victory && Profile.TutorialStep == TutorialStep.Victory)
+        if (Battle.Result.Outcome == BattleOutcome.SideAWins && Profile.TutorialStep == TutorialStep.WinBattle)
         {
-            _pending.Enqueue((TutorialStep.Victory, TutorialEvent.Victory));
+            _pending.Enqueue((TutorialStep.WinBattle, TutorialEvent.BattleWon));
             return RetryCheckpoint();
         }
         // A campaign victory is saved as a checkpoint only once: the VictoryCheckpoint check makes
         // repeated calls after the first successful save do nothing.
-        if (_campaignNodeId is not null && Battle.Result.Outcome == BattleOutcome.Victory && VictoryCheckpoint is null)
+        if (_campaignNodeId is not null && Battle.Result.Outcome == BattleOutcome.SideAWins && VictoryCheckpoint is null)
         {
             var battle = Battle;
             var survivors = battle.SideA.Members.Where(c => !c.IsKnockedOut)
@@ -420,7 +420,7 @@ public sealed class PlayableSession
         {
             StoneChainAction => BattleVisualActionKind.CreatureAttack,
             UseAbilityAction => BattleVisualActionKind.Ability,
-            _ => BattleVisualActionKind.BasicAttack
+            _ => BattleVisualActionKind.Attack
         };
         _presentationActions.Add(new(++_presentationSequence, actor.Side, actor.Id, action.TargetId, element,
             visual, result.Turn, Array.AsReadOnly(result.Damage.ToArray()), result.Ability, before,
@@ -453,7 +453,7 @@ public sealed class PlayableSession
     {
         if (CheckpointPending) return new(false, "Najpierw zapisz wynik walki.");
         if (Profile.TutorialStep == TutorialStep.Complete) return new(true, "");
-        var result = _onboarding.AdvanceTutorial(TutorialStep.WorldMap, TutorialEvent.WorldMap);
+        var result = _onboarding.AdvanceTutorial(TutorialStep.OpenWorldMap, TutorialEvent.WorldMapOpened);
         LastSave = result.Success ? new SaveWriteResult(true, result.Error) : new(false, result.Error);
         return result;
     }
@@ -469,7 +469,7 @@ public sealed class PlayableSession
     public OnboardingResult ReturnToExplorationAfterDefeat()
     {
         if (!Profile.Exploration.InZone || Profile.Exploration.PendingEncounterId is null ||
-            Battle?.Result.Outcome is null or BattleOutcome.Undecided or BattleOutcome.Victory)
+            Battle?.Result.Outcome is null or BattleOutcome.InProgress or BattleOutcome.SideAWins)
             return new(false, "Powrót jest dostępny dopiero po zakończonej porażce.");
         var profile = new PlayerProfile(
             Profile.Eos, Profile.Campaign, Profile.Wallet, Profile.Cards, Profile.Settings, Profile.StarterCardIds,
@@ -499,7 +499,7 @@ public sealed class PlayableSession
             if (Profile.Campaign.GetState(id) == CampaignNodeState.Completed) return new(true, "");
             if (node.Type is CampaignNodeType.Battle or CampaignNodeType.Boss)
                 return new(false, "Etap walki wymaga zwycięstwa w aktywnym spotkaniu.");
-            if (node.Type is not (CampaignNodeType.Exploration or CampaignNodeType.Treasure) &&
+            if (node.Type is not (CampaignNodeType.Story or CampaignNodeType.Reward) &&
                 !allowDevelopmentPlaceholder)
                 return new(false, "Spotkanie dostępne w następnym etapie projektu.");
             var progress = CampaignProgress.Restore(Profile.Campaign.CompletedNodeIds);
@@ -508,7 +508,7 @@ public sealed class PlayableSession
             if (!progress.CompleteNode(id)) return new(true, "");
             var profile = Profile;
             var wallet = profile.Wallet;
-            if (node.Type == CampaignNodeType.Treasure && !allowDevelopmentPlaceholder)
+            if (node.Type == CampaignNodeType.Reward && !allowDevelopmentPlaceholder)
             {
                 // Treasure is credited only when every reward is coins; any other kind rejects the
                 // node before the wallet is touched.

@@ -8,9 +8,9 @@ public sealed record BattleCombatantSnapshot(
 
 /// <summary>
 /// Attack is pinned to 1, so a default (zero) kind matches no named member; the later members
-/// follow as 2 through 6.
+/// follow as 2 through 7. CreatureAttack is a resolved stone chain of any stone type.
 /// </summary>
-public enum BattleVisualActionKind { Attack = 1, Ability, Guard, Defer, Interrupt, Fled }
+public enum BattleVisualActionKind { Attack = 1, Ability, Guard, Defer, Interrupt, Fled, CreatureAttack }
 /// <summary>
 /// Before and After hold each combatant's state around this action.
 /// </summary>

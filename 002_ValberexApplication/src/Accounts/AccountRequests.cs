@@ -5,3 +5,4 @@ namespace Valberex.Application.Accounts;
 /// </summary>
 public sealed record RegisterRequest(string Username,string Email,string Password);
 public sealed record LoginRequest(string Login,string Password);
+public sealed record RefreshRequest(string RefreshToken);

@@ -2,7 +2,7 @@ namespace Valberex.Application.Accounts;
 
 public interface IAccountSessionStore
 {
-    AuthTokens Load();
+    AuthTokens? Load();
     void Save(AuthTokens session);
     void Clear();
 }
