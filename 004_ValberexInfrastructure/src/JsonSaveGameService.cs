@@ -23,6 +23,11 @@ public sealed class JsonSaveGameService:ISaveGameService
  /// </summary>
  public SaveLoadResult Load(){lock(_gate){var primary=Read(_path);if((primary.Status==SaveLoadStatus.NotFound||primary.Status==SaveLoadStatus.Corrupt)){var backup=Read(_path+".bak");return backup.Status==SaveLoadStatus.Loaded?new SaveLoadResult(SaveLoadStatus.RecoveredBackup,backup.Profile,"Recovered previous save; original file preserved."):primary;}return primary;}}
  /// <summary>
+ /// Makes a RecoveredBackup profile savable again: only a missing or corrupt primary is replaced, by a copy
+ /// of a backup that loads, and a damaged primary is kept as ".corrupt-&lt;stamp&gt;". A readable primary is left as is.
+ /// </summary>
+ public SaveWriteResult RestoreBackup(){lock(_gate){try{var primary=Read(_path);if(primary.Status==SaveLoadStatus.Loaded)return new SaveWriteResult(true,"Save is readable; nothing to restore.");if(primary.Status!=SaveLoadStatus.NotFound&&primary.Status!=SaveLoadStatus.Corrupt)return new SaveWriteResult(false,primary.Message);var backup=Read(_path+".bak");if(backup.Status!=SaveLoadStatus.Loaded)return new SaveWriteResult(false,backup.Message);using var mutex=new FileStream(_path+".lock",FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);if(File.Exists(_path))File.Move(_path,_path+".corrupt-"+DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));File.Copy(_path+".bak",_path);return new SaveWriteResult(true,"Backup restored; original file preserved.");}catch(Exception e)when(IsExpected(e)){return new SaveWriteResult(false,e.Message);}}}
+ /// <summary>
  /// The length is checked before reading, so a file over 4 MiB is reported as Corrupt without being
  /// loaded into memory.
  /// </summary>
