@@ -64,5 +64,22 @@ public static class FantasyTheme
         field.AddThemeColorOverride("font_color", FantasyTokens.Text); field.AddThemeColorOverride("font_placeholder_color", FantasyTokens.Muted); field.AddThemeFontSizeOverride("font_size", FantasyTokens.BodySize);
     }
 
+    public static void StyleButton(Button button, ButtonVariant variant, Color? accent = null, bool selected = false)
+    {
+        // Buttons keep at least the touch-target height (56 for LargeCta); CompactIcon buttons are square.
+        button.Theme = Get(); var height = variant == ButtonVariant.LargeCta ? 56 : FantasyTokens.TouchTarget;
+        button.CustomMinimumSize = new(Mathf.Max(variant == ButtonVariant.CompactIcon ? height : 0, button.CustomMinimumSize.X), Mathf.Max(height, button.CustomMinimumSize.Y));
+        // Selected buttons and the strong variants take the accent (gold by default) as border; the rest a neutral one.
+        var strong = selected || variant is ButtonVariant.Primary or ButtonVariant.LargeCta or ButtonVariant.Elemental or ButtonVariant.Danger;
+        var edge = variant == ButtonVariant.Danger ? FantasyTokens.Danger : strong ? accent ?? FantasyTokens.Gold : FantasyTokens.Border;
+        var fill = variant == ButtonVariant.Ghost && !selected ? new Color(0, 0, 0, 0) : strong ? FantasyTokens.SurfaceRaised : FantasyTokens.Surface;
+        var width = selected ? FantasyTokens.FocusWidth : variant == ButtonVariant.Ghost ? 0 : FantasyTokens.BorderWidth;
+        using var normal = Box(fill, edge, FantasyTokens.RadiusSmall, width, FantasyTokens.Space); using var hover = Box(FantasyTokens.SurfaceRaised, edge.Lightened(.2f), FantasyTokens.RadiusSmall, Mathf.Max(width, 1), FantasyTokens.Space);
+        using var pressed = Box(FantasyTokens.SurfaceDeep, edge, FantasyTokens.RadiusSmall, Mathf.Max(width, 1), FantasyTokens.Space); using var disabled = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, FantasyTokens.RadiusSmall, 1, FantasyTokens.Space); using var focus = Box(new(0, 0, 0, 0), FantasyTokens.Focus, FantasyTokens.RadiusSmall, FantasyTokens.FocusWidth, FantasyTokens.Space);
+        button.AddThemeStyleboxOverride("normal", normal); button.AddThemeStyleboxOverride("hover", hover); button.AddThemeStyleboxOverride("pressed", pressed); button.AddThemeStyleboxOverride("hover_pressed", pressed); button.AddThemeStyleboxOverride("disabled", disabled); button.AddThemeStyleboxOverride("focus", focus);
+        button.AddThemeColorOverride("font_color", variant == ButtonVariant.Locked ? FantasyTokens.Disabled : strong ? FantasyTokens.GoldBright : FantasyTokens.Text); button.AddThemeColorOverride("font_hover_color", FantasyTokens.GoldBright); button.AddThemeColorOverride("font_pressed_color", FantasyTokens.GoldBright); button.AddThemeColorOverride("font_disabled_color", FantasyTokens.Disabled); button.AddThemeFontSizeOverride("font_size", FantasyTokens.ButtonSize);
+        button.MouseDefaultCursorShape = Control.CursorShape.PointingHand; FantasyMotion.AttachButton(button);
+    }
+
     internal static StyleBoxFlat Box(Color fill, Color border, int radius, int borderWidth, int margin) => new() { BgColor = fill, BorderColor = border, BorderWidthLeft = borderWidth, BorderWidthTop = borderWidth, BorderWidthRight = borderWidth, BorderWidthBottom = borderWidth, CornerRadiusTopLeft = radius, CornerRadiusTopRight = radius, CornerRadiusBottomLeft = radius, CornerRadiusBottomRight = radius, ContentMarginLeft = margin, ContentMarginTop = margin, ContentMarginRight = margin, ContentMarginBottom = margin };
 }
