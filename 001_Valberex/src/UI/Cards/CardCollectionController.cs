@@ -17,7 +17,7 @@ public partial class CardCollectionController : PlayableScreen
     private static readonly Color BrightGold = new Color("ecdbaf");
     private CardPresentationCatalog _catalog = null!;
     private PlayableSession _flow = null!;
-    private CardCollection? _collection = CardCollection.Mitologia;
+    private CardCollection? _collection = CardCollection.Mythology;
     private Control? _page;
     private ScrollContainer? _scroll;
     private GridContainer? _grid;
@@ -115,7 +115,7 @@ public partial class CardCollectionController : PlayableScreen
         var tabs = new HBoxContainer { Name = "Categories", SizeFlagsVertical = SizeFlags.ExpandFill };
         tabs.AddThemeConstantOverride("separation", 9);
         tabScroll.AddChild(tabs);
-        foreach (var collection in new[] { CardCollection.Mitologia, CardCollection.SpiderWeb, CardCollection.Folklor, CardCollection.Valberex, CardCollection.Kosmos, CardCollection.Anime, CardCollection.MrocznaFantastyka })
+        foreach (var collection in new[] { CardCollection.Mythology, CardCollection.SpiderWeb, CardCollection.Folklore, CardCollection.ValberexOriginals, CardCollection.Cosmos, CardCollection.Anime, CardCollection.DarkFantasy })
             AddTab(tabs, collection, CardCatalogView.CollectionName(collection).ToUpperInvariant());
         _count = Label(_page, "DiscoveryCount", "", new Rect2(19, 176, 254, 24), 12, new Color("b8b7bd"), false, HorizontalAlignment.Left);
         _progress = new ChronicleOrnament { Name = "DiscoveryProgress", Kind = "Progress", Position = new Vector2(20, 202), Size = new Vector2(250, 7) };
@@ -211,7 +211,7 @@ public partial class CardCollectionController : PlayableScreen
         using var cellFocus = new StyleBoxEmpty();
         foreach (var state in new[] { "normal", "hover", "pressed", "hover_pressed", "disabled" })
             inspect.AddThemeStyleboxOverride(state, cellFocus);
-        using var cellFocusFrame = FantasyTheme.Box(Colors.Transparent, FantasyTokens.Focus, 6, 2);
+        using var cellFocusFrame = FantasyTheme.Box(Colors.Transparent, FantasyTokens.Focus, 6, 2, 0);
         inspect.AddThemeStyleboxOverride("focus", cellFocusFrame);
         cell.Resized += () => FitCell(cell);
         CardGestureController.Attach(inspect, _scroll, () =>
@@ -262,7 +262,7 @@ public partial class CardCollectionController : PlayableScreen
         CardGestureController.Attach(close, null, CloseFilters, () => _closeQueued);
         Label(drawer, "ElementHeading", "Ż Y W I O Ł", new Rect2(24,88,352,18), 10, Gold, false, HorizontalAlignment.Left);
         _elementChoices.Clear();
-        Element?[] elements = [null, Element.Ziemia, Element.Woda, Element.Ogien, Element.Powietrze, Element.Eter];
+        Element?[] elements = [null, Element.Earth, Element.Water, Element.Fire, Element.Air, Element.Ether];
         for (var index = 0; index < elements.Length; index++)
         {
             var value = elements[index];
@@ -276,7 +276,7 @@ public partial class CardCollectionController : PlayableScreen
         }
         Label(drawer, "RarityHeading", "R Z A D K O Ś Ć", new Rect2(24,235,352,18), 10, Gold, false, HorizontalAlignment.Left);
         _rarityChoices.Clear();
-        CardRarity?[] rarities = [null, CardRarity.Pospolita, CardRarity.Rzadka, CardRarity.Epicka, CardRarity.Legendarna];
+        CardRarity?[] rarities = [null, CardRarity.Common, CardRarity.Rare, CardRarity.Epic, CardRarity.Legendary];
         for (var index = 0; index < rarities.Length; index++)
         {
             var value = rarities[index];
@@ -552,13 +552,13 @@ public partial class CardCollectionController : PlayableScreen
         ContentMarginLeft=0, ContentMarginRight=0, ContentMarginTop=0, ContentMarginBottom=0
     };
 
-    private static string CollectionName(CardCollection value) => value switch { CardCollection.Mitologia => "Mitologia", CardCollection.SpiderWeb => "Pajęcza Sieć", CardCollection.Folklor => "Folklor", CardCollection.Valberex => "Valberex", CardCollection.Kosmos => "Kosmos", CardCollection.Anime => "Anime", CardCollection.MrocznaFantastyka => "Mroczna fantastyka", _ => value.ToString() };
-    private static string ElementName(Element value) => value switch { Element.Ziemia => "Ziemia", Element.Woda => "Woda", Element.Ogien => "Ogień", Element.Powietrze => "Powietrze", Element.Eter => "Eter", _ => value.ToString() };
-    private static string ElementSymbol(Element value) => value switch { Element.Ziemia => "◆", Element.Woda => "≈", Element.Ogien => "△", Element.Powietrze => "≋", Element.Eter => "✦", _ => "·" };
-    private static string WorldSymbol(CardCollection value) => value switch { CardCollection.Mitologia=>"✦", CardCollection.Kosmos=>"☾", CardCollection.Anime=>"◇", CardCollection.Folklor=>"♧", CardCollection.MrocznaFantastyka=>"♜", CardCollection.Valberex=>"❖", CardCollection.SpiderWeb=>"✳", _=>"◈" };
-    private static Color ElementColor(Element value) => value switch { Element.Ziemia => new Color("b5c49d"), Element.Woda => new Color("9fc5d8"), Element.Ogien => new Color("ddab7e"), Element.Powietrze => new Color("c9d2dc"), Element.Eter => new Color("bda5d7"), _ => Gold };
-    private static string RarityName(CardRarity value) => value switch { CardRarity.Pospolita => "Pospolita", CardRarity.Rzadka => "Rzadka", CardRarity.Epicka => "Epicka", CardRarity.Legendarna => "Legendarna", _ => value.ToString() };
-    private static Color RarityColor(CardRarity value) => value switch { CardRarity.Pospolita => new Color("a3a6a5"), CardRarity.Rzadka => new Color("aaaec2"), CardRarity.Epicka => new Color("b69ac4"), CardRarity.Legendarna => Gold, _ => Gold };
+    private static string CollectionName(CardCollection value) => value switch { CardCollection.Mythology => "Mitologia", CardCollection.SpiderWeb => "Pajęcza Sieć", CardCollection.Folklore => "Folklor", CardCollection.ValberexOriginals => "Valberex", CardCollection.Cosmos => "Kosmos", CardCollection.Anime => "Anime", CardCollection.DarkFantasy => "Mroczna fantastyka", _ => value.ToString() };
+    private static string ElementName(Element value) => value switch { Element.Earth => "Ziemia", Element.Water => "Woda", Element.Fire => "Ogień", Element.Air => "Powietrze", Element.Ether => "Eter", _ => value.ToString() };
+    private static string ElementSymbol(Element value) => value switch { Element.Earth => "◆", Element.Water => "≈", Element.Fire => "△", Element.Air => "≋", Element.Ether => "✦", _ => "·" };
+    private static string WorldSymbol(CardCollection value) => value switch { CardCollection.Mythology=>"✦", CardCollection.Cosmos=>"☾", CardCollection.Anime=>"◇", CardCollection.Folklore=>"♧", CardCollection.DarkFantasy=>"♜", CardCollection.ValberexOriginals=>"❖", CardCollection.SpiderWeb=>"✳", _=>"◈" };
+    private static Color ElementColor(Element value) => value switch { Element.Earth => new Color("b5c49d"), Element.Water => new Color("9fc5d8"), Element.Fire => new Color("ddab7e"), Element.Air => new Color("c9d2dc"), Element.Ether => new Color("bda5d7"), _ => Gold };
+    private static string RarityName(CardRarity value) => value switch { CardRarity.Common => "Pospolita", CardRarity.Rare => "Rzadka", CardRarity.Epic => "Epicka", CardRarity.Legendary => "Legendarna", _ => value.ToString() };
+    private static Color RarityColor(CardRarity value) => value switch { CardRarity.Common => new Color("a3a6a5"), CardRarity.Rare => new Color("aaaec2"), CardRarity.Epic => new Color("b69ac4"), CardRarity.Legendary => Gold, _ => Gold };
 
     public override void _ExitTree()
     {

@@ -56,7 +56,7 @@ public partial class CardInspectOverlay : CanvasLayer
 		// in the focus state.
 		using var empty = new StyleBoxEmpty();
 		foreach (var state in new[] { "normal", "hover", "pressed", "disabled" }) trigger.AddThemeStyleboxOverride(state, empty);
-		using var focus = Valberex.UI.Design.FantasyTheme.Box(Colors.Transparent, Valberex.UI.Design.FantasyTokens.Focus, 12, 2);
+		using var focus = Valberex.UI.Design.FantasyTheme.Box(Colors.Transparent, Valberex.UI.Design.FantasyTokens.Focus, 12, 2, 0);
 		trigger.AddThemeStyleboxOverride("focus", focus);
 		return trigger;
 	}
@@ -143,7 +143,7 @@ public partial class CardInspectOverlay : CanvasLayer
 		Valberex.UI.Playable.PresentationLifetime.Property(_animation, _panel, "scale", Vector2.One, _reduceMotion ? .01 : .2, Tween.TransitionType.Quad, Tween.EaseType.Out);
 		// Focus goes to the close button only for keyboard or gamepad, so pointer users get no
 		// focus ring.
-		if (Valberex.UI.Gestures.CardGestureController.CurrentSource != Valberex.UI.Gestures.PresentationSource.Pointer) _close.GrabFocus();
+		if (Valberex.UI.Gestures.CardGestureController.IsKeyboardOrGamepad) _close.GrabFocus();
 	}
 
 	private static string StatusName(Valberex.Domain.StatusEffectType status) => status switch

@@ -44,7 +44,7 @@ public partial class CardRevealController : PlayableScreen
         SetMeta("card_rarity",card.Rarity.ToString());
         // Rarer cards get a longer scale-up: 2.3 s base up to 4.0 s for Legendary. Any value not
         // listed falls back to the base.
-        _revealDuration=card.Rarity switch{CardRarity.Uncommon=>2.8,CardRarity.Rare=>3.3,CardRarity.Legendary=>4.0,_=>2.3};
+        _revealDuration=card.Rarity switch{CardRarity.Rare=>2.8,CardRarity.Epic=>3.3,CardRarity.Legendary=>4.0,_=>2.3};
         SetMeta("reveal_duration",_revealDuration);
         _glow=new PanelContainer{Name="ElementGlow",SizeFlagsHorizontal=Control.SizeFlags.ShrinkCenter};
         var color=CardStyle.ElementInfo(card.Element).Color;
@@ -161,7 +161,7 @@ static class CardStyle
     internal static readonly Color Parchment=Design.FantasyTokens.Text,Ink=Design.FantasyTokens.Text;
     internal static readonly Color Brown=Design.FantasyTokens.Surface,Gold=Design.FantasyTokens.Gold,Purple=Design.FantasyTokens.Ether;
     internal static StyleBoxFlat Panel(Color fill,Color border,int radius=8,int borderWidth=1,int margin=0)=>new(){BgColor=fill,BorderColor=border,CornerRadiusTopLeft=radius,CornerRadiusTopRight=radius,CornerRadiusBottomLeft=radius,CornerRadiusBottomRight=radius,BorderWidthLeft=borderWidth,BorderWidthTop=borderWidth,BorderWidthRight=borderWidth,BorderWidthBottom=borderWidth,ContentMarginLeft=margin,ContentMarginTop=margin,ContentMarginRight=margin,ContentMarginBottom=margin};
-    internal static Label Text(string text,int size,Color color){var label=new Label{Text=text,MouseFilter=Control.MouseFilterEnum.Ignore};Design.FantasyTheme.StyleLabel(label,size>=28?Design.TextRole.Hero:size>=22?Design.TextRole.Heading:size<17?Design.TextRole.Metadata:Design.TextRole.Body,color);label.AddThemeFontSizeOverride("font_size",size);label.AddThemeColorOverride("font_color",color);return label;}
+    internal static Label Text(string text,int size,Color color){var label=new Label{Text=text,MouseFilter=Control.MouseFilterEnum.Ignore};Design.FantasyTheme.StyleLabel(label,size>=28?Design.TextRole.Display:size>=22?Design.TextRole.Heading:size<17?Design.TextRole.Metadata:Design.TextRole.Body,color);label.AddThemeFontSizeOverride("font_size",size);label.AddThemeColorOverride("font_color",color);return label;}
     internal static (string Name,string Symbol,Color Color) ElementInfo(Element element)=>element switch{Element.Earth=>("Ziemia","◆",Design.FantasyTokens.Earth),Element.Water=>("Woda","≈",Design.FantasyTokens.Water),Element.Fire=>("Ogień","▲",Design.FantasyTokens.Fire),Element.Air=>("Powietrze","≋",Design.FantasyTokens.Air),Element.Ether=>("Eter","✦",Design.FantasyTokens.Ether),_=>throw new ArgumentOutOfRangeException(nameof(element))};
     internal static Texture2D Placeholder(string name)
     {

@@ -51,7 +51,7 @@ public partial class CreatureCardView : AspectRatioContainer
         // The placeholder key is the element name in lower case, so each element needs a matching
         // placeholder.
         var c=_data.Creature; _art.SetTexture(Artwork,CardStyle.Placeholder(c.Element.ToString().ToLowerInvariant()));
-        _name.Text=c.Name; _name.TooltipText=c.Name; _elementName.Text="ISTOTA  /  "+CardStyle.ElementInfo(c.Element).Label.ToUpperInvariant();
+        _name.Text=c.Name; _name.TooltipText=c.Name; _elementName.Text="ISTOTA  /  "+CardStyle.ElementInfo(c.Element).Name.ToUpperInvariant();
         // Current health and magic come from the card data, while the maxima come from the
         // creature's stats.
         _element.Element=c.Element; _level.Level=c.Level; _health.SetValue(_data.Health,c.Stats.MaxHealth); _magic.SetValue(_data.Magic,c.Stats.MaxMagic);

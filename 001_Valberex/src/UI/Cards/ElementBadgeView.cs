@@ -7,7 +7,7 @@ public partial class ElementBadgeView : Control
 {
     Domain.Element _element;
     [Export] public Domain.Element Element
-    { get => _element; set { var info=CardStyle.ElementInfo(value); _element=value; TooltipText=$"{info.Label} / {value}"; QueueRedraw(); } }
+    { get => _element; set { var info=CardStyle.ElementInfo(value); _element=value; TooltipText=$"{info.Name} / {value}"; QueueRedraw(); } }
     public override void _Ready() { Theme=Design.FantasyTheme.Get(); CustomMinimumSize=new(48,48); MouseFilter=MouseFilterEnum.Pass; Element=_element; }
     public override void _Draw()
     {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using Godot;
 using Valberex.Domain;
 using Valberex.UI.Design;
+using Valberex.UI.Appearance;
 using Valberex.UI.Eos;
 
 namespace Valberex.UI.Cards;

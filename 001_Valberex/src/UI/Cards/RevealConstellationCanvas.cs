@@ -14,7 +14,7 @@ public partial class RevealConstellationCanvas : Control
     public void Configure(CardRarity rarity, bool reduceMotion)
     {
         _reduceMotion = reduceMotion;
-        _color = rarity switch { CardRarity.Common => new Color("c9b597"), CardRarity.Uncommon => new Color("91c9de"), CardRarity.Rare => new Color("c3a1e7"), CardRarity.Legendary => new Color("e8c37e"), _ => new Color("c9b597") };
+        _color = rarity switch { CardRarity.Common => new Color("c9b597"), CardRarity.Rare => new Color("91c9de"), CardRarity.Epic => new Color("c3a1e7"), CardRarity.Legendary => new Color("e8c37e"), _ => new Color("c9b597") };
         // Counts grow by rarity ordinal, e.g. ordinal 3 gives 32 rays and 48 sparks, which exactly
         // fills both arrays; a higher ordinal would index past them in _Draw.
         _rayCount = 8 + (int)rarity * 8; _sparkCount = 9 + (int)rarity * 13;
