@@ -170,6 +170,29 @@ public partial class CardCollectionController : PlayableScreen
         CardGestureController.Attach(button, tabs.GetParent<ScrollContainer>(), () => { _collection = collection; RefreshGrid(); }, () => _modal != null || CardInspectOverlay.IsOpen(GetTree()) || Leaving);
     }
 
+    private void RefreshGrid()
+    {
+        if (_grid == null) return;
+        // Cells are built once, owned first and then discovered; later refreshes only toggle their
+        // visibility. CreateCell appends to _cells, which is copied into _allCells before the Clear.
+        if (_allCells.Count == 0)
+        {
+            foreach (var card in _catalog.Entries.OrderByDescending(IsOwned).ThenByDescending(IsDiscovered)) _grid.AddChild(CreateCell(card));
+            _allCells.AddRange(_cells);
+        }
+        _cells.Clear();
+        var matching = Matching(_element, _rarity).Select(card => card.Id).ToHashSet(System.StringComparer.Ordinal);
+        foreach (var entry in _allCells) { entry.Cell.Visible = matching.Contains(entry.Card.Id); if (entry.Cell.Visible) _cells.Add(entry); }
+        // Progress counts discoveries within the collection tab only, ignoring element and rarity.
+        var scope = _catalog.Filter(_collection).ToArray(); var known = scope.Count(IsDiscovered);
+        _count!.Text = _element != null || _rarity != null ? $"{_cells.Count} istot · {known}/{scope.Length} odkrytych" : $"{known} / {scope.Length} odkrytych istot";
+        _progress!.CompletionProgress = scope.Length == 0 ? 0 : (float)known / scope.Length; _progress.QueueRedraw();
+        _empty!.Visible = _cells.Count == 0;
+        foreach (var tab in _tabs) StyleButton(tab.Button, tab.Collection == _collection, true);
+        // The list goes back to the top after every tab or filter change.
+        _scroll!.ScrollVertical = 0;
+    }
+
     private Control CreateCell(CardCatalogEntry card)
     {
         var safeId = SafeId(card.Id);
