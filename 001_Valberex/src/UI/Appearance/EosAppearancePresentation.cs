@@ -13,22 +13,22 @@ internal static class EosAppearancePresentation
         $"Styl {(int)avatar.HairStyle + 1} · {avatar.HairColor} · {avatar.OutfitStyle} · {avatar.AuraStyle}";
 
     /// <summary>
-    /// Every aura other than Ember and Verdant gets the violet colour.
+    /// Every aura other than Fire and Water gets the violet colour.
     /// </summary>
     internal static Color AuraColor(Domain.AuraStyle aura) => aura switch
     {
-        Domain.AuraStyle.Ember   => new Color("edab82"),
-        Domain.AuraStyle.Verdant => new Color("86c8ef"),
+        Domain.AuraStyle.Fire    => new Color("edab82"),
+        Domain.AuraStyle.Water   => new Color("86c8ef"),
         _                        => new Color("bba0ee")
     };
 
     /// <summary>
-    /// Every outfit other than MoonRobe and CrimsonMail gets the grey-blue colour.
+    /// Every outfit other than Violet and Crimson gets the grey-blue colour.
     /// </summary>
     internal static Color OutfitColor(Domain.OutfitStyle outfit) => outfit switch
     {
-        Domain.OutfitStyle.MoonRobe  => new Color("c5a1ef"),
-        Domain.OutfitStyle.CrimsonMail => new Color("e79ea8"),
+        Domain.OutfitStyle.Violet    => new Color("c5a1ef"),
+        Domain.OutfitStyle.Crimson     => new Color("e79ea8"),
         _                              => new Color("b5bccf")
     };
 }

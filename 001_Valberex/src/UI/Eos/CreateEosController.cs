@@ -333,7 +333,7 @@ public partial class CreateEosController : Control
         _portrait.Modulate = Colors.White;
         SetMeta("birth_active", false);
         ShowSuccess(avatar);
-        _portrait.React(Domain.Element.Eter);
+        _portrait.React(Domain.Element.Ether);
     }
 
     private void ShowSuccess(EosAvatar avatar)

@@ -59,7 +59,7 @@ public partial class EosRitualPortrait : Control
         // Starts the counter only if it is absent, so a value set before entering the tree is kept
         // and Bind can add to it.
         if (!HasMeta("appearance_revision")) SetMeta("appearance_revision", 0);
-        _reactionColor = FantasyTokens.ElementAccent(Element.Light);
+        _reactionColor = FantasyTokens.ElementAccent(Element.Ether);
         LoadArtwork();
     }
 
@@ -185,12 +185,12 @@ public partial class EosRitualPortrait : Control
     {
         if (Size.X < 1 || Size.Y < 1) return;
         float pulse = ReduceMotion ? 0 : (float)_time;
-        AuraStyle aura = _avatar?.AuraStyle ?? AuraStyle.Dawn;
+        AuraStyle aura = _avatar?.AuraStyle ?? AuraStyle.Ether;
         Element source = aura switch
         {
-            AuraStyle.Ocean => Element.Water,
-            AuraStyle.Storm => Element.Air,
-            _ => Element.Light,
+            AuraStyle.Water => Element.Water,
+            AuraStyle.Fire => Element.Fire,
+            _ => Element.Ether,
         };
         // A fresh reaction blends the aura 80% toward the element colour, then fades back as the
         // reaction decays.
@@ -266,7 +266,7 @@ public partial class EosRitualPortrait : Control
                     false, new Color(color, 0.17f + _reaction * 0.15f));
 
             DrawTextureRect(_base, actor, false);
-            OutfitStyle outfit = _avatar?.OutfitStyle ?? OutfitStyle.FellowshipCloak;
+            OutfitStyle outfit = _avatar?.OutfitStyle ?? OutfitStyle.Dark;
             // The enum value is used as an index, so it must stay within 0..2 or the lookup
             // throws.
             if (_outfits[(int)outfit] is { } outfitTexture)
@@ -275,9 +275,9 @@ public partial class EosRitualPortrait : Control
                 // cells. For example, 0.144 of a 294 px width is about 42 px.
                 var (originUnits, dimensions) = outfit switch
                 {
-                    OutfitStyle.StarlitRobe => (
+                    OutfitStyle.Violet => (
                         new Vector2(0.126f, 0.222f), new Vector2(0.82f, 0.79f)),
-                    OutfitStyle.AuroraCourt => (
+                    OutfitStyle.Crimson => (
                         new Vector2(0.115f, 0.228f), new Vector2(0.86f, 0.785f)),
                     _ => (
                         new Vector2(0.144f, 0.208f), new Vector2(0.82f, 0.8f)),
@@ -286,16 +286,16 @@ public partial class EosRitualPortrait : Control
                     LayerRect(actor, originUnits, dimensions), false);
             }
 
-            HairStyle hairStyle = _avatar?.HairStyle ?? HairStyle.DreamWave;
+            HairStyle hairStyle = _avatar?.HairStyle ?? HairStyle.Style1;
             // Like the outfit lookup, the hair style value must lie within 0..2.
             Texture2D? hairTexture = _hair[(int)hairStyle];
             if (hairTexture is not null)
             {
                 var (originUnits, dimensions) = hairStyle switch
                 {
-                    HairStyle.JunctionSide => (
+                    HairStyle.Style2 => (
                         new Vector2(0.27f, 0.002f), new Vector2(0.55f, 0.55f)),
-                    HairStyle.CampfireBuns => (
+                    HairStyle.Style3 => (
                         new Vector2(0.25f, -0.045f), new Vector2(0.58f, 0.58f)),
                     _ => (
                         new Vector2(0.264f, 0.013f), new Vector2(0.55f, 0.55f)),
@@ -304,7 +304,7 @@ public partial class EosRitualPortrait : Control
                 // Only the hair sways sideways, which keeps the face and body still.
                 hairRect.Position += new Vector2(hairMotion, 0f);
                 DrawTextureRect(hairTexture, hairRect, false,
-                    HairTint(_avatar?.HairColor ?? HairColor.ConstellationGold));
+                    HairTint(_avatar?.HairColor ?? HairColor.Moonlight));
             }
         }
         else if (_fallback is not null)
@@ -328,10 +328,10 @@ public partial class EosRitualPortrait : Control
         {
             float angle = petal / 8f * Mathf.Tau + pulse * 0.03f;
             Vector2 at = torso + Vector2.FromAngle(angle) * ritualRadius * 1.2f;
-            if (aura == AuraStyle.Storm)
+            if (aura == AuraStyle.Fire)
                 DrawLine(at, at + new Vector2(Mathf.Sin(pulse + petal) * 3f, -8 - petal % 3 * 3),
                     new Color(color, 0.55f), 1.4f, true);
-            else if (aura == AuraStyle.Ocean)
+            else if (aura == AuraStyle.Water)
                 DrawArc(at, 4f + petal % 3, 0.1f, Mathf.Pi * 1.5f, 16,
                     new Color(color, 0.42f), 1f, true);
             else
@@ -383,8 +383,8 @@ public partial class EosRitualPortrait : Control
 
     private static Color HairTint(HairColor color) => color switch
     {
-        HairColor.MoonSilver => new Color(0.23f, 0.25f, 0.32f),
-        HairColor.CampfireCopper => new Color(0.87f, 0.53f, 0.32f),
+        HairColor.Obsidian => new Color(0.23f, 0.25f, 0.32f),
+        HairColor.Copper => new Color(0.87f, 0.53f, 0.32f),
         _ => Colors.White,
     };
 }

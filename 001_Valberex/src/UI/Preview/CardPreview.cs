@@ -233,8 +233,8 @@ internal static class CardPreviewData
     /// </summary>
     internal static EosAvatar Eos() => new(
         Guid.Parse("aee00000-0000-0000-0000-000000000001"),
-        "Aeliana", 12, HairStyle.Short, OutfitStyle.Explorer, AuraStyle.Soft,
-        HairColor.Market, null, null);
+        "Aeliana", 12, HairStyle.Style3, OutfitStyle.Dark, AuraStyle.Ether,
+        HairColor.Moonlight, null, null);
 
     /// <summary>
     /// Sample creatures covering different bond values.
@@ -252,6 +252,6 @@ internal static class CardPreviewData
                 Element.Fire, new CreatureStats(120, 50, 30, 10, 24), 9), 24, 15),
         new CreatureCardData(new Creature(
                 Guid.Parse("ace00000-0000-0000-0000-000000000004"), "Echo szczeliny",
-                Element.Space, new CreatureStats(90, 120, 24, 10, 20), 2), 0, 120),
+                Element.Ether, new CreatureStats(90, 120, 24, 10, 20), 2), 0, 120),
     };
 }
