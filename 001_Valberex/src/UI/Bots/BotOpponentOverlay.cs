@@ -242,7 +242,7 @@ public partial class BotOpponentOverlay : CanvasLayer
             // The textures stay referenced for as long as this identity is shown. The list is
             // cleared on each rebind.
             if (creatureArt is not null) _artResources.Add(creatureArt);
-            art.SetTexture(creatureArt);
+            art.SetTexture(creatureArt, CardStyle.Placeholder(creature.Element.ToString().ToLowerInvariant()));
             inner.AddChild(Text("BotCreatureName" + index, creature.DisplayName, 14));
         }
         SetMeta("opponent_kind", "Bot"); SetMeta("bot_identity_id", _identity.Id.ToString());
@@ -292,7 +292,7 @@ public partial class BotOpponentOverlay : CanvasLayer
             MouseDefaultCursorShape = Control.CursorShape.PointingHand };
         // The button style is chosen by node name. Renaming the close button or the "BotRoster"
         // prefix changes how those buttons look.
-        FantasyTheme.StyleButton(button, name == "BotProfileCloseButton" ? ButtonVariant.Icon
+        FantasyTheme.StyleButton(button, name == "BotProfileCloseButton" ? ButtonVariant.CompactIcon
             : name.StartsWith("BotRoster", System.StringComparison.Ordinal) ? ButtonVariant.Ghost
             : ButtonVariant.Secondary);
         return button;

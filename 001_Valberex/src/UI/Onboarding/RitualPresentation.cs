@@ -16,10 +16,10 @@ internal static class RitualPresentation
         // The texture is loaded once and shared; if the file is absent the rect stays empty and
         // only the veil tints the screen.
         var world=new TextureRect{Name="RitualWorld",Texture=ResourceLoader.Exists(path)?_background??=GD.Load<Texture2D>(path):null,ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCovered,MouseFilter=Control.MouseFilterEnum.Ignore,Modulate=new Color(.72f,.76f,.89f)};
-        owner.AddChild(world,options:Node.InternalMode.Disabled); world.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        owner.AddChild(world,@internal:Node.InternalMode.Disabled); world.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         // Added after the world image, so it draws on top and dims it to 77% opacity.
         var veil=new ColorRect{Color=new Color(FantasyTokens.Background,.77f),MouseFilter=Control.MouseFilterEnum.Ignore};
-        owner.AddChild(veil,options:Node.InternalMode.Disabled); veil.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        owner.AddChild(veil,@internal:Node.InternalMode.Disabled); veil.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         owner.Theme=FantasyTheme.Get();
     }
     internal static Label Text(string name,string text,int size=18,Color? color=null)
@@ -50,5 +50,5 @@ internal static class RitualPresentation
         Views[path]=view; return view;
     }
     internal static void AssignCreatureArtwork(TextureRect target,CreatureDefinition creature)=>target.Texture=CreatureArtwork(creature);
-    internal static TextureRect Portrait(string name,Texture2D texture)=>new(){Name=name,Texture=texture,ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCovered,MouseFilter=Control.MouseFilterEnum.Ignore};
+    internal static TextureRect Portrait(string name,Texture2D? texture=null)=>new(){Name=name,Texture=texture,ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCovered,MouseFilter=Control.MouseFilterEnum.Ignore};
 }
