@@ -127,7 +127,7 @@ namespace Valberex.UI.Reference
             tabs.AddThemeConstantOverride("separation", 9);
             select.AddChild(tabs);
             AddTab(tabs, null, "WSZYSTKIE");
-            foreach (CardCollection value in new[] { CardCollection.Mythology, CardCollection.SpiderWeb, CardCollection.Folklore, CardCollection.Valberex, CardCollection.Cosmos, CardCollection.Anime, CardCollection.DarkFantasy })
+            foreach (CardCollection value in new[] { CardCollection.Mythology, CardCollection.SpiderWeb, CardCollection.Folklore, CardCollection.ValberexOriginals, CardCollection.Cosmos, CardCollection.Anime, CardCollection.DarkFantasy })
                 if (_catalog!.Entries.Any(c => c.Collection == value)) AddTab(tabs, value, CollectionName(value).ToUpperInvariant());
 
             _count = Label(_page, "DiscoveryCount", "", new Rect2(19, 176, 254, 24), 11, new Color("b8b7bd"), false, HorizontalAlignment.Left);
@@ -472,7 +472,7 @@ namespace Valberex.UI.Reference
         { using var normal = new StyleBoxEmpty(); foreach (string key in new[] { "normal", "hover", "pressed", "hover_pressed", "disabled", "focus" }) button.AddThemeStyleboxOverride(key, normal); }
 
         static StyleBoxFlat Box(Color fill, Color border, int radius, int borderWidth) => new StyleBoxFlat { BgColor = fill, BorderColor = border, BorderWidthLeft = borderWidth, BorderWidthRight = borderWidth, BorderWidthTop = borderWidth, BorderWidthBottom = borderWidth, CornerRadiusTopLeft = radius, CornerRadiusTopRight = radius, CornerRadiusBottomLeft = radius, CornerRadiusBottomRight = radius, ContentMarginLeft = 0, ContentMarginRight = 0, ContentMarginTop = 0, ContentMarginBottom = 0 };
-        static string CollectionName(CardCollection value) => value switch { CardCollection.Mythology => "Mitologia", CardCollection.SpiderWeb => "Pajęcza Sieć", CardCollection.Folklore => "Folklor", CardCollection.Valberex => "Valberex", CardCollection.Cosmos => "Kosmos", CardCollection.Anime => "Anime", CardCollection.DarkFantasy => "Mroczna fantastyka", _ => value.ToString() };
+        static string CollectionName(CardCollection value) => value switch { CardCollection.Mythology => "Mitologia", CardCollection.SpiderWeb => "Pajęcza Sieć", CardCollection.Folklore => "Folklor", CardCollection.ValberexOriginals => "Valberex", CardCollection.Cosmos => "Kosmos", CardCollection.Anime => "Anime", CardCollection.DarkFantasy => "Mroczna fantastyka", _ => value.ToString() };
         static string ElementName(Element value) => value switch { Element.Earth => "Ziemia", Element.Water => "Woda", Element.Fire => "Ogień", Element.Air => "Powietrze", Element.Ether => "Eter", _ => value.ToString() };
         static string ElementSymbol(Element value) => value switch { Element.Earth => "◆", Element.Water => "≈", Element.Fire => "△", Element.Air => "≋", Element.Ether => "✦", _ => "·" };
         static Color ElementColor(Element value) => value switch { Element.Earth => new Color("b5c49d"), Element.Water => new Color("9fc5d8"), Element.Fire => new Color("ddab7e"), Element.Air => new Color("c9d2dc"), Element.Ether => new Color("bda5d7"), _ => Gold };

@@ -29,10 +29,10 @@ public partial class ReferenceBattleCanvas : Control
 	/// </summary>
 	public static Color ElementColor(Element element) => element switch
 	{
-		Element.Spring => new("92ad78"),
+		Element.Earth => new("92ad78"),
 		Element.Water => new("80bbd4"),
 		Element.Fire => new("df9871"),
-		Element.Wind => new("b9d6cb"),
+		Element.Air => new("b9d6cb"),
 		_ => new("bda0dc")
 	};
 

@@ -138,7 +138,7 @@ public partial class ReferenceBattleCard : Control
         // Snapping to rest before a new tween keeps a killed motion from leaving the card offset.
         if (reduceMotion) return; _motion?.Kill(); Position = _rest; _motion = CreateTween();
         // Player cards lift up and enemy cards dip down, i.e. each leans toward the opposing side.
-        _motion.TweenProperty(this, "position:y", _rest.Y + (_combatant.Side == BattleSide.Player ? -7 : 7), .14);
+        _motion.TweenProperty(this, "position:y", _rest.Y + (_combatant.Side == BattleSide.A ? -7 : 7), .14);
         _motion.TweenProperty(this, "position", _rest, .2);
     }
     public void Impact(int delta, bool reduceMotion)
@@ -156,7 +156,7 @@ public partial class ReferenceBattleCard : Control
     }
     public override void _Draw()
     {
-        float w=Size.X,h=Size.Y; var accent=_combatant.Side==BattleSide.Enemy?ReferenceBattleCanvas.EnemyLight:ReferenceBattleCanvas.PlayerLight;
+        float w=Size.X,h=Size.Y; var accent=_combatant.Side==BattleSide.B?ReferenceBattleCanvas.EnemyLight:ReferenceBattleCanvas.PlayerLight;
         var gold=_targeted?new Color("f0a280"):_selected?new Color("9ee8e2"):_mainBond?new Color("e0bd78"):new Color("b38c55"); DrawRect(new Rect2(-3,-3,w+6,h+6),new Color("080604"));
         if(_selected||_targeted||_active)
         {
@@ -196,7 +196,7 @@ public partial class ReferenceBattleCard : Control
                 case Element.Water: DrawArc(top,entryRadius,0,Mathf.Tau,26,entryColor,1,true); break;
                 case Element.Earth: DrawPolyline(new[]{top+new Vector2(-entryRadius,entryRadius*.6f),top+new Vector2(0,-entryRadius),top+new Vector2(entryRadius,entryRadius*.6f)},entryColor,1,true); break;
                 case Element.Air: DrawArc(top,entryRadius,.3f,5.34f,24,entryColor,1,true); break;
-                case Element.Shadow: for(int i=0;i<5;i++) DrawLine(top+Vector2.FromAngle(i*Mathf.Tau/5)*entryRadius,top+Vector2.FromAngle((i+2)*Mathf.Tau/5)*entryRadius,entryColor,1,true); break;
+                case Element.Ether: for(int i=0;i<5;i++) DrawLine(top+Vector2.FromAngle(i*Mathf.Tau/5)*entryRadius,top+Vector2.FromAngle((i+2)*Mathf.Tau/5)*entryRadius,entryColor,1,true); break;
             }
         }
         if(_active)DrawColoredPolygon(new[]{new Vector2(w/2-5,-11),new Vector2(w/2+5,-11),new Vector2(w/2,-4)},new Color("dfc684"));

@@ -379,10 +379,10 @@ void fragment() {
     // Portable category captions use the same linguistic register as codex cards.
     private static string CollectionName(CardCollection value) => value switch
     {
-        CardCollection.Mitology => "Mitologia",
-        CardCollection.Spiderweb => "Pajęcza Sieć",
+        CardCollection.Mythology => "Mitologia",
+        CardCollection.SpiderWeb => "Pajęcza Sieć",
         CardCollection.Folklore => "Folklor",
-        CardCollection.Valberex => "Valberex",
+        CardCollection.ValberexOriginals => "Valberex",
         CardCollection.Cosmos => "Kosmos",
         CardCollection.Anime => "Anime",
         CardCollection.DarkFantasy => "Mroczna fantastyka",
@@ -394,7 +394,7 @@ void fragment() {
         Element.Water => "Woda",
         Element.Fire => "Ogień",
         Element.Air => "Powietrze",
-        Element.Aether => "Eter",
+        Element.Ether => "Eter",
         _ => value.ToString(),
     };
     private static string ElementSymbol(Element value) => value switch
@@ -403,14 +403,14 @@ void fragment() {
         Element.Water => "≈",
         Element.Fire => "△",
         Element.Air => "≋",
-        Element.Aether => "✦",
+        Element.Ether => "✦",
         _ => "·",
     };
     private static string RarityName(CardRarity value) => value switch
     {
         CardRarity.Common => "Pospolita",
-        CardRarity.Uncommon => "Rzadka",
-        CardRarity.Rare => "Epicka",
+        CardRarity.Rare => "Rzadka",
+        CardRarity.Epic => "Epicka",
         CardRarity.Legendary => "Legendarna",
         _ => value.ToString(),
     };

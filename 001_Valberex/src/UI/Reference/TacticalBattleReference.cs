@@ -231,16 +231,16 @@ namespace Valberex.UI.Reference
 			if(!CanInteract()) return;
 			var battle=_flow!.Battle; var selected=battle.GetCombatant(card.CombatantId);
 			if(selected.IsKnockedOut) return; // Dead cards are not legal targets.
-			if(selected.Side==ValberexDomain.BattleSide.SideB) _target=selected.Id; // Targeting is free.
+			if(selected.Side==ValberexDomain.BattleSide.B) _target=selected.Id; // Targeting is free.
 			else
 			{
 				// Only the current allied actor can be selected.
-				if(battle.Turn.Side!=ValberexDomain.BattleSide.SideA || battle.Turn.ActorId!=selected.Id) return;
+				if(battle.Turn.Side!=ValberexDomain.BattleSide.A || battle.Turn.ActorId!=selected.Id) return;
 				var result=_flow.SelectActor(selected.Id); _selectionCoreResult=result.Success?"Accepted":result.Error;
 				// During the select-bonded-ally tutorial step, a rejected selection leaves the
 				// current selection unchanged. At other steps the local selection is kept even
 				// when the session rejects it.
-				if(_flow.Profile.TutorialStep==ValberexDomain.TutorialStep.SelectBondedAlly && !result.Success) return;
+				if(_flow.Profile.TutorialStep==ValberexDomain.TutorialStep.SelectCard && !result.Success) return;
 				_selected=selected.Id;
 			}
 			Refresh(false);
@@ -263,7 +263,7 @@ namespace Valberex.UI.Reference
 			var ability=_flow!.CurrentAbility;
 			// Only abilities that target a single player or ally use the chosen target. Every
 			// other target type, and a null ability, falls back to the session default.
-			if(ability?.TargetType!=ValberexDomain.AbilityTargetType.SinglePlayerOrAlly) return _flow.DefaultAbilityTarget; // Enemy abilities use combat default.
+			if(ability?.TargetType!=ValberexDomain.AbilityTargetType.Ally) return _flow.DefaultAbilityTarget; // Enemy abilities use combat default.
 			return _target;
 		}
 		string ChainTarget()
@@ -371,7 +371,7 @@ namespace Valberex.UI.Reference
 			// Re-target away from combatant killed by prior seeded action.
 			if(battle.GetCombatant(_target).IsKnockedOut && battle.SideB.Members.FirstOrDefault(c=>!c.IsKnockedOut) is {} replacement)
 				_target=replacement.Id;
-			_turn!.Text=battle.Result.Outcome==ValberexDomain.BattleOutcome.Ongoing ? $"TURA {battle.Turn.Number}  ·  {battle.GetCombatant(battle.Turn.ActorId).Definition.DisplayName}" : (battle.Result.Outcome==ValberexDomain.BattleOutcome.Victory ? "ZWYCIĘSTWO" : "POJEDYNEK ZAKOŃCZONY");
+			_turn!.Text=battle.Result.Outcome==ValberexDomain.BattleOutcome.InProgress ? $"TURA {battle.Turn.Number}  ·  {battle.GetCombatant(battle.Turn.ActorId).Definition.DisplayName}" : (battle.Result.Outcome==ValberexDomain.BattleOutcome.SideAWins ? "ZWYCIĘSTWO" : "POJEDYNEK ZAKOŃCZONY");
 			_opponent!.Text=_flow.OpponentIdentity is {} op ? $"{op.Avatar.DisplayName} · BOT" : "PRÓBA WIĘZI"; // Real deterministic bot identity.
 			foreach(var combatant in battle.Combatants)
 			{
@@ -381,7 +381,7 @@ namespace Valberex.UI.Reference
 			}
 			// Actions are possible only on the player's own turn, with the turn's actor selected
 			// and no lock, pause or modal open.
-			bool canAct=!_locked && !_paused && !_modal && !ReferenceCardInspect.IsOpen(GetTree()) && _selected==battle.Turn.ActorId && battle.Turn.Side==ValberexDomain.BattleSide.SideA;
+			bool canAct=!_locked && !_paused && !_modal && !ReferenceCardInspect.IsOpen(GetTree()) && _selected==battle.Turn.ActorId && battle.Turn.Side==ValberexDomain.BattleSide.A;
 			_pause!.Disabled=_paused || _modal || ReferenceCardInspect.IsOpen(GetTree());
 			_attack!.Disabled=!canAct || !_flow.Commands.HasFlag(ValberexApp.TutorialCommands.Attack);
 			_ability!.Disabled=!canAct || !_flow.Commands.HasFlag(ValberexApp.TutorialCommands.Ability) || _flow.CurrentAbility is null || battle.GetCombatant(battle.Turn.ActorId).Magic<_flow.CurrentAbility.Ability.MagicCost;
@@ -390,7 +390,7 @@ namespace Valberex.UI.Reference
 			_ability.TooltipText=_flow.CurrentAbility is null ? "Brak umiejętności." : _flow.CurrentAbility.DisplayName+" → "+battle.GetCombatant(AbilityTarget()).Definition.DisplayName;
 			// The match button needs a chain of three to five stones, which is the range behind
 			// the ChainLengthMustBe3To5 message.
-			_match!.Disabled=!canAct || !_flow.Commands.HasFlag(ValberexApp.TutorialCommands.StoneMatch) || _chain.Count<3 || _chain.Count>5;
+			_match!.Disabled=!canAct || !_flow.Commands.HasFlag(ValberexApp.TutorialCommands.Stones) || _chain.Count<3 || _chain.Count>5;
 			_match.Text=_chain.Count==0?"POŁĄCZ KAMIENIE":$"POŁĄCZ · {_chain.Count} KAMIENIE";
 			_match.TooltipText="Kamienie → "+battle.GetCombatant(ChainTarget()).Definition.DisplayName; // Derived wielder from stone family.
 			_stoneCaption!.Text=_chain.Count==0?"K A M I E N I E   W I Ę Z I":"ŁAŃCUCH · "+string.Join(" — ",_chain.Select(i=>i+1));
@@ -404,7 +404,7 @@ namespace Valberex.UI.Reference
 				button.Text=selectedIndex<0?glyph:(selectedIndex+1).ToString();
 				button.TooltipText=label;
 				// Consumed cells, whose value is null, stay visible but can never be tapped.
-				button.Disabled=stone is null || !canAct || !_flow.Commands.HasFlag(ValberexApp.TutorialCommands.StoneMatch);
+				button.Disabled=stone is null || !canAct || !_flow.Commands.HasFlag(ValberexApp.TutorialCommands.Stones);
 				button.SetMeta("stone_kind",label);button.SetMeta("chain_order",selectedIndex+1);
 				button.AddThemeColorOverride("font_color",new Color(color,.95f)); // Empty slot uses the same carved slot style, not debug gray.
 				button.AddThemeColorOverride("font_disabled_color",new Color(color,stone is null?.20f:.7f));
