@@ -139,6 +139,19 @@ namespace Valberex.UI.Reference
 			label.AddThemeFontSizeOverride("font_size",size); label.AddThemeColorOverride("font_color",color); label.AddThemeColorOverride("font_shadow_color",new Color("080b0f")); label.AddThemeConstantOverride("shadow_offset_y",1);
 			(parent ?? _surface!).AddChild(label); return label;
 		}
+		Button AddButton(string name,string text,Rect2 rect,bool primary=false,Control? parent=null)
+		{
+			var button=new Button { Name=name, Text=text, Position=rect.Position, Size=rect.Size, CustomMinimumSize=rect.Size, FocusMode=FocusModeEnum.All, MouseDefaultCursorShape=CursorShape.PointingHand, MouseFilter=MouseFilterEnum.Stop};
+			// The carved frame is a child canvas; Refresh relights the stones' runes through it.
+			button.AddChild(new ReferenceBattleCanvas { Name="ControlEngraving", Kind=name.StartsWith("Stone",StringComparison.Ordinal)?"Rune":"Action", Size=rect.Size, MouseFilter=MouseFilterEnum.Ignore });
+			button.AddThemeFontOverride("font",GD.Load<Font>(primary?"res://assets/fonts/DejaVuSerif.ttf":"res://assets/fonts/DejaVuSans.ttf")); button.AddThemeFontSizeOverride("font_size",primary?15:13);
+			button.AddThemeColorOverride("font_color",primary?new Color("f0d89e"):new Color("d8cfb6")); button.AddThemeColorOverride("font_disabled_color",new Color("8a8577"));
+			foreach(var state in new[]{"normal","hover","pressed","hover_pressed","disabled","focus"})
+			{
+				using var style=Box(state=="focus"?Colors.Transparent:new Color(primary?"2b2216":"15130f",state is "hover" or "pressed" or "hover_pressed"?.95f:.8f),new Color("e3d0a2",state=="focus"?.8f:0),6,state=="focus"?1:0); button.AddThemeStyleboxOverride(state,style);
+			}
+			(parent ?? _surface!).AddChild(button); return button;
+		}
 		static StyleBoxFlat Box(Color fill,Color edge,int radius,int width)
 		{
 			var style=new StyleBoxFlat { BgColor=fill, BorderColor=edge, CornerRadiusTopLeft=radius,CornerRadiusTopRight=radius,CornerRadiusBottomLeft=radius,CornerRadiusBottomRight=radius,BorderWidthLeft=width,BorderWidthRight=width,BorderWidthTop=width,BorderWidthBottom=width};
