@@ -33,7 +33,7 @@ public partial class EarthExplorationController : Node3D
         SetMeta("zone_id", "earth-mosswood-v1");
         SetMeta("requires_physics_composition", true);
         var flow = EosCreationSession.Flow;
-        if (flow == null || flow.Destination != PlayableDestination.EarthExploration)
+        if (flow == null || flow.Destination != PlayableDestination.Exploration)
         {
             // Navigation is deferred because changing scene from inside _Ready of the scene being
             // built is not allowed to happen right away. Without a flow the player goes to the
@@ -263,7 +263,7 @@ public partial class EarthExplorationController : Node3D
         var interactionAvailable = _nearest != null && (_nearest.Kind != "portal" ||
             _flow!.Profile.Exploration.CompletedEncounterIds.Count == 2) &&
             (!(_nearest.Kind is "earth-encounter" or "bot") ||
-            _flow!.Profile.Campaign.GetState(_nearest.Id) == CampaignNodeState.Available);
+            _flow!.Profile.Campaign.GetState(_nearest.Id) == CampaignNodeState.Unlocked);
         Hud.SetInteraction(_nearest?.Prompt ?? "", interactionAvailable);
         MagicCursor.Instance?.SetContext(Player.CameraDragging ? "CAMERA_DRAG"
             : _nearest == null ? "DEFAULT" : interactionAvailable ? "INTERACT" : "FORBIDDEN");

@@ -349,7 +349,7 @@ public partial class AccountController : PlayableScreen
             _busy = false; ShowForm();
             Status.Text = result switch
             {
-                AccountUnlockResult.Unlocked => enable ? "Odblokowanie biometryczne włączone." : "Konto odblokowane i sesja sprawdzona przez serwer.",
+                AccountUnlockResult.Success => enable ? "Odblokowanie biometryczne włączone." : "Konto odblokowane i sesja sprawdzona przez serwer.",
                 AccountUnlockResult.Cancelled => "Anulowano. Możesz użyć hasła lub grać bez konta.",
                 _ => "Nie udało się odblokować konta. Zaloguj się hasłem lub graj bez konta.",
             };

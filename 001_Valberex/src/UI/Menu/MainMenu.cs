@@ -104,7 +104,7 @@ public partial class MainMenu : Control
         foreach (var edge in new[] { "left", "right", "top", "bottom" }) margin.AddThemeConstantOverride("margin_" + edge, 0);
         _continue.Disabled = _saveState.Profile is null;
         // A recoverable save relabels Continue as recovery, so the same button loads the backup.
-        _continue.Visible = !_continue.Disabled; _continue.Text = _saveState.Status == SaveLoadStatus.Recoverable ? "ODZYSKAJ OPOWIEŚĆ" : "KONTYNUUJ OPOWIEŚĆ";
+        _continue.Visible = !_continue.Disabled; _continue.Text = _saveState.Status == SaveLoadStatus.RecoveredBackup ? "ODZYSKAJ OPOWIEŚĆ" : "KONTYNUUJ OPOWIEŚĆ";
         _play.Text = _continue.Visible ? "NOWA OPOWIEŚĆ" : "ROZPOCZNIJ OPOWIEŚĆ";
         FantasyTheme.StyleButton(_continue, ButtonVariant.LargeCta);
         FantasyTheme.StyleButton(_play, _continue.Visible ? ButtonVariant.Secondary : ButtonVariant.Primary);
@@ -141,9 +141,9 @@ public partial class MainMenu : Control
         _status.AddThemeFontSizeOverride("font_size", 12);
         _status.Text = _saveState.Status switch
         {
-            SaveLoadStatus.Unavailable => "Przekrocz bramę. Stwórz EOS i odnajdź swoją pierwszą więź.",
-            SaveLoadStatus.Valid => "Twoja więź trwa. Wróć do zapisanej opowieści.",
-            SaveLoadStatus.Recoverable => "Dostępna kopia zapasowa. Odzyskaj opowieść; oryginał zostanie zachowany.",
+            SaveLoadStatus.NotFound => "Przekrocz bramę. Stwórz EOS i odnajdź swoją pierwszą więź.",
+            SaveLoadStatus.Loaded => "Twoja więź trwa. Wróć do zapisanej opowieści.",
+            SaveLoadStatus.RecoveredBackup => "Dostępna kopia zapasowa. Odzyskaj opowieść; oryginał zostanie zachowany.",
             _ => "Nie można wczytać zapisu: " + _saveState.Message
         };
         FantasyTheme.StyleLabel(GetNode<Label>("Version"), TextRole.Caption);
@@ -362,7 +362,7 @@ public partial class MainMenu : Control
         // Only a valid save asks for confirmation before it is replaced. An unavailable save
         // starts at once, and recoverable or broken saves are refused so that data is not
         // overwritten.
-        if (_saveState.Status == SaveLoadStatus.Valid)
+        if (_saveState.Status == SaveLoadStatus.Loaded)
         {
             var view = GetViewportRect().Size;
             _modalVeil.Show();
@@ -370,7 +370,7 @@ public partial class MainMenu : Control
             _newGame.PopupCentered(new Vector2I(Mathf.Min(560, (int)view.X - 40), Mathf.Min(420, (int)view.Y - 40)));
             return;
         }
-        if (_saveState.Status != SaveLoadStatus.Unavailable) { _status.Text = "Najpierw odzyskaj zapis lub zachowaj plik z user://saves poza slotem. Nie zastępujemy uszkodzonych danych."; return; }
+        if (_saveState.Status != SaveLoadStatus.NotFound) { _status.Text = "Najpierw odzyskaj zapis lub zachowaj plik z user://saves poza slotem. Nie zastępujemy uszkodzonych danych."; return; }
         Navigate(EosCreationSession.Current is null ? "res://scenes/ui/IntroWorld.tscn" : EosCreationSession.DestinationScene);
     }
 

@@ -50,7 +50,7 @@ public partial class BattleCharacterStage : Control
         {
             // Only a hero whose definition id matches the bond is main. A null bond means no hero
             // is main, and Fit then falls back to the first hero.
-            var main = combatant.Side == BattleSide.Hero && primaryBond is { } id && combatant.Definition.Id == id;
+            var main = combatant.Side == BattleSide.A && primaryBond is { } id && combatant.Definition.Id == id;
             var actor = new BattleStageActor { Name = $"Character{combatant.Id.Replace(":", "")}", MouseFilter = MouseFilterEnum.Ignore };
             // Dictionary.Add throws on a repeated combatant id, so binding the same combatant
             // twice, or calling Bind again without clearing, fails partway after the figure is
@@ -58,7 +58,7 @@ public partial class BattleCharacterStage : Control
             AddChild(actor); actor.Bind(combatant, main, reduceMotion); _actors.Add(combatant.Id, actor);
             if (main) _bond.Text = "✦ GŁÓWNA WIĘŹ · " + combatant.Definition.DisplayName;
             // Only the first enemy seen names the target, until Present marks a target.
-            if (combatant.Side == BattleSide.Enemy && _enemy.Text.Length == 0) _enemy.Text = "CEL · " + combatant.Definition.DisplayName;
+            if (combatant.Side == BattleSide.B && _enemy.Text.Length == 0) _enemy.Text = "CEL · " + combatant.Definition.DisplayName;
         }
         MoveChild(_bond, -1); MoveChild(_enemy, -1); Fit();
     }
@@ -101,8 +101,8 @@ public partial class BattleCharacterStage : Control
         // Below 600 px wide the layout switches to a stacked arrangement with smaller, shifted
         // figures.
         var stacked = Size.X < 600f;
-        var heroes = _actors.Values.Where(actor => actor.Side == BattleSide.Hero).ToArray();
-        var enemies = _actors.Values.Where(actor => actor.Side == BattleSide.Enemy).ToArray();
+        var heroes = _actors.Values.Where(actor => actor.Side == BattleSide.A).ToArray();
+        var enemies = _actors.Values.Where(actor => actor.Side == BattleSide.B).ToArray();
         var main = heroes.FirstOrDefault(actor => actor.MainBond) ?? heroes.FirstOrDefault();
         var companions = heroes.Where(actor => actor != main).ToArray();
         // Keeps 32 px at the bottom for the bond label, and never goes below 1 so sizes stay

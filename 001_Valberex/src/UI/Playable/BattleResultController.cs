@@ -24,7 +24,7 @@ public partial class BattleResultController : PlayableScreen
         var victory = flow.VictoryCheckpoint;
         // Leave without building anything when there is neither a saved victory nor a finished
         // battle, since every later step reads a result that must already be decided.
-        if (victory == null && (battle == null || battle.Result.Outcome == BattleOutcome.Undecided))
+        if (victory == null && (battle == null || battle.Result.Outcome == BattleOutcome.InProgress))
         {
             Go(EosCreationSession.DestinationScene);
             return;
@@ -33,8 +33,8 @@ public partial class BattleResultController : PlayableScreen
         // A non-null victory checkpoint always counts as a win, even when a live battle object
         // also exists; battle is only dereferenced when victory is null, which the guard above
         // ensures means a decided battle.
-        var won = victory != null || battle!.Result.Outcome == BattleOutcome.SideAWon;
-        var outcome = victory != null ? BattleOutcome.SideAWon : battle!.Result.Outcome;
+        var won = victory != null || battle!.Result.Outcome == BattleOutcome.SideAWins;
+        var outcome = victory != null ? BattleOutcome.SideAWins : battle!.Result.Outcome;
         Build(won ? "DROGA OTWARTA" : "WIĘŹ NIE GAŚNIE");
         SetMeta("battle_outcome", outcome.ToString());
         SetMeta("living_victory", true);
@@ -61,7 +61,7 @@ public partial class BattleResultController : PlayableScreen
         Body.AddChild(bondCenter);
         var bond = new PanelContainer { CustomMinimumSize = new Vector2(236, 0) };
         using var bondStyle = FantasyTheme.Panel(PanelKind.Reward, won ? FantasyTokens.Gold : FantasyTokens.Border, 12);
-        bondStyle.ShadowColor = new Color(CardStyle.ElementInfo(primary.Element).Tint, won ? 0.35f : 0.12f);
+        bondStyle.ShadowColor = new Color(CardStyle.ElementInfo(primary.Element).Color, won ? 0.35f : 0.12f);
         bondStyle.ShadowSize = won ? 16 : 4;
         bond.AddThemeStyleboxOverride("panel", bondStyle);
         bondCenter.AddChild(bond);
@@ -76,7 +76,7 @@ public partial class BattleResultController : PlayableScreen
         // portrait shrinks from 214 to 168 so the trophy fits.
         Resized += () => _art!.CustomMinimumSize = new Vector2(212, Size.Y < 800f ? 168 : 214);
         heroOfVictory.AddChild(RitualPresentation.Text("VictoryBondName", primary.DisplayName, 22));
-        heroOfVictory.AddChild(RitualPresentation.Text("VictoryBondElement", CardStyle.ElementInfo(primary.Element).Name.ToUpperInvariant(), 14, CardStyle.ElementInfo(primary.Element).Tint));
+        heroOfVictory.AddChild(RitualPresentation.Text("VictoryBondElement", CardStyle.ElementInfo(primary.Element).Name.ToUpperInvariant(), 14, CardStyle.ElementInfo(primary.Element).Color));
         Body.AddChild(RitualPresentation.Text("VictoryMoment",
             won ? "Ostatni cios ucichł. Jesteście tu razem."
                 : "Jedna porażka nie kończy waszej podróży.",
@@ -204,9 +204,9 @@ public partial class BattleResultController : PlayableScreen
             Body.AddChild(Label("RewardInfo", won
                 ? "Za szczeliną czeka Kamienne Pogranicze. Wasze światło przetrwało pierwszą próbę."
                 : "Więź nie gaśnie po jednej próbie. Możecie spróbować jeszcze raz.", 16));
-            // The world-entry path needs both a win and the first-battle-complete tutorial step; a
+            // The world-entry path needs both a win and the OpenWorldMap tutorial step; a
             // win at any other step falls through to the retry branch.
-            if (won && flow.Profile.TutorialStep == TutorialStep.FirstBattleComplete)
+            if (won && flow.Profile.TutorialStep == TutorialStep.OpenWorldMap)
             {
                 Status.Text = "Pierwszy ślad został z wami. Wyruszcie razem.";
                 var next = ResultButton("ContinueButton", "WEJDŹ DO ŚWIATA");

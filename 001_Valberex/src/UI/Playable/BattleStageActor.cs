@@ -22,7 +22,7 @@ internal partial class BattleStageActor : Control
         Side = combatant.Side;
         MainBond = mainBond;
         _reduceMotion = reduceMotion;
-        _accent = CardStyle.ElementInfo(combatant.Definition.Element).Accent;
+        _accent = CardStyle.ElementInfo(combatant.Definition.Element).Color;
         var texture = CreatureCharacterArtwork.Get(combatant.Definition);
         AddChild(_art = new TextureRect
         {

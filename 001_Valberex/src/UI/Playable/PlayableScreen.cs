@@ -67,7 +67,7 @@ public partial class PlayableScreen : Control
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill
         };
-        using (var style = FantasyTheme.Panel(PanelKind.Standard, padding: 16))
+        using (var style = FantasyTheme.Panel(PanelKind.Standard, margin: 16))
             panel_.AddThemeStyleboxOverride("panel", style);
         margin.AddChild(panel_);
         Body = new VBoxContainer { Name = "Content" };

@@ -170,7 +170,7 @@ public partial class StarterSelectionController : PlayableScreen
         Present(_featured);
         // Focus is moved only for non-mouse input, so a mouse user does not get a focus ring on
         // load.
-        if (CardGestureController.CurrentSource != CardGestureSource.Mouse)
+        if (CardGestureController.CurrentSource != CardInputSource.Mouse)
             CardGestureController.RestoreOpenerFocus(_choices[_featured]);
         AnimateArrival();
     }
@@ -201,7 +201,7 @@ public partial class StarterSelectionController : PlayableScreen
         hit.FocusEntered += () => { if (CardGestureController.IsKeyboardOrGamepad) Present(id); };
         hit.MouseEntered += () => { if (CardGestureController.IsDesktopMouse) Present(id); };
         var select = RitualPresentation.Action("Starter" + index,
-            info.symbol + " " + info.label, info.color, _reduceMotion);
+            info.Symbol + " " + info.Name, info.Color, _reduceMotion);
         select.CustomMinimumSize = new Vector2(150, 48);
         select.ToggleMode = true;
         select.SetMeta("definition_id", id.ToString());
@@ -239,8 +239,8 @@ public partial class StarterSelectionController : PlayableScreen
                 _eos.React(flow.Content.Creatures[id].Element);
             }, () => flow.StarterDraft.Contains(id) || !flow.CanConfirmStarters
                 ? null
-                : "Drużyna jest pełna. Usuń najpierw inną wybraną istotę."),
-            "Pierwsza istota tworzy więź. Dwie kolejne pójdą u twojego boku.");
+                : "Drużyna jest pełna. Usuń najpierw inną wybraną istotę.",
+            "Pierwsza istota tworzy więź. Dwie kolejne pójdą u twojego boku."));
     }
 
     private void Present(Guid id)
@@ -254,10 +254,10 @@ public partial class StarterSelectionController : PlayableScreen
         RitualPresentation.AssignCreatureArtwork(_featuredArt, definition);
         // The stylebox is disposed after the override is added; the override holds the engine-side
         // reference.
-        using var frame = FantasyTheme.Panel(PanelKind.Hero, info.color, 4);
+        using var frame = FantasyTheme.Panel(PanelKind.Hero, info.Color, 4);
         _featuredFrame.AddThemeStyleboxOverride("panel", frame);
-        _featuredName.Text = definition.DisplayName + "   /   " + info.label.ToUpperInvariant();
-        _featuredName.AddThemeColorOverride("font_color", info.color);
+        _featuredName.Text = definition.DisplayName + "   /   " + info.Name.ToUpperInvariant();
+        _featuredName.AddThemeColorOverride("font_color", info.Color);
         _reaction.Text = id == _recommended
             ? "To stworzenie odpowiedziało na twoją obecność.\nMożesz odpowiedzieć jemu — albo wybrać własną drogę."
             : Reaction(definition.Element);
@@ -288,12 +288,12 @@ public partial class StarterSelectionController : PlayableScreen
             bool selected = flow.StarterDraft.Contains(id);
             button.SetPressedNoSignal(selected);
             var info = CardStyle.ElementInfo(flow.Content.Creatures[id].Element);
-            button.Text = (selected ? "✓ " : info.symbol + " ") + info.label;
+            button.Text = (selected ? "✓ " : info.Symbol + " ") + info.Name;
             button.Disabled = _saving;
-            using var frame = FantasyTheme.Panel(selected ? PanelKind.Selected : PanelKind.Parchment,
-                new Color(info.color, selected || id == _recommended ? 0.9f : 0.42f), 3);
+            using var frame = FantasyTheme.Panel(selected ? PanelKind.Hero : PanelKind.Standard,
+                new Color(info.Color, selected || id == _recommended ? 0.9f : 0.42f), 3);
             _portals[id].AddThemeStyleboxOverride("panel", frame);
-            FantasyTheme.StyleButton(button, ButtonVariant.Choice, info.color, selected);
+            FantasyTheme.StyleButton(button, ButtonVariant.Choice, info.Color, selected);
             // During the bond stage every portrait except the primary fades to a quarter opacity.
             _artwork[id].Modulate = new Color(1, 1, 1, _bonding && id != _primaryId ? .25f : 1);
         }
@@ -340,7 +340,7 @@ public partial class StarterSelectionController : PlayableScreen
         SetMeta("onboarding_stage", "bond");
         Refresh();
         ResizeEncounter();
-        if (CardGestureController.CurrentSource != CardGestureSource.Mouse)
+        if (CardGestureController.CurrentSource != CardInputSource.Mouse)
             CardGestureController.RestoreOpenerFocus(_confirmBond);
         _eos.React(flow.Content.Creatures[_primaryId].Element);
         // Any running arrival tween is killed first so two tweens never drive modulate at once.
@@ -447,7 +447,7 @@ public partial class StarterSelectionController : PlayableScreen
         // _bonding is cleared first so Present is not ignored and the bond portrait returns to the
         // normal flow.
         Present(_primaryId);
-        if (CardGestureController.CurrentSource != CardGestureSource.Mouse)
+        if (CardGestureController.CurrentSource != CardInputSource.Mouse)
             CardGestureController.RestoreOpenerFocus(_choices[_primaryId]);
     }
 

@@ -53,24 +53,24 @@ public partial class TutorialBattleController : PlayableScreen
     private string _target = "B:0";
     private static readonly IReadOnlyDictionary<TutorialStep, string> Instructions = new Dictionary<TutorialStep, string>
     {
-        [TutorialStep.Awakening] = "Strażnik zastępuje wam drogę. Zróbcie pierwszy krok razem.",
-        [TutorialStep.SelectActive] = "Dotknij istoty ze znakiem ▶. Zatwierdź ją w podglądzie.",
-        [TutorialStep.FirstBondedAttack] = "Wykonaj ATAK. Świat odpowie na wasz pierwszy wspólny ruch.",
+        [TutorialStep.Welcome] = "Strażnik zastępuje wam drogę. Zróbcie pierwszy krok razem.",
+        [TutorialStep.SelectCard] = "Dotknij istoty ze znakiem ▶. Zatwierdź ją w podglądzie.",
+        [TutorialStep.BasicAttack] = "Wykonaj ATAK. Świat odpowie na wasz pierwszy wspólny ruch.",
         [TutorialStep.MatchStones] = "Wybierz 3–5 sąsiadujących kamieni jednego rodzaju, potem POŁĄCZ.",
-        [TutorialStep.TwinChant] = "Użyj UMIEJĘTNOŚCI. Jej koszt i cel widać przy przycisku.",
-        [TutorialStep.Victory] = "Pokonaj strażnika. Możesz używać ataku, magii i kamieni.",
-        [TutorialStep.PlainDemonstration] = "Droga jest wolna. Wasza więź pamięta tę chwilę.",
+        [TutorialStep.UseAbility] = "Użyj UMIEJĘTNOŚCI. Jej koszt i cel widać przy przycisku.",
+        [TutorialStep.WinBattle] = "Pokonaj strażnika. Możesz używać ataku, magii i kamieni.",
+        [TutorialStep.OpenWorldMap] = "Droga jest wolna. Wasza więź pamięta tę chwilę.",
         [TutorialStep.Complete] = "Próba zakończona.",
     };
     private static readonly IReadOnlyDictionary<TutorialStep, string> PortraitInstructions = new Dictionary<TutorialStep, string>
     {
-        [TutorialStep.Awakening] = "Zróbcie pierwszy krok razem.",
-        [TutorialStep.SelectActive] = "Dotknij aktywnej istoty ▶.",
-        [TutorialStep.FirstBondedAttack] = "Wykonaj wasz pierwszy ATAK.",
+        [TutorialStep.Welcome] = "Zróbcie pierwszy krok razem.",
+        [TutorialStep.SelectCard] = "Dotknij aktywnej istoty ▶.",
+        [TutorialStep.BasicAttack] = "Wykonaj wasz pierwszy ATAK.",
         [TutorialStep.MatchStones] = "Połącz 3–5 sąsiadujących kamieni.",
-        [TutorialStep.TwinChant] = "Użyj magii aktywnej istoty.",
-        [TutorialStep.Victory] = "Atak, magia i kamienie są wasze.",
-        [TutorialStep.PlainDemonstration] = "Wasza więź pamięta tę chwilę.",
+        [TutorialStep.UseAbility] = "Użyj magii aktywnej istoty.",
+        [TutorialStep.WinBattle] = "Atak, magia i kamienie są wasze.",
+        [TutorialStep.OpenWorldMap] = "Wasza więź pamięta tę chwilę.",
         [TutorialStep.Complete] = "Próba zakończona.",
     };
 
@@ -89,11 +89,11 @@ public partial class TutorialBattleController : PlayableScreen
         { Go("res://scenes/ui/WorldMap.tscn"); return; }
         // Outside a campaign, this screen is only valid when the tutorial flow points at the
         // battle destination.
-        if (!flow.CampaignBattleActive && flow.Destination != PlayableDestination.Battle) { Go(EosCreationSession.DestinationScene); return; }
+        if (!flow.CampaignBattleActive && flow.Destination != PlayableDestination.TutorialBattle) { Go(EosCreationSession.DestinationScene); return; }
         // Tutorial battles are started here. Campaign battles must already exist, still be ongoing
         // and have an active node, otherwise there is nothing to show.
         if (!flow.CampaignBattleActive) flow.StartBattle(false);
-        else if (flow.Battle is null || flow.Battle.Result.Outcome != BattleOutcome.Ongoing || flow.ActiveCampaignNodeId is null)
+        else if (flow.Battle is null || flow.Battle.Result.Outcome != BattleOutcome.InProgress || flow.ActiveCampaignNodeId is null)
         { Go("res://scenes/ui/WorldMap.tscn"); return; }
         Theme = FantasyTheme.Get();
         var backdrop = GameShell.Install(this, "res://assets/art/worlds/earth/fantasy-arena.png", "ZIEMIA", FantasyTokens.Gold);
@@ -229,7 +229,7 @@ public partial class TutorialBattleController : PlayableScreen
             stone.AddChild(engraving);
             engraving.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
             _stoneEngravings.Add(engraving);
-            CardGestureController.Attach(stone, opener: null, action: () =>
+            CardGestureController.Attach(stone, scrollOwner: null, confirmedActivation: () =>
             {
                 // The gesture can still fire on a disabled stone, so the check is repeated here.
                 if (stone.Disabled || Leaving) return;
@@ -237,13 +237,13 @@ public partial class TutorialBattleController : PlayableScreen
                 // so the list order is the order in which the player picked the chain.
                 if (!_chain.Remove(index)) _chain.Add(index);
                 Status.Text = ""; Refresh();
-            }, blocked: () => Leaving || _victoryScheduled || CardInspectOverlay.IsOpen(GetTree()) || GetNodeOrNull<BotOpponentOverlay>("BotOpponentOverlay") is not null);
+            }, isBlocked: () => Leaving || _victoryScheduled || CardInspectOverlay.IsOpen(GetTree()) || GetNodeOrNull<BotOpponentOverlay>("BotOpponentOverlay") is not null);
         }
         _clear = ActionButton("ClearChainButton", "×");
         _dock.AddChild(_clear);
         _clear.TooltipText = "Odłóż wybrane kamienie";
         // Clearing only drops the local selection. Nothing is sent to the session.
-        CardGestureController.Attach(_clear, opener: null, action: () => { if (Leaving) return; _chain.Clear(); Status.Text = ""; Refresh(); }, blocked: () => Leaving || _victoryScheduled || CardInspectOverlay.IsOpen(GetTree()) || GetNodeOrNull<BotOpponentOverlay>("BotOpponentOverlay") is not null);
+        CardGestureController.Attach(_clear, scrollOwner: null, confirmedActivation: () => { if (Leaving) return; _chain.Clear(); Status.Text = ""; Refresh(); }, isBlocked: () => Leaving || _victoryScheduled || CardInspectOverlay.IsOpen(GetTree()) || GetNodeOrNull<BotOpponentOverlay>("BotOpponentOverlay") is not null);
     }
 
     private void BuildActionDock(PlayableSession flow)
@@ -436,7 +436,7 @@ public partial class TutorialBattleController : PlayableScreen
     private string InspectPlayHint()
     {
         var flow = EosCreationSession.Flow;
-        if (!flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.SelectActive)
+        if (!flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.SelectCard)
             return "Zatwierdź aktywną istotę, aby przejść do nauki ataku.";
         // Attack takes priority when both commands are allowed. With neither allowed, the hint
         // still describes the attack.
@@ -450,12 +450,12 @@ public partial class TutorialBattleController : PlayableScreen
         // This returns null when play is allowed. The order of checks decides which single reason
         // the player sees.
         if (Leaving || flow.CheckpointPending) return "Najpierw zakończ zapis postępu.";
-        if (flow.Battle.Result.Outcome != BattleOutcome.Ongoing) return "Walka jest zakończona.";
+        if (flow.Battle.Result.Outcome != BattleOutcome.InProgress) return "Walka jest zakończona.";
         if (combatant.IsKnockedOut) return "Ta istota jest pokonana.";
         if (combatant.Side != BattleSide.A) return "To karta przeciwnika. Możesz wybrać ją jako cel.";
         if (flow.Battle.Turn.ActorId != combatant.Id) return "Teraz działa inna istota. Poczekaj na turę tej karty.";
         // In the actor-selection step, any live side-A actor whose turn it is may be confirmed.
-        if (!flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.SelectActive) return null;
+        if (!flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.SelectCard) return null;
         // An attack is blocked only while the current target is knocked out. Refresh normally
         // retargets before that can happen.
         if (flow.Commands.HasFlag(TutorialCommands.Attack)) return flow.Battle.GetCombatant(_target).IsKnockedOut ? "Wybierz żywego przeciwnika jako cel." : null;
@@ -476,7 +476,7 @@ public partial class TutorialBattleController : PlayableScreen
             return;
         }
         var flow = EosCreationSession.Flow;
-        if (!flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.SelectActive)
+        if (!flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.SelectCard)
         {
             var result = flow.SelectActor(combatant.Id);
             Status.Text = result.Success ? "Teraz wykonaj pierwszy atak." : result.Error;
@@ -511,7 +511,7 @@ public partial class TutorialBattleController : PlayableScreen
         var preview = _chain.Count > 0 ? b.Board.Cells[_chain[0]] : null;
         // Heal, magic and elemental stones support the acting creature; every other chain, or an
         // empty one, goes to the selected enemy. The first stone decides the kind.
-        return preview is Stone.Basic { Type: StoneType.Heal or StoneType.Magic } or Stone.Elemental ? b.Turn.ActorId : _target;
+        return preview is Stone.Basic { Type: StoneType.Health or StoneType.Magic } or Stone.Elemental ? b.Turn.ActorId : _target;
     }
 
     /// <summary>Maps a known canonical rejection to concrete physical/tactical guidance.</summary>
@@ -591,7 +591,7 @@ public partial class TutorialBattleController : PlayableScreen
             // out.
             if (delta != 0 && _fighters.TryGetValue(after.Id, out var fighter)) fighter.Impact(delta, after.Health == 0);
         }
-        if (action.Outcome == BattleOutcome.PlayerWon) foreach (var fighter in _fighters.Values) fighter.BondReaction();
+        if (action.Outcome == BattleOutcome.SideAWins) foreach (var fighter in _fighters.Values) fighter.BondReaction();
     }
 
     private void PresentCurrent()
@@ -611,12 +611,12 @@ public partial class TutorialBattleController : PlayableScreen
         // Short hints start below 720px wide, a lower threshold than the 900px layout switch.
         // Every tutorial step must have an entry in both tables.
         _instruction.Text = flow.CampaignBattleActive ? (Size.X < 720f ? "Przejście jest blisko. Walczcie razem." : "Przejście jest blisko. Wykorzystaj ataki, magię i kamienie swojej drużyny.") : (Size.X < 720f ? PortraitInstructions : Instructions)[flow.Profile.TutorialStep];
-        _next.Visible = !flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.Awakening; _next.Disabled = flow.CheckpointPending;
+        _next.Visible = !flow.CampaignBattleActive && flow.Profile.TutorialStep == TutorialStep.Welcome; _next.Disabled = flow.CheckpointPending;
         // Attacks and chains are hidden while the Next button is shown, so only one main command
         // is visible in Awakening.
         _attacks.Visible = _match.Visible = !_next.Visible; _clear.Visible = _chain.Count > 0;
-        _turn.Text = b.Result.Outcome != BattleOutcome.Ongoing
-            ? (b.Result.Outcome == BattleOutcome.PlayerWon ? "OSTATNI CIOS · DROGA OTWARTA" : "PRÓBA ZAKOŃCZONA · WIĘŹ POZOSTAJE")
+        _turn.Text = b.Result.Outcome != BattleOutcome.InProgress
+            ? (b.Result.Outcome == BattleOutcome.SideAWins ? "OSTATNI CIOS · DROGA OTWARTA" : "PRÓBA ZAKOŃCZONA · WIĘŹ POZOSTAJE")
             : $"TURA {b.Turn.Number} · {(b.Turn.Side == BattleSide.A ? "GRACZ" : "BOT")}";
         _turn.TooltipText = "Aktywna istota · " + b.GetCombatant(b.Turn.ActorId).Definition.DisplayName;
         PresentCurrent();
@@ -625,7 +625,7 @@ public partial class TutorialBattleController : PlayableScreen
             var cell = b.Board.Cells[i]; var selected = _chain.IndexOf(i);
             // Any basic stone that is not attack or heal is shown as MP. A null cell is shown as
             // "·".
-            var kind = cell is Stone.Basic { Type: StoneType.Attack } ? "ATK" : cell is Stone.Basic { Type: StoneType.Heal } ? "HP" : cell is Stone.Basic ? "MP" : cell is Stone.Elemental ? "ETER" : "·";
+            var kind = cell is Stone.Basic { Type: StoneType.Attack } ? "ATK" : cell is Stone.Basic { Type: StoneType.Health } ? "HP" : cell is Stone.Basic ? "MP" : cell is Stone.Elemental ? "ETER" : "·";
             // The selection order is shown 1-based above the kind.
             _stones[i].Text = selected >= 0 ? (selected + 1) + "\n" + kind : kind;
             var style = _stoneStyles[kind];
@@ -636,7 +636,7 @@ public partial class TutorialBattleController : PlayableScreen
             _stones[i].AddThemeStyleboxOverride("disabled", style.Normal);
             _stones[i].AddThemeStyleboxOverride("focus", style.Active);
             // Empty cells and steps without the chain command cannot be tapped.
-            _stones[i].Disabled = cell is null || !flow.Commands.HasFlag(TutorialCommands.Chain);
+            _stones[i].Disabled = cell is null || !flow.Commands.HasFlag(TutorialCommands.Stones);
             _stones[i].SetMeta("chain_order", selected + 1);
             _stones[i].SetMeta("stone_kind", kind);
             _stoneEngravings[i].Present(kind, style.Normal.BorderColor, selected >= 0);
@@ -652,7 +652,7 @@ public partial class TutorialBattleController : PlayableScreen
         _ability.Text = "MAGIA";
         _abilityCost.Text = (flow.CurrentAbility?.Ability.MagicCost.ToString() ?? "—") + " MP";
         _ability.TooltipText = flow.CurrentAbility?.DisplayName + " → " + (b.Combatants.FirstOrDefault(combatant => combatant.Id == flow.DefaultAbilityTarget)?.Definition.DisplayName ?? "—");
-        _match.Disabled = !playerTurn || !flow.Commands.HasFlag(TutorialCommands.Chain) || _chain.Count == 0;
+        _match.Disabled = !playerTurn || !flow.Commands.HasFlag(TutorialCommands.Stones) || _chain.Count == 0;
         _match.Text = _chain.Count == 0 ? "POŁĄCZ" : "POŁĄCZ · " + _chain.Count;
         var active = b.GetCombatant(b.Turn.ActorId);
         _active.Text = active.Definition.DisplayName + $" · {active.Health} HP / {active.Magic} MP";
@@ -666,7 +666,7 @@ public partial class TutorialBattleController : PlayableScreen
         Body.GetNode<Label>("CombatLog").Text = string.Join("\n", flow.Log.TakeLast(4));
         // The result screen is scheduled once, and only after the outcome is final and saved. A
         // pending save keeps the player here to retry.
-        if (b.Result.Outcome != BattleOutcome.Ongoing && !flow.CheckpointPending && !_victoryScheduled)
+        if (b.Result.Outcome != BattleOutcome.InProgress && !flow.CheckpointPending && !_victoryScheduled)
         {
             _victoryScheduled = true; SetMeta("victory_pause", true);
             _victory = CreateTween();

@@ -28,14 +28,14 @@ public partial class ElementRegion : Control
         Region = region; _labelCenter = labelCenter;
         var (hex, light, kind) = region switch
         {
-            WorldRegion.Forest => ("56825b", "c7e6a4", 0), WorldRegion.Lake => ("308fc1", "93e8ed", 1),
-            WorldRegion.Castle => ("d45626", "ffbf68", 2), WorldRegion.Stormy => ("90c3d2", "e2f8ff", 3),
+            WorldRegion.Earth => ("56825b", "c7e6a4", 0), WorldRegion.Water => ("308fc1", "93e8ed", 1),
+            WorldRegion.Fire => ("d45626", "ffbf68", 2), WorldRegion.Air => ("90c3d2", "e2f8ff", 3),
             _ => ("7951cd", "d4a3ff", 4)
         };
         _color = new(hex); _material.SetShaderParameter("tint", _color); _material.SetShaderParameter("light_tint", new Color(light));
         _material.SetShaderParameter("element_kind", kind);
         // Forest's caption sits 8 pixels higher than the others, 53 against 45.
-        var caption = new VBoxContainer { Name = "Caption", Position = labelCenter - new Vector2(115, region == WorldRegion.Forest ? 53 : 45), Size = new(230, 100), MouseFilter = MouseFilterEnum.Ignore };
+        var caption = new VBoxContainer { Name = "Caption", Position = labelCenter - new Vector2(115, region == WorldRegion.Earth ? 53 : 45), Size = new(230, 100), MouseFilter = MouseFilterEnum.Ignore };
         caption.AddThemeConstantOverride("separation", 1); AddChild(caption);
         // The RegionState label starts empty; SetState fills it at the end of Configure.
         foreach (var (text, size, name) in new[] { (symbol,30,"Symbol"),(title,21,"DisplayName"),("",11,"RegionState") })
@@ -73,8 +73,8 @@ public partial class ElementRegion : Control
         caption.Size = new(compact ? 130 : 230, compact ? 52 : 100);// the downsampled world atlas.
         // The compact offset is also divided by atlasScale, so it stays centred on the label point
         // after counter-scaling.
-        caption.Position = compact ? _labelCenter - new Vector2(65, Region == WorldRegion.Forest ? 58 : 34) / atlasScale
-      : _labelCenter - new Vector2(115, Region == WorldRegion.Forest ? 53 : 45);
+        caption.Position = compact ? _labelCenter - new Vector2(65, Region == WorldRegion.Earth ? 58 : 34) / atlasScale
+      : _labelCenter - new Vector2(115, Region == WorldRegion.Earth ? 53 : 45);
         foreach (var (name, full, small) in new[] { ("Symbol", 30, 18), ("DisplayName", 21, 14), ("RegionState", 11, 12) })
             caption.GetNode<Label>(name).AddThemeFontSizeOverride("font_size", compact ? small : full);
     }

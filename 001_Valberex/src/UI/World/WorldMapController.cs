@@ -312,7 +312,7 @@ namespace Valberex.UI.World
             // Selection starts on the first Available stage in catalog order.
             foreach (CampaignNode node in CampaignCatalog.EarthNodes)
             {
-                if (_progress.GetState(node.Id) == CampaignNodeState.Available)
+                if (_progress.GetState(node.Id) == CampaignNodeState.Unlocked)
                 {
                     _selected = node.Id;
                     break;
@@ -896,7 +896,7 @@ namespace Valberex.UI.World
         {
             // Only Available stages can be completed. This repeats the button's disabled rule, so
             // the rule also holds if the handler is reached while the button is enabled.
-            if (_savingReward || _leaving || _progress.GetState(_selected) != CampaignNodeState.Available)
+            if (_savingReward || _leaving || _progress.GetState(_selected) != CampaignNodeState.Unlocked)
             {
                 return;
             }
@@ -1139,13 +1139,13 @@ namespace Valberex.UI.World
                 CampaignNodeType.Reward => _progress.GetState(_selected) == CampaignNodeState.Completed ? "UKOŃCZONO" : "ODBIERZ NAGRODĘ",
                 _ => "NASTĘPNY ETAP"
             };
-            _complete.Disabled = _savingReward || !canComplete || _progress.GetState(_selected) != CampaignNodeState.Available;
+            _complete.Disabled = _savingReward || !canComplete || _progress.GetState(_selected) != CampaignNodeState.Unlocked;
 
             foreach (var (region, element) in _regions)
             {
                 element.SetState(!_progress.IsRegionUnlocked(region)
                     ? CampaignNodeState.Locked
-                    : _progress.IsRegionCompleted(region) ? CampaignNodeState.Completed : CampaignNodeState.Available);
+                    : _progress.IsRegionCompleted(region) ? CampaignNodeState.Completed : CampaignNodeState.Unlocked);
             }
 
             _path.Progress = _progress;
@@ -1206,7 +1206,7 @@ namespace Valberex.UI.World
             };
             FantasyTheme.StyleButton(
                 button,
-                name == "CompleteButton" ? ButtonVariant.Primary : name.StartsWith("Node") ? ButtonVariant.MapNode : ButtonVariant.Secondary,
+                name == "CompleteButton" ? ButtonVariant.Primary : name.StartsWith("Node") ? ButtonVariant.Elemental : ButtonVariant.Secondary,
                 name.StartsWith("Node") ? FantasyTokens.Earth : FantasyTokens.Gold,
                 false);
             button.ClipText = true;
