@@ -88,7 +88,7 @@ internal static class EosCreationSession
         var existing = Save.Load();
         if (existing.Status == SaveLoadStatus.Loaded && existing.Profile!.Eos.Id != profile.Eos.Id)
             return new(true, ""); // Profile store never overwrites an existing progress save.
-        if (existing.Status is not SaveLoadStatus.Loaded and not SaveLoadStatus.Missing)
+        if (existing.Status is not SaveLoadStatus.Loaded and not SaveLoadStatus.NotFound)
             return new(false, existing.Message);
         var write = Save.Save(profile);
         return new(write.Success, write.Message);
@@ -104,9 +104,9 @@ internal static class EosCreationSession
     internal static OnboardingResult LoadGame()
     {
         var loaded = InspectSave();
-        // Only NotFound triggers a backup restore; other failed statuses fall through to the
+        // Only RecoveredBackup triggers a backup restore; other failed statuses fall through to the
         // null-profile check.
-        if (loaded.Status == SaveLoadStatus.NotFound)
+        if (loaded.Status == SaveLoadStatus.RecoveredBackup)
         {
             var backup = Save.RestoreBackup();
             if (!backup.Success) return new(false, backup.Message);
@@ -121,14 +121,14 @@ internal static class EosCreationSession
 
     internal static string DestinationScene => Flow?.Destination switch
     {
-        PlayableDestination.PersonalityRitual => Current?.Personality.IsComplete == true
+        PlayableDestination.StarterSelection => Current?.Personality.IsComplete == true
             ? "res://scenes/ui/StarterSelection.tscn"
             : "res://scenes/ui/PersonalityRitual.tscn",
-        PlayableDestination.FoundationalBattle => "res://scenes/ui/TutorialBattle.tscn",
-        PlayableDestination.RouteBattle => "res://scenes/ui/TutorialBattle.tscn",
-        PlayableDestination.EvolutionChoice => "res://scenes/ui/CardReveal.tscn",
-        PlayableDestination.VictoryReview => "res://scenes/ui/BattleResult.tscn",
-        PlayableDestination.InteractiveEarth => "res://scenes/exploration/EarthExploration.tscn",
+        PlayableDestination.TutorialBattle => "res://scenes/ui/TutorialBattle.tscn",
+        PlayableDestination.CampaignBattle => "res://scenes/ui/TutorialBattle.tscn",
+        PlayableDestination.RewardReveal => "res://scenes/ui/CardReveal.tscn",
+        PlayableDestination.VictoryResult => "res://scenes/ui/BattleResult.tscn",
+        PlayableDestination.Exploration => "res://scenes/exploration/EarthExploration.tscn",
         PlayableDestination.WorldMap => "res://scenes/ui/WorldMap.tscn",
         _ => "res://scenes/ui/CreateEos.tscn"
     };
