@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valberex.Domain;
+using Valberex.UI.Appearance;
 using Mathf = Godot.Mathf;
 
 namespace Valberex.Exploration.Player;
@@ -88,14 +89,14 @@ public partial class EosWorldAvatar : Node3D
     private void Gather(Node root)
     {
         if (root is MeshInstance3D mesh) _meshes.Add(mesh);
-        using var children = root.GetChildren();
+        var children = root.GetChildren();
         foreach (Node child in children) Gather(child);
     }
 
     private static T? Find<T>(Node root) where T : Node
     {
         if (root is T typed) return typed;
-        using var children = root.GetChildren();
+        var children = root.GetChildren();
         foreach (Node child in children)
         {
             T? result = Find<T>(child);
@@ -148,17 +149,29 @@ public partial class EosWorldAvatar : Node3D
         _animationTree.Active = true;
     }
 
+    private void ApplyAppearance()
+    {
+        // The outfit tone is laid over every mesh of the model; the guardian keeps the authored look.
+        using var overlay = _guardian || _appearance is null ? null : new StandardMaterial3D
+        {
+            AlbedoColor = new Color(EosAppearancePresentation.OutfitColor(_appearance.OutfitStyle), .35f),
+            Transparency = BaseMaterial3D.TransparencyEnum.Alpha, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded
+        };
+        foreach (var mesh in _meshes) mesh.MaterialOverlay = overlay;
+        BuildAura();
+    }
+
     private void BuildAura()
     {
         // Removing each child before freeing it takes the old wisps out of the tree now, not at
         // the end of the frame. Otherwise old and new ribbons would overlap for a frame.
         foreach (Node3D old in _wisps.ToArray()) { RemoveChild(old); old.QueueFree(); }
         _wisps.Clear();
-        var style = _appearance?.AuraStyle ?? AuraStyle.LateraKeila;
+        var style = _appearance?.AuraStyle ?? AuraStyle.Ether;
         Color color = _guardian ? new Color(.32f, .65f, .27f) : style switch
         {
-            AuraStyle.IndarEzka => new Color(1, .48f, .12f),
-            AuraStyle.ElithVaru => new Color(.22f, .67f, .88f),
+            AuraStyle.Fire => new Color(1, .48f, .12f),
+            AuraStyle.Water => new Color(.22f, .67f, .88f),
             _ => new Color(.6f, .36f, .93f),
         };
         using var material = new StandardMaterial3D
@@ -184,8 +197,8 @@ public partial class EosWorldAvatar : Node3D
             var lift = Mathf.Sin(t * Mathf.Pi * 1.4f) * .013f;
             var height = t * style switch
             {
-                AuraStyle.ElithVaru => .12f,
-                AuraStyle.IndarEzka => .18f,
+                AuraStyle.Water => .12f,
+                AuraStyle.Fire => .18f,
                 _ => .15f,
             };
             vertices[p * 2] = new Vector3(lift - width, height, 0);
