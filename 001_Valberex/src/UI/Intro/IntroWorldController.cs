@@ -101,7 +101,7 @@ public partial class IntroWorldController : Control
             AutowrapMode = TextServer.AutowrapMode.WordSmart, MouseFilter = MouseFilterEnum.Ignore };
         // Sizes of 34 and above get the title style, 16 to 33 the body style, and anything smaller
         // the caption style.
-        FantasyTheme.StyleLabel(label, size >= 34 ? TextRole.Title : size >= 16 ? TextRole.Body : TextRole.Caption, color);
+        FantasyTheme.StyleLabel(label, size >= 34 ? TextRole.Display : size >= 16 ? TextRole.Body : TextRole.Caption, color);
         label.AddThemeFontSizeOverride("font_size", size);
         label.AddThemeColorOverride("font_shadow_color", new Color(0,0,0,.75f));
         label.AddThemeConstantOverride("shadow_offset_y", 2);
@@ -286,7 +286,7 @@ public partial class IntroWorldController : Control
 
     public override void _Notification(int what)
     {
-        if (what == NotificationWmGoBackRequest) Leave("Android Back");
+        if (what == NotificationWMGoBackRequest) Leave("Android Back");
     }
 
     void Leave(string reason)
@@ -348,5 +348,11 @@ public partial class IntroWorldController : Control
         if (_captionGradientTexture != null && GodotObject.IsInstanceValid(_captionGradientTexture)) _captionGradientTexture.Gradient = null;
         DisposeOwned(ref _tearMaterial); DisposeOwned(ref _noiseTexture); DisposeOwned(ref _noise); DisposeOwned(ref _captionGradientTexture); DisposeOwned(ref _captionGradient);
         _worldTexture = null; _tearShader = null;
+    }
+    /// <summary>Disposes an owned resource and clears its field; an already freed one is only cleared.</summary>
+    static void DisposeOwned<T>(ref T owned) where T : GodotObject?
+    {
+        if (owned != null && GodotObject.IsInstanceValid(owned)) owned.Dispose();
+        owned = default;
     }
 }
