@@ -28,6 +28,10 @@ public partial class WorldEntryTransitionController : Control
 
     public override void _Ready()
     {
+        _image = GetNode<TextureRect>("%Image");
+        _fade = GetNode<ColorRect>("%Fade");
+        _caption = GetNode<Label>("%Caption");
+        _skip = GetNode<Button>("%Skip");
         _worldSource = LoadExportedArtwork(WorldTexturePath);
         if (_worldSource != null)
         {
@@ -35,7 +39,7 @@ public partial class WorldEntryTransitionController : Control
         }
         else
         {
-            _fallbackGradient = new Gradient { ColorCount = 4 };
+            _fallbackGradient = new Gradient { Offsets = new float[4], Colors = new Color[4] };
             _fallbackGradient.SetOffset(0, 0f);
             _fallbackGradient.SetColor(0, new Color(280f / 255f, 35f / 255f, 19f / 255f, 1f));
             _fallbackGradient.SetOffset(1, 0.36f);
@@ -72,6 +76,22 @@ public partial class WorldEntryTransitionController : Control
         SetMeta("transition_count", transitions.AsInt32() + 1);
         _ = _skip.CallDeferred(Control.MethodName.GrabFocus);
         SetProcess(true);
+    }
+
+    // Textures are borrowed from the shared cache and never disposed; a missing file gives null, so
+    // the gradient fallback is used.
+    private static Texture2D? LoadExportedArtwork(string path)
+    {
+        if (BorrowedWorldArtwork.TryGetValue(path, out var cached))
+        {
+            return cached;
+        }
+        var texture = ResourceLoader.Exists(path) ? ResourceLoader.Load<Texture2D>(path) : null;
+        if (texture != null)
+        {
+            BorrowedWorldArtwork[path] = texture;
+        }
+        return texture;
     }
 
     private void Fit()
