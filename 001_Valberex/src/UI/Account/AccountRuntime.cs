@@ -38,7 +38,7 @@ internal static class AccountRuntime
         Uri endpoint = Endpoint();
         // Redirects are turned off, so a request is never followed to another host; eight seconds
         // bounds every call.
-        HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(8) };
+        System.Net.Http.HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(8) };
         IAccountApi api;
         try { api = new AccountApiClient(http, endpoint, OS.HasFeature("debug")); }
         catch (ArgumentException) { api = new AccountApiClient(http, null, false); }
