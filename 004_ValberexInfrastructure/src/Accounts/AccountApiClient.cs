@@ -38,7 +38,7 @@ public sealed class AccountApiClient:IAccountApi{
    if(count>64*1024)return Invalid<T>();
    // Unknown or unparsable error bodies all map to "server_unavailable".
    if(!response.IsSuccessStatusCode){AccountError? error=null;try{error=JsonSerializer.Deserialize<AccountError>(bytes.AsSpan(0,count),Json);}catch(JsonException){}return error?.Code switch{"username_taken"=>AccountResult<T>.Fail("username_taken","Ta nazwa gracza jest już zajęta."),"email_taken"=>AccountResult<T>.Fail("email_taken","Ten adres e-mail jest już używany."),"validation"=>AccountResult<T>.Fail("validation","Sprawdź nazwę, e-mail i długość hasła (12–128 znaków)."),_=>AccountResult<T>.Fail("server_unavailable","Serwer jest chwilowo niedostępny.")};}
-   var value=JsonSerializer.Deserialize<T>(bytes.AsSpan(0,count),Json);if(value is null||(value is AuthTokens tokens&&!ValidTokens(tokens))||(value is AccountUser user&&!ValidUser(user)))return Invalid<T>();return new AccountResult<T>(value);}
+   var value=JsonSerializer.Deserialize<T>(bytes.AsSpan(0,count),Json);if(value is not null&&((value is AuthTokens tokens&&!ValidTokens(tokens))||(value is AccountUser user&&!ValidUser(user))))return Invalid<T>();return new AccountResult<T>(value!);}
   catch(OperationCanceledException){return AccountResult<T>.Fail(cancellation.IsCancellationRequested?"cancelled":"timeout",cancellation.IsCancellationRequested?"":"Serwer nie odpowiedział. Spróbuj ponownie.");}
   catch(HttpRequestException){return AccountResult<T>.Fail("offline","Nie udało się połączyć z serwerem.");}
   catch(IOException){return AccountResult<T>.Fail("offline","Nie udało się połączyć z serwerem.");}
