@@ -12,6 +12,7 @@ public partial class MusicManager : Node
     private static AudioStreamOggVorbis? _mainTheme;
 
     private AudioStreamPlayer _player = null!;
+    private Tween? _fade;
 
     public override void _Ready()
     {
@@ -38,6 +39,8 @@ public partial class MusicManager : Node
     public void PlayMainTheme()
     {
         if (_player.Stream is null) return;
+        // A fade still running from Stop would silence the theme, so it is cut short here.
+        if (_fade?.IsRunning() == true) { _fade.Kill(); _player.VolumeDb = -13f; }
         if (!_player.Playing) _player.Play();
     }
 
@@ -45,7 +48,7 @@ public partial class MusicManager : Node
     {
         // Without this check a stopped player would still run the fade and reset.
         if (!_player.Playing) return;
-        var tween = CreateTween();
+        var tween = _fade = CreateTween();
         tween.TweenProperty(_player, "volume_db", -40f, fadeSeconds);
         // The volume is restored after stopping so the next PlayMainTheme starts at the normal bed
         // level, not the faded -40 dB.

@@ -15,6 +15,12 @@ public partial class ExplorationOrnament : Control
         Resized += QueueRedraw;
     }
 
+    // _Ready runs only on the first entry, so re-entering the tree subscribes again here.
+    public override void _EnterTree()
+    {
+        if (IsNodeReady()) Resized += QueueRedraw;
+    }
+
     public override void _Draw()
     {
         var gold = new Color(Valberex.UI.Design.FantasyTokens.Gold, Emphasized ? 0.82f : 0.48f);

@@ -336,10 +336,10 @@ public partial class EarthWorld : Node3D
         // 3.35 m out from the centre, just beyond the water's 2.5 m half-width.
         for (var x = SafeMinimum; x < SafeMaximum; x += 1.0f)
         {
-            // A gap of about ±2.2 m is left at x = -12 and x = 35 so the walls do not block the
-            // bridge decks. The decks themselves are about 4.3 m wide. These literals must stay in
-            // step with BridgeCenters.
-            if (Mathf.Abs(x + 12.0f) < 2.2f || Mathf.Abs(x - 35.0f) < 2.2f)
+            // A box is left out when its centre, x + 0.5, lies within 2.7 m of x = -12 or x = 35:
+            // half a deck (about 4.3 m wide) plus half a box, so no wall reaches the bridge decks.
+            // These literals must stay in step with BridgeCenters.
+            if (Mathf.Abs(x + 0.5f + 12.0f) < 2.7f || Mathf.Abs(x + 0.5f - 35.0f) < 2.7f)
             {
                 continue;
             }

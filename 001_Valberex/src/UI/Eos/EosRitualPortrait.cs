@@ -344,6 +344,16 @@ public partial class EosRitualPortrait : Control
         }
     }
 
+    public override void _EnterTree()
+    {
+        // _Ready runs only on the first entry, so a portrait added back to the tree gets here
+        // what _ExitTree released.
+        if (!IsNodeReady()) return;
+        Resized += QueueRedraw;
+        SetProcess(true);
+        LoadArtwork();
+    }
+
     public override void _ExitTree()
     {
         // Stops per-frame work before the layers are released, so no frame draws disposed

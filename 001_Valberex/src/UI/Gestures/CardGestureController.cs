@@ -604,6 +604,13 @@ public partial class CardGestureController : Node
             _downPointers.Clear();
             SetProcess(false);
         }
+        // The callbacks outlive a removal from the tree, so a button added back still activates;
+        // they are dropped only when the controller is freed.
+        else if (what == NotificationPredelete)
+        {
+            _activate = null;
+            _blocked = null;
+        }
     }
 
     public override void _ExitTree()
@@ -632,7 +639,5 @@ public partial class CardGestureController : Node
         _scrollHandlers.Clear();
         _scrolls.Clear();
         _startScroll.Clear();
-        _activate = null;
-        _blocked = null;
     }
 }

@@ -13,9 +13,11 @@ void EnsurePortrait(){_portrait=new EosRitualPortrait{Name="BirthEos",MouseFilte
 /// </summary>
 void LayoutPortrait(){if(_portrait==null)return;float h=Mathf.Min(Size.Y*.66f,620),w=Mathf.Min(Size.X*.86f,h*.95f);_portrait.Size=new Vector2(w,h);_portrait.Position=new Vector2((Size.X-w)/2,Size.Y*.075f);}
 /// <summary>
-/// Dropping the portrait reference lets a later Birth build a new one.
+/// Freeing the portrait and dropping its reference lets a later Birth build a new one. _Ready runs only on the first
+/// entry, so re-entering the tree subscribes the layout again in _EnterTree.
 /// </summary>
-public override void _ExitTree(){SetProcess(false);Resized-=LayoutPortrait;_portrait=null;}
+public override void _EnterTree(){if(IsNodeReady())Resized+=LayoutPortrait;}
+public override void _ExitTree(){SetProcess(false);Resized-=LayoutPortrait;_portrait?.QueueFree();_portrait=null;}
 public override void _Draw(){
  var S=Size;var center=S*new Vector2(.5f,.42f);float radius=Mathf.Min(S.X*.32f,S.Y*.29f);float t=ReduceMotion?0:Clock;
  // The fixed modular formulas give each of the 36 sparks the same position every frame, so they

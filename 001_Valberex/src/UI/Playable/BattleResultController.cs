@@ -229,9 +229,9 @@ public partial class BattleResultController : PlayableScreen
                 retry.Pressed += () =>
                 {
                     if (Leaving) return;
-                    // The result of StartBattle is ignored here, and the battle scene loads
-                    // regardless.
-                    flow.StartBattle(true);
+                    // A battle that cannot start keeps the player on this screen with a message.
+                    try { flow.StartBattle(true); }
+                    catch (InvalidOperationException) { Status.Text = "Nie można teraz rozpocząć walki."; return; }
                     Go("res://scenes/ui/TutorialBattle.tscn");
                 };
             }

@@ -41,7 +41,7 @@ public partial class WorldEntryTransitionController : Control
         {
             _fallbackGradient = new Gradient { Offsets = new float[4], Colors = new Color[4] };
             _fallbackGradient.SetOffset(0, 0f);
-            _fallbackGradient.SetColor(0, new Color(280f / 255f, 35f / 255f, 19f / 255f, 1f));
+            _fallbackGradient.SetColor(0, new Color(255f / 255f, 35f / 255f, 19f / 255f, 1f));
             _fallbackGradient.SetOffset(1, 0.36f);
             _fallbackGradient.SetColor(1, new Color(255f / 255f, 179f / 255f, 31f / 255f, 1f));
             _fallbackGradient.SetOffset(2, 0.63f);

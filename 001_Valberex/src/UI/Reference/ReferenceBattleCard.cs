@@ -105,7 +105,7 @@ public partial class ReferenceBattleCard : Control
         SetMeta("selected", selected); SetMeta("active_target", targeted); SetMeta("turn_actor", active); QueueRedraw();
         // Tweens are created only inside the tree; the previous motion is killed first so pulses,
         // shakes and entries never fight over position or scale.
-        if (changed && IsInsideTree()) { _motion?.Kill(); _motion = CreateTween(); _motion.TweenProperty(this, "scale", Vector2.One * 1.025f, .1); _motion.TweenProperty(this, "scale", Vector2.One, .18); }
+        if (changed && IsInsideTree()) { _motion?.Kill(); Position = _rest; _entryProgress = 1; _motion = CreateTween(); _motion.TweenProperty(this, "scale", Vector2.One * 1.025f, .1); _motion.TweenProperty(this, "scale", Vector2.One, .18); }
     }
     public void Present(Combatant combatant)
     { _health = combatant.Health; _magic = combatant.Magic; UpdateResources(); }
@@ -136,7 +136,7 @@ public partial class ReferenceBattleCard : Control
     public void Anticipate(bool reduceMotion)
     {
         // Snapping to rest before a new tween keeps a killed motion from leaving the card offset.
-        if (reduceMotion) return; _motion?.Kill(); Position = _rest; _motion = CreateTween();
+        if (reduceMotion) return; _motion?.Kill(); Position = _rest; Scale = Vector2.One; _entryProgress = 1; QueueRedraw(); _motion = CreateTween();
         // Player cards lift up and enemy cards dip down, i.e. each leans toward the opposing side.
         _motion.TweenProperty(this, "position:y", _rest.Y + (_combatant.Side == BattleSide.A ? -7 : 7), .14);
         _motion.TweenProperty(this, "position", _rest, .2);
@@ -151,7 +151,7 @@ public partial class ReferenceBattleCard : Control
         _numberMotion?.Kill(); _numberMotion = CreateTween(); _numberMotion.TweenProperty(_change, "modulate:a", 0f, reduceMotion ? .4 : .65).SetDelay(.18); _numberMotion.TweenCallback(Callable.From(() => _change.Visible = false));
         // With reduced motion the floating number still shows, but the card does not shake.
         if (reduceMotion) return;
-        _motion?.Kill(); Position = _rest; _motion = CreateTween();
+        _motion?.Kill(); Position = _rest; Scale = Vector2.One; _entryProgress = 1; QueueRedraw(); _motion = CreateTween();
         _motion.TweenProperty(this, "position:x", _rest.X+3, .045); _motion.TweenProperty(this, "position:x", _rest.X-3, .045); _motion.TweenProperty(this, "position:x", _rest.X, .07);
     }
     public override void _Draw()

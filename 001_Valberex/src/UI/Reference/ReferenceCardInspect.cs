@@ -46,8 +46,10 @@ public partial class ReferenceCardInspect : CanvasLayer
         var scene = opener.GetTree().CurrentScene as Control ?? throw new InvalidOperationException("The reference inspector requires a current Control scene.");
         var existing = scene.GetNodeOrNull<ReferenceCardInspect>("CardInspectOverlay");
         // Only one inspector exists per scene; a second call returns the open one and ignores the
-        // new opener, model and callback.
-        if (existing != null) return existing;
+        // new opener, model and callback. One still closing is finished and taken out at once, so
+        // the new one opens under its name.
+        if (existing is { _closing: true }) { existing.FinishClose(); scene.RemoveChild(existing); }
+        else if (existing != null) return existing;
         var overlay = new ReferenceCardInspect { Name = "CardInspectOverlay", Layer = 100, _scene = scene, _opener = opener, _model = model, _closed = closed };
         scene.AddChild(overlay);
         return overlay;

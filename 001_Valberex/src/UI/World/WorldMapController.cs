@@ -741,7 +741,7 @@ namespace Valberex.UI.World
                 _states[node.Order - 1].AddThemeFontSizeOverride("font_size", 13);
             }
 
-            foreach (Control control in new Control[] { GetNode<Control>("BackButton"), _scenery, _complete })
+            foreach (Control control in new Control[] { GetNode<Control>("BackButton"), _scenery, _opponent, _complete })
             {
                 control.FocusNext = new NodePath("");
                 control.FocusPrevious = new NodePath("");
