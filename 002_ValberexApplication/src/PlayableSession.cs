@@ -175,7 +175,8 @@ public sealed class PlayableSession
                 return new(false, "Ten etap kampanii jest zablokowany.");
             if (_campaignNodeId is not null && _campaignNodeId != nodeId && Battle?.Result.Outcome == BattleOutcome.InProgress)
                 return new(false, "Najpierw zakończ bieżącą walkę.");
-            if (!retry && _campaignNodeId == nodeId && Battle?.Result.Outcome == BattleOutcome.SideAWins) return new(true, "");
+            // Without retry the same node's live or won battle is kept, as StartBattle keeps its own.
+            if (!retry && _campaignNodeId == nodeId && Battle?.Result.Outcome is BattleOutcome.SideAWins or BattleOutcome.InProgress) return new(true, "");
             if (retry && Battle?.Result.Outcome == BattleOutcome.InProgress)
                 return new(false, "Nie można ponowić aktywnej walki.");
             if (Profile.PendingCardReveal is not null) return new(false, "Najpierw obejrzyj odkrytą kartę.");

@@ -40,7 +40,10 @@ public sealed class ChatClient:IAsyncDisposable
     /// unless exactly one channel has slug "global".
     /// </summary>
     public async Task ConnectAsync(CancellationToken cancel){var blocks=await _transport.BlocksAsync(cancel);lock(_gate){_blocked.Clear();_blocked.UnionWith(blocks);}var channels=await _transport.ChannelsAsync(cancel);ChannelId=channels.Single(x=>x.Slug=="global").Id;await _transport.ConnectAsync(cancel);await JoinChannelAsync(ChannelId,cancel);await LoadHistoryAsync(false,cancel);}
-    public Task JoinChannelAsync(Guid channel,CancellationToken cancel){ChannelId=channel;return _transport.JoinChannelAsync(channel,cancel);}
+    /// <summary>
+    /// Another channel starts empty: the old channel's messages and history cursor are dropped.
+    /// </summary>
+    public Task JoinChannelAsync(Guid channel,CancellationToken cancel){lock(_gate){if(channel!=ChannelId){_messages.Clear();NextBefore=null;}ChannelId=channel;}return _transport.JoinChannelAsync(channel,cancel);}
     /// <summary>
     /// A null cursor fetches the latest page; NextBefore is replaced by whatever the page returns.
     /// Blocked senders are filtered here because history bypasses Incoming.

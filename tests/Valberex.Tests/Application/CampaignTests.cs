@@ -37,6 +37,11 @@ public class CampaignTests
         Assert.False(hard.CompleteCampaignBattle().Success);
         Assert.True(hard.StartCampaignBattle("earth-3", retry: true).Success);
         Assert.Equal(BattleOutcome.InProgress, hard.Battle!.Result.Outcome);
+        // Starting the same node again without retry (the world map's button) keeps the live battle.
+        Assert.True(hard.Attack(Game.Enemy(hard)).Accepted);
+        var live = hard.Battle;
+        Assert.True(hard.StartCampaignBattle("earth-3").Success);
+        Assert.Same(live, hard.Battle);
 
         // The pending battle is saved: after a reload it resumes, and the victory checkpoint outlives the next reload.
         var flow = game.Load();

@@ -38,6 +38,41 @@ public class ChatTests
         Assert.Contains(jan.Messages, m => m.Body == "hej jan");
     }
 
+    [Fact]
+    public async Task Joining_another_channel_leaves_the_old_channels_messages_and_cursor_behind()
+    {
+        var transport = new TwoChannels();
+        await using var chat = new ChatClient(transport);
+        await chat.ConnectAsync(default);
+        Assert.Single(chat.Messages);
+        Assert.NotNull(chat.NextBefore);
+        await chat.JoinChannelAsync(transport.Other, default);
+        Assert.Empty(chat.Messages);
+        Assert.Null(chat.NextBefore);
+    }
+
+    /// <summary>A global channel whose latest page holds one message with older ones behind it, and an empty second channel.</summary>
+    sealed class TwoChannels : IChatTransport
+    {
+        readonly ChatChannel _global = new(Guid.NewGuid(), "global", "Czat ogólny");
+        public readonly Guid Other = Guid.NewGuid();
+        public event Action<ChatMessage>? MessageReceived { add { } remove { } }
+        public event Action<string>? StateChanged { add { } remove { } }
+        public Task ConnectAsync(CancellationToken cancel) => Task.CompletedTask;
+        public Task DisconnectAsync(CancellationToken cancel) => Task.CompletedTask;
+        public Task JoinChannelAsync(Guid channel, CancellationToken cancel) => Task.CompletedTask;
+        public Task<ChatMessage> SendMessageAsync(Guid channel, string body, CancellationToken cancel) => throw new NotSupportedException();
+        public Task<ChatChannel[]> ChannelsAsync(CancellationToken cancel) => Task.FromResult(new[] { _global, new ChatChannel(Other, "inny", "Inny") });
+        public Task<ChatPage> LoadHistoryAsync(Guid channel, Guid? before, CancellationToken cancel) => Task.FromResult(channel == _global.Id
+            ? new ChatPage([new(Guid.NewGuid(), channel, Guid.NewGuid(), "ola", "cześć", DateTimeOffset.UtcNow)], Guid.NewGuid())
+            : new ChatPage([], null));
+        public Task ReportMessageAsync(Guid message, string reason, CancellationToken cancel) => Task.CompletedTask;
+        public Task<Guid[]> BlocksAsync(CancellationToken cancel) => Task.FromResult(Array.Empty<Guid>());
+        public Task BlockUserAsync(Guid user, CancellationToken cancel) => Task.CompletedTask;
+        public Task UnblockUserAsync(Guid user, CancellationToken cancel) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
     static async Task Heard(ChatClient chat, Func<Task> send, string body)
     {
         var heard = new TaskCompletionSource();
