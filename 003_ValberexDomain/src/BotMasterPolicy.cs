@@ -30,12 +30,12 @@ public static class BotMasterPolicy
         if (move.DirectDamage > 0 && move.DirectDamage >= target.Health) value += 45;
         if (move.Healing > 0)
         {
-            // This is the ratio of remaining health, not of missing health; below 0.35 healing
-            // counts 1.6 per point, below 0.6 it counts 0.9, otherwise 0.25.
-            var missing = target.Health / (decimal)target.MaxHealth;
-            value += move.Healing * (missing < 35m / 100 ? 16m / 10 :
-                missing < 6m / 10 ? 9m / 10 : 25m / 100);
-            if (missing < 25m / 100) value += 15;
+            // Below 0.35 of full health healing counts 1.6 per point, below 0.6 it counts 0.9,
+            // otherwise 0.25.
+            var healthRatio = target.Health / (decimal)target.MaxHealth;
+            value += move.Healing * (healthRatio < 35m / 100 ? 16m / 10 :
+                healthRatio < 6m / 10 ? 9m / 10 : 25m / 100);
+            if (healthRatio < 25m / 100) value += 15;
         }
 
         if (move.MagicRestored > 0)
