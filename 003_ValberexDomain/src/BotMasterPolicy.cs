@@ -46,8 +46,8 @@ public static class BotMasterPolicy
         // rewarded.
         if (status is not null && target.Statuses.All(active => active.Type != status.Type))
             value += (status.Type is StatusEffectType.Fear or StatusEffectType.Stun ? 10 + Math.Min(12, target.Attack / 2) :
-                status.Type is StatusEffectType.DamageOverTime ? Math.Min((long)target.Health, (long)status.Power * status.Duration) :
-                status.Type is StatusEffectType.HealOverTime ? Math.Min((long)(target.MaxHealth - target.Health), (long)status.Power * status.Duration) : 0m) * statusWeight;
+                status.Type is StatusEffectType.DamageOverTime ? Math.Min(target.Health, (long)status.Power * status.Duration) :
+                status.Type is StatusEffectType.HealOverTime ? Math.Min(target.MaxHealth - target.Health, (long)status.Power * status.Duration) : 0m) * statusWeight;
 
         if (planNextTurn)
         {

@@ -23,7 +23,7 @@ public sealed class CombatEngine
     /// multiplier. With attack 10, defense 8, factor 1, minimum 1 and multiplier 1.5: max(1, 2) *
     /// 1.5 = 3. The result never drops below MinimumDamage.
     /// </summary>
-    private int DamageValue(decimal power,int defense,Element attackElement,Element defenseElement){decimal raw=System.Math.Max(_rules.MinimumDamage,power-(decimal)defense*_rules.DefenseFactor)*_elements.Multiplier(attackElement,defenseElement);return(int)System.Math.Clamp(System.Math.Floor(raw),_rules.MinimumDamage,int.MaxValue);}
+    private int DamageValue(decimal power,int defense,Element attackElement,Element defenseElement){decimal raw=System.Math.Max(_rules.MinimumDamage,power-defense*_rules.DefenseFactor)*_elements.Multiplier(attackElement,defenseElement);return(int)System.Math.Clamp(System.Math.Floor(raw),_rules.MinimumDamage,int.MaxValue);}
     public ActionResult Execute(BattleAction action)
     {
         System.ArgumentNullException.ThrowIfNull(action);ActionResult Fail(string reason)=>new(false,reason,State.Turn.Number,System.Array.Empty<DamageResult>());
@@ -40,7 +40,7 @@ public sealed class CombatEngine
         var damage=new System.Collections.Generic.List<DamageResult>();AbilityUseResult? used=null;
         if(action is BasicAttackAction) damage.Add(DealDamage(actor.Id,target,PreviewBasicDamage(actor,target)));
         else if(ability is not null)
-        { actor.Magic-=ability.Ability.MagicCost;State.AbilityUses++; int healed=0; if(ability.EffectType==AbilityEffectType.Damage)damage.Add(DealDamage(actor.Id,target,DamageValue((decimal)ability.Ability.BasePower+(decimal)actor.Definition.BaseStats.Attack*_rules.AbilityAttackFactor,target.Definition.BaseStats.Defense,ability.Ability.Element,target.Definition.Element))); if(ability.EffectType==AbilityEffectType.Heal)healed=Heal(target,ability.Ability.BasePower); bool applied=ability.Status is not null&&!target.IsKnockedOut&&ApplyStatus(target,ability.Status); used=new(ability.Id,ability.Ability.MagicCost,healed,applied); }
+        { actor.Magic-=ability.Ability.MagicCost;State.AbilityUses++; int healed=0; if(ability.EffectType==AbilityEffectType.Damage)damage.Add(DealDamage(actor.Id,target,DamageValue(ability.Ability.BasePower+actor.Definition.BaseStats.Attack*_rules.AbilityAttackFactor,target.Definition.BaseStats.Defense,ability.Ability.Element,target.Definition.Element))); if(ability.EffectType==AbilityEffectType.Heal)healed=Heal(target,ability.Ability.BasePower); bool applied=ability.Status is not null&&!target.IsKnockedOut&&ApplyStatus(target,ability.Status); used=new(ability.Id,ability.Ability.MagicCost,healed,applied); }
         else ResolveStoneAction((StoneChainAction)action,actor,target,damage);
         // The reported turn is captured before AdvanceTurn moves State.Turn on. A victory here
         // stops the turn from advancing.
