@@ -63,7 +63,7 @@ public sealed class CombatEngine
         bool control=status.Type is StatusEffectType.Fear or StatusEffectType.Stun;
         if(control&&target.ControlProtection>0) return false;
         target.ActiveStatuses.RemoveAll(s=>control?s.Type is StatusEffectType.Fear or StatusEffectType.Stun:s.Type==status.Type);
-        target.ActiveStatuses.Add(new(status.Type,control?1:System.Math.Min(status.Duration,_rules.MaxStatusDuration),status.Power)); State.StatusApplications++;return true;
+        target.ActiveStatuses.Add(new(status.Type,control?CombatRules.ControlSkipDuration:System.Math.Min(status.Duration,_rules.MaxStatusDuration),status.Power)); State.StatusApplications++;return true;
     }
     private bool StartTurn(Combatant actor,System.Collections.Generic.List<DamageResult> damage)
     {
