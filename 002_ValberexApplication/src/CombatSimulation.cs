@@ -8,9 +8,9 @@ public static class CombatSimulation
     {
         if (battles is < 1 or > 1000000) throw new ArgumentOutOfRangeException(nameof(battles));
         var rules = new CombatRules(1, 1m, .5m, safetyMaxTurns, 3, 1, 100);
-        int wins = 0, losses = 0, maxTurns = 0, ai1Wins = 0, ai2Wins = 0, equilibria = 0;
-        long turns = 0, damage = 0, abilityUses = 0, applications = 0, skipped = 0;
-        string firstError = "";
+        int completed = 0, aborted = 0, maxTurns = 0, sideAWins = 0, sideBWins = 0, draws = 0;
+        long turns = 0, damage = 0, abilityUses = 0, statusApplications = 0, skipped = 0;
+        string firstAbortReason = "";
         if (content.Creatures.Count < 3) throw new ArgumentException("Simulation requires at least three creature definitions.");
         for (int index = 0; index < battles; index++)
         {
@@ -21,7 +21,7 @@ public static class CombatSimulation
             var engine = new CombatEngine(content, Pick(content, rng), Pick(content, rng), rules, null!, null!, null!);
             var ai = new SimpleBattleAi(content, rng, null!);
             // Bounds the number of actions per battle; a battle still in progress afterwards is
-            // aborted and counted as a loss.
+            // aborted.
             for (int safety = 0; safety < safetyMaxTurns && engine.State.Result.Outcome == BattleOutcome.InProgress; safety++)
             {
                 var result = engine.Execute(ai.ChooseAction(engine));
@@ -31,23 +31,23 @@ public static class CombatSimulation
             var state = engine.State;
             switch (state.Result.Outcome)
             {
-                case BattleOutcome.SideAWins: ai1Wins++; wins++; break;
-                case BattleOutcome.SideBWins: ai2Wins++; wins++; break;
-                // A draw counts toward wins, so wins means battles that finished without an
-                // abort.
-                case BattleOutcome.Draw: equilibria++; wins++; break;
+                case BattleOutcome.SideAWins: sideAWins++; completed++; break;
+                case BattleOutcome.SideBWins: sideBWins++; completed++; break;
+                // A draw counts as completed, like a win: completed means battles that finished
+                // without an abort.
+                case BattleOutcome.Draw: draws++; completed++; break;
                 // Only the first failing battle is kept, with its seed so it can be reproduced.
-                default: losses++; if (firstError.Length == 0) firstError = $"Battle {index + 1}, seed {seed + (uint)index}: {state.Result.Reason}"; break;
+                default: aborted++; if (firstAbortReason.Length == 0) firstAbortReason = $"Battle {index + 1}, seed {seed + (uint)index}: {state.Result.Reason}"; break;
             }
             turns += state.Result.Turns;
             maxTurns = Math.Max(maxTurns, state.Result.Turns);
             damage += state.TotalDamage;
             abilityUses += state.AbilityUses;
-            applications += state.StatusApplications;
+            statusApplications += state.StatusApplications;
             skipped += state.SkippedTurns;
         }
-        return new SimulationReport(battles, wins, losses, (double)turns / battles, maxTurns, ai1Wins, ai2Wins, equilibria,
-            (double)damage / battles, abilityUses, applications, skipped, seed, safetyMaxTurns, firstError);
+        return new SimulationReport(battles, completed, aborted, (double)turns / battles, maxTurns, sideAWins, sideBWins, draws,
+            (double)damage / battles, abilityUses, statusApplications, skipped, seed, safetyMaxTurns, firstAbortReason);
     }
 
     private static Guid[] Pick(ContentCatalog content, SeededRandom rng)
