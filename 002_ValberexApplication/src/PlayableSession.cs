@@ -324,7 +324,7 @@ public sealed class PlayableSession
             return new(false, "Wykonaj bieżący krok lub ponów zapis.", Battle?.Turn.Number ?? 0, Array.Empty<DamageResult>());
         // Health, magic and the total element charge of each combatant are captured before acting,
         // so the feedback line can show differences such as HP -7 or MP +2.
-        var before = Battle.Combatants.ToDictionary(c => c.Id, c => (c.Health, c.Magic, c.ElementCharges.Values.Sum()));
+        var before = Battle.Combatants.ToDictionary(c => c.Id, c => (c.Health, c.Magic, Charge: c.ElementCharges.Values.Sum()));
         var step = Profile.TutorialStep;
         var result = ExecutePresented(action(Battle.Turn));
         if (!result.Accepted) { AddLog($"Odrzucono: {result.Error}"); return result; }
@@ -333,7 +333,7 @@ public sealed class PlayableSession
             var old = before[c.Id]; var changes = new List<string>();
             if (c.Health != old.Health) changes.Add($"HP {c.Health - old.Health:+0;-0}");
             if (c.Magic != old.Magic) changes.Add($"MP {c.Magic - old.Magic:+0;-0}");
-            var charge = c.ElementCharges.Values.Sum() - old.Item3;
+            var charge = c.ElementCharges.Values.Sum() - old.Charge;
             if (charge != 0) changes.Add($"ładunek {charge:+0;-0}");
             return changes.Count == 0 ? "" : $"{c.Definition.DisplayName}: {string.Join(", ", changes)}";
         }).Where(text => text.Length > 0));
