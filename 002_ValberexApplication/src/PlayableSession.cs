@@ -184,7 +184,7 @@ public sealed class PlayableSession
             var encounter = CampaignOpponent(nodeId);
             // Only the two named nodes have a roster encounter; for the rest, up to two creatures
             // are taken with Earth creatures listed first and the rest of the catalog as filler.
-            var opponents = (IReadOnlyList<Guid>?)encounter?.TeamDefinitionIds ?? Content.Creatures.Values
+            var opponents = encounter?.TeamDefinitionIds ?? Content.Creatures.Values
                 .Where(c => c.Element == Element.Earth).Concat(Content.Creatures.Values).Select(c => c.Id)
                 .Distinct().Take(2).ToArray();
             if (opponents.Count == 0) return new(false, "Brak przeciwnika dla spotkania.");
