@@ -22,7 +22,7 @@ public sealed partial class SaveGameCodec
 		public string[] DiscoveredCardIds { get; init; } = [];
 		public string? PendingCardReveal { get; init; }
 		public JourneyState Journey { get; init; } = new();
-		public EarthExplorationState Exploration { get; init; } = new("earth-mosswood-v1", false, null, null, false, null, "arrival", false, null);
+		public EarthExplorationState Exploration { get; init; } = new(EarthExplorationCatalog.ZoneId, false, null, null, false, null, "arrival", false, null);
 	}
 	private sealed record CardData
 	{
@@ -53,7 +53,7 @@ public sealed partial class SaveGameCodec
 		// The current format is version 1, so a step may only go from version 1 or later to a
 		// higher version no later than 1. Any migration passed in therefore fails this check.
 		if (values.Any(m => m is null || m.FromVersion < 1 ||
-			m.ToVersion <= m.FromVersion || m.ToVersion > 1))
+			m.ToVersion <= m.FromVersion || m.ToVersion > CurrentVersion))
 			throw new ArgumentException("Invalid forward migration.");
 		// Steps are keyed by source version, so two steps with the same FromVersion make
 		// ToDictionary throw.
@@ -65,7 +65,7 @@ public sealed partial class SaveGameCodec
 		ArgumentNullException.ThrowIfNull(profile);
 		var data = new SaveData
 		{
-			Version = 1,
+			Version = CurrentVersion,
 			Eos = profile.Eos,
 			CompletedNodes = [.. profile.Campaign.CompletedNodeIds],
 			Cards = [.. profile.Cards.Select(c => new CardData
