@@ -179,7 +179,7 @@ public sealed class SignalRChatTransport : IChatTransport, IAsyncDisposable
     /// <summary>
     /// Pages hold at most 50 messages; before is omitted for the newest page.
     /// </summary>
-    public Task<ChatPage> LoadHistoryAsync(Guid channel, Guid? before, CancellationToken cancel) => Get<ChatPage>($"api/chat/channels/{channel}/messages?limit=50{(before is null ? "" : $"&before={before}")}", cancel);
+    public Task<ChatPage> LoadHistoryAsync(Guid channel, Guid? before, CancellationToken cancel) => Get<ChatPage>($"api/chat/channels/{channel}/messages?limit={ChatRules.MaxPageSize}{(before is null ? "" : $"&before={before}")}", cancel);
     public Task ReportMessageAsync(Guid message, string reason, CancellationToken cancel) => Send(HttpMethod.Post, $"api/chat/messages/{message}/report", new ChatReportRequest(reason), cancel);
     public Task<Guid[]> BlocksAsync(CancellationToken cancel) => Get<Guid[]>("api/chat/blocks", cancel);
     public Task BlockUserAsync(Guid user, CancellationToken cancel) => Send(HttpMethod.Post, $"api/chat/users/{user}/block", null, cancel);
