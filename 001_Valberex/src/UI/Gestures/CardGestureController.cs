@@ -516,7 +516,7 @@ public partial class CardGestureController : Node
         if (!ScrollPositionStable()) CancelTap("scroll_position_changed");
         ulong now = Time.GetTicksMsec();
         // A press held longer than 450 ms is treated as a hold, not a tap.
-        if (now - _tap.StartMilliseconds > 450) CancelTap("tap_timed_out");
+        if (now - _tap.StartMilliseconds > CardTapRecognizer.MaximumTapMilliseconds) CancelTap("tap_timed_out");
     }
 
     private bool ActiveAndUnblocked() => CardIsActive() && _blocked?.Invoke() != true;
@@ -564,7 +564,7 @@ public partial class CardGestureController : Node
         double densityScale = OS.HasFeature("android")
             ? (dpi > 0 ? dpi / 160.0 : 1.0)
             : Math.Max(1.0, dpi / 160.0);
-        _slopPhysicalPixels = 12.0 * densityScale;
+        _slopPhysicalPixels = CardTapRecognizer.TouchSlopDp * densityScale;
         foreach (ScrollContainer scroll in _scrolls)
         {
             if (!GodotObject.IsInstanceValid(scroll)) continue;
@@ -585,7 +585,7 @@ public partial class CardGestureController : Node
         ["scroll_claims"] = _scrollClaims, ["suppressed_mouse"] = _suppressedMouse,
         ["pointer_id"] = _tap.PointerId, ["start_x"] = _tap.StartX, ["start_y"] = _tap.StartY,
         ["start_msec"] = _tap.StartMilliseconds, ["slop_physical_px"] = _slopPhysicalPixels,
-        ["slop_dp"] = 12.0, ["max_excursion_physical_px"] = _tap.MaximumExcursionPixels,
+        ["slop_dp"] = CardTapRecognizer.TouchSlopDp, ["max_excursion_physical_px"] = _tap.MaximumExcursionPixels,
         ["tracking"] = _tap.IsTracking, ["tap_candidate"] = _tap.IsTapCandidate,
         ["pending_activation"] = _pending, ["last_result"] = _lastResult,
         ["native_scroll_owner_count"] = _scrolls.Count, ["focus_mode"] = _hit.FocusMode.ToString(),
