@@ -121,11 +121,11 @@ namespace Valberex.UI.Reference
             Label(_page, "ChronicleTitle", "KSIĘGA ISTOT", new Rect2(58, 56, 284, 35), 25, BrightGold, true);
             Label(_page, "ChronicleChapter", "ŚLADY TWOJEJ WĘDRÓWKI", new Rect2(28, 87, 344, 13), 8, new Color("969ba8"), false);
 
-            var select = new ScrollContainer { Name = "ChronicleSets", Position = new Vector2(16, 110), Size = new Vector2(368, 48), HorizontalScrollMode = ScrollContainer.ScrollMode.ShowNever, VerticalScrollMode = ScrollContainer.ScrollMode.Disabled, MouseFilter = MouseFilterEnum.Stop };
-            _page.AddChild(select);
+            var setScroll = new ScrollContainer { Name = "ChronicleSets", Position = new Vector2(16, 110), Size = new Vector2(368, 48), HorizontalScrollMode = ScrollContainer.ScrollMode.ShowNever, VerticalScrollMode = ScrollContainer.ScrollMode.Disabled, MouseFilter = MouseFilterEnum.Stop };
+            _page.AddChild(setScroll);
             var tabs = new HBoxContainer { Name = "SetTabs", SizeFlagsVertical = SizeFlags.ExpandFill };
             tabs.AddThemeConstantOverride("separation", 9);
-            select.AddChild(tabs);
+            setScroll.AddChild(tabs);
             AddTab(tabs, null, "WSZYSTKIE");
             foreach (CardCollection value in new[] { CardCollection.Mythology, CardCollection.SpiderWeb, CardCollection.Folklore, CardCollection.ValberexOriginals, CardCollection.Cosmos, CardCollection.Anime, CardCollection.DarkFantasy })
                 if (_catalog!.Entries.Any(c => c.Collection == value)) AddTab(tabs, value, CollectionName(value).ToUpperInvariant());
@@ -305,11 +305,10 @@ namespace Valberex.UI.Reference
             CardRarity?[] rarities = { null, CardRarity.Common, CardRarity.Rare, CardRarity.Epic, CardRarity.Legendary };
             for (int i = 0; i < rarities.Length; i++)
             {
-                CardRarity?[] capture = rarities; int captureIndex = i;
-                CardRarity? value = capture[captureIndex];
+                CardRarity? value = rarities[i];
                 // Five rarity gems, 70 px apart: the last starts at x 304 and ends at 374, inside
                 // the 400 px drawer.
-                Button b = SealButton(drawer, "Rarity" + (value?.ToString() ?? "All") + "Button", value is { } ? RarityName(value.Value) : "Wszystkie", "", new Rect2(24 + captureIndex * 70, 266, 70, 63), true);
+                Button b = SealButton(drawer, "Rarity" + (value?.ToString() ?? "All") + "Button", value is { } ? RarityName(value.Value) : "Wszystkie", "", new Rect2(24 + i * 70, 266, 70, 63), true);
                 b.GetNode<ReferenceChronicleCanvas>("ChoiceEngraving").Accent = value is { } ? RarityColor(value.Value) : Gold;
                 _rarityChoices.Add((value, b));
                 b.Pressed += () => { _draftRarity = value; RefreshFilters(); };
