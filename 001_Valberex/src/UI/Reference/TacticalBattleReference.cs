@@ -5,7 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using ValberexDomain = Valberex.Domain;
 using ValberexApp = Valberex.Application;
-using ValberexUI = Valberex.UI.Cards;
+using ValberexCards = Valberex.UI.Cards;
 
 namespace Valberex.UI.Reference
 {
@@ -51,7 +51,7 @@ namespace Valberex.UI.Reference
 				if(battle.SideA.Members.Count!=3 || battle.SideB.Members.Count!=3 || battle.Board is not {Width:5,Height:5})
 					throw new InvalidOperationException("The reference board requires a real 3v3 battle and a 5×5 stone board.");
 				_reduceMotion=_flow!.Profile.Settings.ReduceMotion;
-				var cards=battle.Combatants.ToDictionary(c=>c.Id,c=>ValberexUI.CardCatalogView.Inspect(c.Definition,c));
+				var cards=battle.Combatants.ToDictionary(c=>c.Id,c=>ValberexCards.CardCatalogView.Inspect(c.Definition,c));
 				foreach(var card in cards.Values)
 					if(!_artCache.ContainsKey(card.ArtworkPath))
 					{
@@ -183,9 +183,8 @@ namespace Valberex.UI.Reference
 		bool CanInteract() => _ready && !_locked && !_paused && !_modal && !ReferenceCardInspect.IsOpen(GetTree());
 		void Pause()
 		{
-			SceneTree tree=GetTree();
 			// Inspect modals cannot be paused.
-			if(!_ready || _paused || _modal || ReferenceCardInspect.IsOpen(tree)) return;
+			if(!_ready || _paused || _modal || ReferenceCardInspect.IsOpen(GetTree())) return;
 			_paused=true;
 			// Keep fixed effect windows independent of UI time.
 			if(_presentation?.IsValid()==true) _presentation.Pause();
@@ -263,7 +262,7 @@ namespace Valberex.UI.Reference
 			if(!CanInteract()) return; // Battle stays frozen.
 			_modal=true; Refresh(false);
 			var combatant=_flow!.Battle.GetCombatant(card.CombatantId);
-			ReferenceCardInspect.Show(card.HitButton,ValberexUI.CardCatalogView.Inspect(combatant.Definition,combatant),()=>
+			ReferenceCardInspect.Show(card.HitButton,ValberexCards.CardCatalogView.Inspect(combatant.Definition,combatant),()=>
 			{
 				// The close callback can run after this screen has left the tree, so it must not
 				// refresh freed controls.
@@ -423,9 +422,9 @@ namespace Valberex.UI.Reference
 				button.AddThemeColorOverride("font_disabled_color",new Color(color,stone is null?.20f:.7f));
 				foreach(var state in new[]{"normal","disabled","hover","pressed","focus"})
 				{
-					bool selected=selectedIndex>=0 || state=="hover" || state=="pressed";
-					var fill=selected?new Color(color,.22f):new Color("171512",.85f);
-					using var style=Box(state=="focus"?Colors.Transparent:fill,new Color(color,selected?.85f:.6f),6,state=="focus"?1:0); button.AddThemeStyleboxOverride(state,style);
+					bool highlighted=selectedIndex>=0 || state=="hover" || state=="pressed";
+					var fill=highlighted?new Color(color,.22f):new Color("171512",.85f);
+					using var style=Box(state=="focus"?Colors.Transparent:fill,new Color(color,highlighted?.85f:.6f),6,state=="focus"?1:0); button.AddThemeStyleboxOverride(state,style);
 				}
 				var rune=button.GetNode<ReferenceBattleCanvas>("ControlEngraving"); rune.Accent=color; rune.Lit=selectedIndex>=0; rune.QueueRedraw();
 			}
