@@ -226,16 +226,16 @@ public partial class CardGestureController : Node
         // Ignores the ThemeChanged events that our own override changes raise, and does nothing
         // while hover is not suppressed.
         if (_exiting || _changingPresentation || !_hoverSuppressed) return;
-        StyleBox? theme = _hit.GetThemeStylebox("hover");
-        if (_neutralHover is null || theme.GetInstanceId() != _neutralHover.GetInstanceId())
+        StyleBox? hover = _hit.GetThemeStylebox("hover");
+        if (_neutralHover is null || hover.GetInstanceId() != _neutralHover.GetInstanceId())
         {
-            _desktopHover = theme;
+            _desktopHover = hover;
             _hadHoverOverride = _hit.HasThemeStyleboxOverride("hover");
         }
-        StyleBox? pressed = _hit.GetThemeStylebox("hover_pressed");
-        if (_neutralHover is null || pressed.GetInstanceId() != _neutralHover.GetInstanceId())
+        StyleBox? hoverPressed = _hit.GetThemeStylebox("hover_pressed");
+        if (_neutralHover is null || hoverPressed.GetInstanceId() != _neutralHover.GetInstanceId())
         {
-            _desktopHoverPressed = pressed;
+            _desktopHoverPressed = hoverPressed;
             _hadHoverPressedOverride = _hit.HasThemeStyleboxOverride("hover_pressed");
         }
         SuppressPointerPresentation();

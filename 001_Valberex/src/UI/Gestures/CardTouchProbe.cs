@@ -123,12 +123,12 @@ public partial class CardTouchProbe : Node
     {
         if (!CanObserve() || !Supported(input)) return;
         string source = Source(input);
-        bool keyboardActivation = input is InputEventKey { Pressed: true } or InputEventJoypadButton { Pressed: true };
+        bool keyOrButtonPress = input is InputEventKey { Pressed: true } or InputEventJoypadButton { Pressed: true };
         // Small joypad axis values count as stick noise and do not change the observed source.
         // Only a deflection above 0.18 in either direction counts, and key or button releases
         // count neither.
         if (input is InputEventScreenTouch or InputEventScreenDrag or InputEventMouse ||
-            keyboardActivation ||
+            keyOrButtonPress ||
             (input is InputEventJoypadMotion joypadMotion && Math.Abs(joypadMotion.AxisValue) > 0.18d) ||
             input is InputEventAction)
             _observedSource = source;

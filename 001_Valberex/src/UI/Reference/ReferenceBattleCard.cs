@@ -170,7 +170,7 @@ public partial class ReferenceBattleCard : Control
         DrawLine(new Vector2(7,h-67),new Vector2(w-7,h-67),new Color(gold,.75f)); DrawLine(new Vector2(7,h-65),new Vector2(w-7,h-65),new Color("080604",.7f));
         // Bars scale to the definition's base maximums; Max(1, …) keeps a zero maximum from
         // dividing by zero. For a 116-wide card at 30 of 60 HP the bar is 50 wide.
-        float bar=(w-16)*_health/Mathf.Max(1,_combatant.Definition.BaseStats.MaxHealth); float magic=(w-16)*_magic/Mathf.Max(1,_combatant.Definition.BaseStats.MaxMagic); DrawRect(new Rect2(8,h-14,w-16,4),new Color("242a22")); DrawRect(new Rect2(8,h-14,bar,4),new Color("86a877")); DrawRect(new Rect2(8,h-8,w-16,2),new Color("1e252e")); DrawRect(new Rect2(8,h-8,magic,2),new Color("71acc4"));
+        float healthWidth=(w-16)*_health/Mathf.Max(1,_combatant.Definition.BaseStats.MaxHealth); float magicWidth=(w-16)*_magic/Mathf.Max(1,_combatant.Definition.BaseStats.MaxMagic); DrawRect(new Rect2(8,h-14,w-16,4),new Color("242a22")); DrawRect(new Rect2(8,h-14,healthWidth,4),new Color("86a877")); DrawRect(new Rect2(8,h-8,w-16,2),new Color("1e252e")); DrawRect(new Rect2(8,h-8,magicWidth,2),new Color("71acc4"));
         foreach(var corner in new[]{new Vector2(3,3),new Vector2(w-3,3),new Vector2(3,h-3),new Vector2(w-3,h-3)})
         {
             int sx=corner.X<w/2?1:-1,sy=corner.Y<h/2?1:-1;

@@ -72,7 +72,7 @@ public partial class ReferenceChronicleCanvas : Control
     /// diamonds; zero or below draws only the empty track. Example: a width of 206 puts the line
     /// from x = 3 to x = 203, and 0.5 puts the marker at x = 103.
     /// </summary>
-    private void Progress() { Color line = new("b99c68"); Vector2 start=new Vector2(3,Size.Y/2f), end=new Vector2(Size.X-3,Size.Y/2f); DrawLine(start,end,new Color(line,.2f),1,true); Diamond(start,2,new Color(line,.52f)); Diamond(end,2,new Color(line,.34f)); float d=Mathf.Clamp(CompletionProgress,0,1); if(d<=0)return; Vector2 marker=start.Lerp(end,d); DrawLine(start,marker,new Color(line,.82f),1.5f,true); Diamond(marker,2.5f,new Color("ecdbaf")); }
+    private void Progress() { Color line = new("b99c68"); Vector2 start=new Vector2(3,Size.Y/2f), end=new Vector2(Size.X-3,Size.Y/2f); DrawLine(start,end,new Color(line,.2f),1,true); Diamond(start,2,new Color(line,.52f)); Diamond(end,2,new Color(line,.34f)); float progress=Mathf.Clamp(CompletionProgress,0,1); if(progress<=0)return; Vector2 marker=start.Lerp(end,progress); DrawLine(start,marker,new Color(line,.82f),1.5f,true); Diamond(marker,2.5f,new Color("ecdbaf")); }
     private void Card()
     {
         float width = Size.X;
