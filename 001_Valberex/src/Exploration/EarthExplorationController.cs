@@ -30,7 +30,7 @@ public partial class EarthExplorationController : Node3D
     public override async void _Ready()
     {
         SetMeta("presentation_ready", false);
-        SetMeta("zone_id", "earth-mosswood-v1");
+        SetMeta("zone_id", EarthExplorationCatalog.ZoneId);
         SetMeta("requires_physics_composition", true);
         var flow = EosCreationSession.Flow;
         if (flow == null || flow.Destination != PlayableDestination.Exploration)
@@ -150,7 +150,7 @@ public partial class EarthExplorationController : Node3D
         // The height is rebuilt from the terrain and lifted 0.04 above it, so a saved Y is never
         // trusted. Pitch is kept between -0.95 and 0.16 radians.
         return new ExplorationPose(x, EarthWorld.HeightAt(x, z) + 0.04f, z, saved.BodyYaw, saved.CameraYaw,
-            Mathf.Clamp(saved.CameraPitch, -0.95f, 0.16f));
+            Mathf.Clamp(saved.CameraPitch, EosExplorerController.MinimumCameraPitch, EosExplorerController.MaximumCameraPitch));
     }
     public ExplorationPose CapturePose() => new(Player.Position.X, Player.Position.Y, Player.Position.Z,
         Player.VisualRoot.Rotation.Y, Player.CameraYaw, Player.CameraPitch);
@@ -310,8 +310,7 @@ public partial class EarthExplorationController : Node3D
                 break;
             case "memory":
                 result = _flow!.Exploration.DiscoverMemory();
-                if (result.Success) { Player.React(); World.PlayCue("memory"); Hud.ShowMemory("Pod korzeniami drży cudza obietnica: „Jeśli świat zapomni, odnajdź mnie w świetle róży”. "
-                    + "Twoja więź odpowiada cichym pulsem.", () => World.SetMood(_mood)); World.SetMood("memory"); }
+                if (result.Success) { Player.React(); World.PlayCue("memory"); Hud.ShowMemory(EarthExplorationCatalog.MemoryText, () => World.SetMood(_mood)); World.SetMood("memory"); }
                 break;
             case "checkpoint":
                 result = _flow!.Exploration.SetCheckpoint(nearest.Id);
