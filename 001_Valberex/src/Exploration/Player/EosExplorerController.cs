@@ -113,7 +113,7 @@ public partial class EosExplorerController : CharacterBody3D
     public override void _Notification(int what)
     {
         // Losing window focus can swallow the right-button release, so the drag ends here.
-        if (what == (int)NotificationApplicationFocusOut || what == (int)NotificationWMWindowFocusOut)
+        if (what == NotificationApplicationFocusOut || what == NotificationWMWindowFocusOut)
             _dragging = false;
     }
 

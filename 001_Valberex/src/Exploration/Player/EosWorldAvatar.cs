@@ -89,15 +89,13 @@ public partial class EosWorldAvatar : Node3D
     private void Gather(Node root)
     {
         if (root is MeshInstance3D mesh) _meshes.Add(mesh);
-        var children = root.GetChildren();
-        foreach (Node child in children) Gather(child);
+        foreach (Node child in root.GetChildren()) Gather(child);
     }
 
     private static T? Find<T>(Node root) where T : Node
     {
         if (root is T typed) return typed;
-        var children = root.GetChildren();
-        foreach (Node child in children)
+        foreach (Node child in root.GetChildren())
         {
             T? result = Find<T>(child);
             if (result is not null) return result;
@@ -123,10 +121,10 @@ public partial class EosWorldAvatar : Node3D
         using var walk = new AnimationNodeAnimation { Animation = Clip("walk") };
         using var run = new AnimationNodeAnimation { Animation = Clip("run") };
         using var interact = new AnimationNodeAnimation { Animation = Clip("interact") };
-        using var locomotion = new AnimationNodeBlendSpace1D { MinSpace = 0, MaxSpace = 5.3f, Sync = true };
+        using var locomotion = new AnimationNodeBlendSpace1D { MinSpace = 0, MaxSpace = EosExplorerController.RunSpeed, Sync = true };
         locomotion.AddBlendPoint(idle, 0);
-        locomotion.AddBlendPoint(walk, 2.4f);
-        locomotion.AddBlendPoint(run, 5.3f);
+        locomotion.AddBlendPoint(walk, EosExplorerController.WalkSpeed);
+        locomotion.AddBlendPoint(run, EosExplorerController.RunSpeed);
         using var reaction = new AnimationNodeOneShot { FadeInTime = .16f, FadeOutTime = .24f };
         using var graph = new AnimationNodeBlendTree();
         graph.AddNode("Locomotion", locomotion);
