@@ -357,9 +357,8 @@ public partial class EarthWorld : Node3D
 
     void BuildBridges(Material stone)
     {
-        // These centres repeat BridgeCenters. HeightAt shapes the ramps at those x values, so the
-        // two lists must match.
-        foreach (var centerX in new[] { -12.0f, 35.0f })
+        // HeightAt shapes the ramps at the BridgeCenters x values.
+        foreach (var centerX in BridgeCenters)
         {
             var id = centerX < 0.0f ? "stream-bridge" : "east-bridge";
             var anchor = Landmark(id, new Vector2(centerX, 20.0f), centerX < 0.0f ? "Most Świtu" : "Most Korzeni", "crossing");
@@ -371,12 +370,12 @@ public partial class EarthWorld : Node3D
                 // profile exactly. z runs 12..28, 16 one-metre slices centred on z = 20.
                 var left = new Vector3(-2.15f, HeightAt(centerX, z) - anchor.Position.Y, z - 20.0f);
                 var right = new Vector3(2.15f, left.Y, left.Z);
-                var back = new Vector3(2.15f, HeightAt(centerX, z + 1) - anchor.Position.Y, z - 19.0f);
-                var frontLeft = new Vector3(-2.15f, back.Y, back.Z);
-                deckGeometry.Quad(left, right, back, frontLeft, new Color("829082"), Vector3.Up);
+                var backRight = new Vector3(2.15f, HeightAt(centerX, z + 1) - anchor.Position.Y, z - 19.0f);
+                var backLeft = new Vector3(-2.15f, backRight.Y, backRight.Z);
+                deckGeometry.Quad(left, right, backRight, backLeft, new Color("829082"), Vector3.Up);
                 // An underside slab sits 0.22 m below the mean deck height for each slice, giving
                 // the deck visible thickness.
-                deckGeometry.Box(new Vector3(0.0f, (left.Y + back.Y) * 0.5f - 0.22f, z - 19.5f), new Vector3(4.4f, 0.4f, 0.98f), new Color("6d7b72"));
+                deckGeometry.Box(new Vector3(0.0f, (left.Y + backRight.Y) * 0.5f - 0.22f, z - 19.5f), new Vector3(4.4f, 0.4f, 0.98f), new Color("6d7b72"));
             }
             var deckMesh = Mesh(deckGeometry, stone);
             PlaceMesh(anchor, "AncientStoneDeck", deckMesh, Vector3.Zero, shadows: true);
@@ -503,16 +502,16 @@ public partial class EarthWorld : Node3D
                 var fernTransforms = new List<Transform3D>();
                 var stoneTransforms = new List<Transform3D>();
                 var treeColors = new[] { new List<Color>(), new List<Color>(), new List<Color>() };
-                for (var grid = 0; grid < 6; grid++)
+                for (var gridX = 0; gridX < 6; gridX++)
                 {
-                    for (var grid2 = 0; grid2 < 6; grid2++)
+                    for (var gridZ = 0; gridZ < 6; gridZ++)
                     {
                         // A 6 × 6 jittered grid per sector: candidates start 18 m before the
                         // sector centre, spaced 6.8 m apart, with up to 3.2 m of jitter. Every
                         // candidate consumes its two coordinate draws even when CanPlantTree
                         // rejects it.
-                        var x = sector.Position.X - 18.0f + grid * 6.8f + (float)generator.NextDouble() * 3.2f;
-                        var z = sector.Position.Z - 18.0f + grid2 * 6.8f + (float)generator.NextDouble() * 3.2f;
+                        var x = sector.Position.X - 18.0f + gridX * 6.8f + (float)generator.NextDouble() * 3.2f;
+                        var z = sector.Position.Z - 18.0f + gridZ * 6.8f + (float)generator.NextDouble() * 3.2f;
                         if (!CanPlantTree(new Vector2(x, z)))
                         {
                             continue;
@@ -859,19 +858,19 @@ public partial class EarthWorld : Node3D
         BoxCollision(wallBody, new Vector3(-3.4f, 1.8f, -1.5f), new Vector3(1.4f, 3.6f, 1.5f));
         BoxCollision(wallBody, new Vector3(3.4f, 1.8f, -1.5f), new Vector3(1.4f, 3.6f, 1.5f));
         BoxCollision(wallBody, new Vector3(0.0f, 2.4f, -1.6f), new Vector3(5.5f, 4.8f, 0.2f));
-        var vertical = new EarthGeometry();
-        const int plane = 40;
+        var disc = new EarthGeometry();
+        const int segments = 40;
         const float PortalRadius = 2.95f;
-        for (var index = 0; index < plane; index++)
+        for (var index = 0; index < segments; index++)
         {
-            var first = index * Mathf.Tau / plane;
-            var second = (index + 1) * Mathf.Tau / plane;
+            var first = index * Mathf.Tau / segments;
+            var second = (index + 1) * Mathf.Tau / segments;
             // A 40-segment disc of radius 2.95 m faces +z. The shader parameter "open_amount"
             // drives it.
-            vertical.Triangle(Vector3.Zero, new Vector3(Mathf.Cos(first), Mathf.Sin(first), 0.0f) * PortalRadius, new Vector3(Mathf.Cos(second), Mathf.Sin(second), 0.0f) * PortalRadius, Colors.White, Vector3.Back);
+            disc.Triangle(Vector3.Zero, new Vector3(Mathf.Cos(first), Mathf.Sin(first), 0.0f) * PortalRadius, new Vector3(Mathf.Cos(second), Mathf.Sin(second), 0.0f) * PortalRadius, Colors.White, Vector3.Back);
         }
         _portalMaterial = Shader("res://assets/shaders/earth_portal.gdshader");
-        PlaceMesh(_portal, "LivingRiftSurface", Mesh(vertical, _portalMaterial), new Vector3(0.0f, 2.9f, -1.51f), shadows: false);
+        PlaceMesh(_portal, "LivingRiftSurface", Mesh(disc, _portalMaterial), new Vector3(0.0f, 2.9f, -1.51f), shadows: false);
         var rose = new EarthGeometry();
         var material = Material(new Color("ccab5c"), 0.48f, new Color("927337"));
         Rose(rose, new Vector3(0.0f, 6.35f, -0.7f), 0.47f);
