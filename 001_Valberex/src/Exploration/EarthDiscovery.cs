@@ -28,9 +28,8 @@ public partial class EarthDiscovery : Node3D
         }
         // Shards get a small ring (0.22 to 0.24); other kinds get a wide 0.8 to 0.85 base ring.
         using var sigil = new TorusMesh { InnerRadius = Kind == "shard" ? .22f : .8f, OuterRadius = Kind == "shard" ? .24f : .85f, Rings = 24, RingSegments = 6 };
-        using var mat2 = Material(Kind == "memory" ? FantasyTokens.Ether : FantasyTokens.Gold);
-        var node = new MeshInstance3D { Name = "DiscoverySigil", Mesh = sigil, MaterialOverride = mat2, Position = new Vector3(0, .12f, 0), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
-        AddChild(node);
+        using var sigilMaterial = Material(Kind == "memory" ? FantasyTokens.Ether : FantasyTokens.Gold);
+        AddChild(new MeshInstance3D { Name = "DiscoverySigil", Mesh = sigil, MaterialOverride = sigilMaterial, Position = new Vector3(0, .12f, 0), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
         if (Kind is "memory" or "checkpoint")
         {
             for (int i = 0; i < 7; i++)
@@ -39,7 +38,7 @@ public partial class EarthDiscovery : Node3D
                 // Seven dots sit evenly on a 0.7 circle, about 51 degrees apart; sin(i*2) gives
                 // each a fixed height offset within plus or minus 0.3.
                 float a = i * Mathf.Tau / 7;
-                _light.AddChild(new MeshInstance3D { Mesh = dot, MaterialOverride = mat2, Position = new Vector3(Mathf.Cos(a) * .7f, Mathf.Sin(i * 2f) * .3f, Mathf.Sin(a) * .7f), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
+                _light.AddChild(new MeshInstance3D { Mesh = dot, MaterialOverride = sigilMaterial, Position = new Vector3(Mathf.Cos(a) * .7f, Mathf.Sin(i * 2f) * .3f, Mathf.Sin(a) * .7f), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
             }
         }
     }

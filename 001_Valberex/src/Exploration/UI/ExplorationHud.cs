@@ -146,11 +146,11 @@ public partial class ExplorationHud : Control
         _controlsShowing = false;
         // Captures whether pause is newly entered. A memory shown over an existing pause keeps
         // Paused true without raising PauseChanged a second time.
-        var paused = !Paused;
+        var enteringPause = !Paused;
         Paused = true;
         ReleaseTouches();
         if (_built) { _modalBody.Text = text; Refresh(); Layout(); _back.GrabFocus(); }
-        if (paused) PauseChanged?.Invoke(true);
+        if (enteringPause) PauseChanged?.Invoke(true);
     }
 
     private void Build()
@@ -228,12 +228,12 @@ public partial class ExplorationHud : Control
         {
             // Indices wrap modulo the count. With three buttons, the first one's top and previous
             // neighbour is the last button.
-            var below = buttons[(i + buttons.Length - 1) % buttons.Length];
-            var above = buttons[(i + 1) % buttons.Length];
-            buttons[i].FocusNeighborTop = buttons[i].GetPathTo(below);
-            buttons[i].FocusNeighborBottom = buttons[i].GetPathTo(above);
-            buttons[i].FocusPrevious = buttons[i].GetPathTo(below);
-            buttons[i].FocusNext = buttons[i].GetPathTo(above);
+            var previous = buttons[(i + buttons.Length - 1) % buttons.Length];
+            var next = buttons[(i + 1) % buttons.Length];
+            buttons[i].FocusNeighborTop = buttons[i].GetPathTo(previous);
+            buttons[i].FocusNeighborBottom = buttons[i].GetPathTo(next);
+            buttons[i].FocusPrevious = buttons[i].GetPathTo(previous);
+            buttons[i].FocusNext = buttons[i].GetPathTo(next);
         }
     }
 
@@ -306,11 +306,11 @@ public partial class ExplorationHud : Control
             Place(_joystick, inset + 4, s.Y - 174 - inset, 144, 144);
             // Touch buttons fill the right half, starting 7 px past the middle. Run leaves a 66 px
             // gap at its end for the 52 px recenter button, and is never narrower than 64.
-            var leftButton = s.X * .5f + 7; var rightColumn = s.X - leftButton - inset;
-            Place(_interact, leftButton, s.Y - inset - (narrow ? 224 : 190), rightColumn, narrow ? 100 : 66);
-            Place(_run, leftButton, s.Y - inset - 108, System.Math.Max(64, rightColumn - 66), 52);
+            var columnX = s.X * .5f + 7; var columnWidth = s.X - columnX - inset;
+            Place(_interact, columnX, s.Y - inset - (narrow ? 224 : 190), columnWidth, narrow ? 100 : 66);
+            Place(_run, columnX, s.Y - inset - 108, System.Math.Max(64, columnWidth - 66), 52);
             Place(_recenter, s.X - inset - 52, s.Y - inset - 108, 52, 52);
-            Place(_cameraHint, leftButton, s.Y - inset - (narrow ? 269 : 239), rightColumn, 24);
+            Place(_cameraHint, columnX, s.Y - inset - (narrow ? 269 : 239), columnWidth, 24);
         }
         else { var interactWidth = System.Math.Min(370, s.X - inset * 2); Place(_interact, (s.X - interactWidth) / 2, s.Y - 112, interactWidth, 58); }
         Place(_hint, inset, s.Y - 36, s.X - inset * 2, 22);
@@ -439,12 +439,12 @@ public partial class ExplorationHud : Control
                 // Buttons fire on release, not on press, and only if the finger lifts inside the
                 // button's rect while it is still enabled and visible. Dragging off a button
                 // cancels it. Non-toggle buttons drop their pressed look either way.
-                _buttonOwners.Remove(b); var held = b.ToggleMode; if (!held) b.SetPressedNoSignal(false);
+                _buttonOwners.Remove(b); var isToggle = b.ToggleMode; if (!isToggle) b.SetPressedNoSignal(false);
                 if (!b.Disabled && b.IsVisibleInTree() && b.GetGlobalRect().HasPoint(position))
                 {
                     // Toggle buttons are flipped by hand without a signal before the action runs,
                     // because ToggleRun reads ButtonPressed to decide the new run state.
-                    if (held) b.SetPressedNoSignal(!b.ButtonPressed);
+                    if (isToggle) b.SetPressedNoSignal(!b.ButtonPressed);
                     _actions[b]();
                 }
             }
