@@ -228,7 +228,7 @@ public partial class BotOpponentOverlay : CanvasLayer
         for (int index = 0; index < teamIds.Length; index++)
         {
             CreatureDefinition creature = _content!.Creatures[teamIds[index]];
-            Color creatureAccent = CardStyle.ElementInfo(creature.Element).Item3;
+            Color creatureAccent = CardStyle.ElementInfo(creature.Element).Color;
             var cell = new PanelContainer { Name = index == 0 ? "BotMainBond" : "BotCompanion" + index,
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             using var cellStyle = FantasyTheme.Panel(PanelKind.BattleHud,

@@ -135,8 +135,8 @@ public partial class CardPreview : Control
             var badge = CardStyle.Component<ElementBadgeView>(nameof(ElementBadgeView));
             badge.Element = element;
             row.AddChild(badge);
-            // Item1 of ElementInfo is shown as the label next to the badge.
-            row.AddChild(CardStyle.Text(CardStyle.ElementInfo(element).Item1, 14, FantasyTokens.Text));
+            // The Name of ElementInfo is shown as the label next to the badge.
+            row.AddChild(CardStyle.Text(CardStyle.ElementInfo(element).Name, 14, FantasyTokens.Text));
             elements.AddChild(row);
         }
 
