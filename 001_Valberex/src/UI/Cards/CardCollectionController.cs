@@ -424,7 +424,7 @@ public partial class CardCollectionController : PlayableScreen
         // This is the card width after the 16 px side margins and 12 px gaps. For example, at
         // width 400 it is (400 - 32 - 12) / 2 = 178, and the height is 178 * 1.32 ≈ 235, which
         // matches the 178×235 minimum set in CreateCell.
-        var cardWidth = (width - 32 - 12 * (_grid.Columns - 1)) / (float)_grid.Columns;
+        var cardWidth = (width - 32 - 12 * (_grid.Columns - 1)) / _grid.Columns;
         foreach (var cell in _allCells)
         {
             cell.Cell.CustomMinimumSize = new Vector2(cardWidth, cardWidth * 1.32f);

@@ -119,7 +119,7 @@ public partial class CardInspectOverlay : CanvasLayer
 		content.AddChild(Text("LoreHeading", "LORE", 13));
 		content.AddChild(Text("Lore", _model.Lore, 18));
 		_reason = Text("InspectActionReason", "", 14); body.AddChild(_reason);
-		var actionsNode = new HFlowContainer { Name = "InspectActions" }; var footer = actionsNode; footer.AddThemeConstantOverride("h_separation", 10); body.AddChild(footer);
+		var footer = new HFlowContainer { Name = "InspectActions" }; footer.AddThemeConstantOverride("h_separation", 10); body.AddChild(footer);
 		AddAction(footer, "InspectPrimaryButton", _primary); AddAction(footer, "InspectTargetButton", _secondary);
 		var back = Button("DetailBackButton", "WRÓĆ"); footer.AddChild(back); _focus.Add(back); Valberex.UI.Gestures.CardGestureController.Attach(back, null, () => Close(), () => _closing);
 		// Focus moves in a ring in the order the controls were added (close, scroll, actions,

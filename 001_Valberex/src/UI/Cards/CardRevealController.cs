@@ -74,7 +74,7 @@ public partial class CardRevealController : PlayableScreen
         }
         _continue=Button("RevealContinueButton","WRÓĆ NA SZLAK");
         Design.FantasyTheme.StyleButton(_continue,Design.ButtonVariant.Primary);
-        Body.AddChild(_continue);((BoxContainer)Body).Alignment=BoxContainer.AlignmentMode.Center;foreach(var text in Body.GetChildren(false).OfType<Label>())text.HorizontalAlignment=HorizontalAlignment.Center;_continue.SizeFlagsHorizontal=Control.SizeFlags.ShrinkCenter;
+        Body.AddChild(_continue);Body.Alignment=BoxContainer.AlignmentMode.Center;foreach(var text in Body.GetChildren(false).OfType<Label>())text.HorizontalAlignment=HorizontalAlignment.Center;_continue.SizeFlagsHorizontal=Control.SizeFlags.ShrinkCenter;
         // As with the art, a tap during the reveal only finishes the animation, and the second tap
         // records the reveal and leaves.
         CardGestureController.Attach(_continue,GetNode<ScrollContainer>("Scroll"),()=>{if(!_finished)FinishAnimation();else Acknowledge();},()=>Leaving||CardInspectOverlay.IsOpen(GetTree()));
@@ -108,8 +108,8 @@ public partial class CardRevealController : PlayableScreen
         _time+=delta;
         // The mouse offset from the screen centre ranges from -.5 to .5, so the tilt adds at most
         // ±.004 rad to a ±.008 rad idle sway.
-        var p=CardGestureController.IsDesktopMouse?((GetViewport().GetMousePosition()/GetViewportRect().Size)-Vector2.One*.5f).Clamp(-Vector2.One,Vector2.One):Vector2.Zero;
-        _art.Rotation=(float)Math.Sin(_time*.5)*.008f+p.X*.008f;
+        var mouseOffset=CardGestureController.IsDesktopMouse?((GetViewport().GetMousePosition()/GetViewportRect().Size)-Vector2.One*.5f).Clamp(-Vector2.One,Vector2.One):Vector2.Zero;
+        _art.Rotation=(float)Math.Sin(_time*.5)*.008f+mouseOffset.X*.008f;
     }
     void FinishAnimation()
     {
@@ -139,8 +139,7 @@ public partial class CardRevealController : PlayableScreen
         // Only a fresh press of Space, Escape or Enter counts; key repeats and releases are
         // ignored. Keys are ignored while leaving, while the inspect overlay is open, or before
         // the continue button exists.
-        var key=input as InputEventKey;
-        var confirm=key is{Pressed:true,Echo:false,Keycode:Key.Space or Key.Escape or Key.Enter};
+        var confirm=input is InputEventKey{Pressed:true,Echo:false,Keycode:Key.Space or Key.Escape or Key.Enter};
         if(!confirm)return;
         // The first confirm press only skips the reveal and is consumed, so one key press can
         // never both skip the animation and leave the screen.
