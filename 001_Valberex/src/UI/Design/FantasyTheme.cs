@@ -29,8 +29,8 @@ public static class FantasyTheme
         var fill = (kind is PanelKind.Modal or PanelKind.Tooltip ? FantasyTokens.SurfaceDeep : FantasyTokens.Surface)
             with { A = (kind is PanelKind.Modal or PanelKind.Tooltip) ? .98f : .96f };
         // HUD and status panels use the small 6 radius to stay compact; the rest use 12.
-        var box = Box(fill, accent ?? (hero ? FantasyTokens.Gold : FantasyTokens.Border), kind is PanelKind.BattleHud or PanelKind.Status ? 6 : 12, hero ? 2 : 1, margin);
-        box.ShadowColor = new(0, 0, 0, kind == PanelKind.Tooltip ? .45f : .35f); box.ShadowSize = kind == PanelKind.BattleHud ? 3 : 8; box.ShadowOffset = new(0, 4);
+        var box = Box(fill, accent ?? (hero ? FantasyTokens.Gold : FantasyTokens.Border), kind is PanelKind.BattleHud or PanelKind.Status ? FantasyTokens.RadiusSmall : FantasyTokens.Radius, hero ? 2 : 1, margin);
+        box.ShadowColor = new(0, 0, 0, kind == PanelKind.Tooltip ? .45f : .35f); box.ShadowSize = kind == PanelKind.BattleHud ? 3 : FantasyTokens.ShadowDepth; box.ShadowOffset = new(0, 4);
         return box;
     }
 
@@ -47,7 +47,7 @@ public static class FantasyTheme
     public static void StyleBar(ProgressBar bar, BarKind kind)
     {
         bar.Theme = Get(); var color = kind switch { BarKind.Health => FantasyTokens.Earth, BarKind.Magic => FantasyTokens.Water, BarKind.EnemyHealth => FantasyTokens.Danger, BarKind.Bond => FantasyTokens.Ether, BarKind.Chain => FantasyTokens.Fire, _ => FantasyTokens.Gold };
-        using var background = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, 6, 1, 0); using var fill = Box(color.Darkened(.12f), color.Lightened(.12f), 6, 1, 0);
+        using var background = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, FantasyTokens.RadiusSmall, FantasyTokens.BorderWidth, 0); using var fill = Box(color.Darkened(.12f), color.Lightened(.12f), FantasyTokens.RadiusSmall, FantasyTokens.BorderWidth, 0);
         // Height is raised to at least 22 but never lowered, and the bar kind is stored as meta
         // for later lookup.
         bar.AddThemeStyleboxOverride("background", background); bar.AddThemeStyleboxOverride("fill", fill); bar.AddThemeColorOverride("font_color", FantasyTokens.Text); bar.AddThemeColorOverride("font_outline_color", FantasyTokens.Background); bar.AddThemeConstantOverride("outline_size", 2); bar.AddThemeFontSizeOverride("font_size", FantasyTokens.MetadataSize); bar.CustomMinimumSize = new(bar.CustomMinimumSize.X, Mathf.Max(22, bar.CustomMinimumSize.Y)); bar.SetMeta("fantasy_bar", kind.ToString());
@@ -59,7 +59,7 @@ public static class FantasyTheme
         field.Theme = Get(); field.CustomMinimumSize = new(field.CustomMinimumSize.X, Mathf.Max(FantasyTokens.TouchTarget, field.CustomMinimumSize.Y));
         // The focus box has a fully transparent fill, so only the 2-pixel focus border marks the
         // focused field.
-        using var normal = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, 6, 1, 12); using var focus = Box(new(0, 0, 0, 0), FantasyTokens.Focus, 6, 2, 12); using var readOnly = Box(FantasyTokens.Surface, FantasyTokens.Border, 6, 1, 12);
+        using var normal = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, FantasyTokens.RadiusSmall, FantasyTokens.BorderWidth, FantasyTokens.Space); using var focus = Box(new(0, 0, 0, 0), FantasyTokens.Focus, FantasyTokens.RadiusSmall, FantasyTokens.FocusWidth, FantasyTokens.Space); using var readOnly = Box(FantasyTokens.Surface, FantasyTokens.Border, FantasyTokens.RadiusSmall, FantasyTokens.BorderWidth, FantasyTokens.Space);
         field.AddThemeStyleboxOverride("normal", normal); field.AddThemeStyleboxOverride("focus", focus); field.AddThemeStyleboxOverride("read_only", readOnly);
         field.AddThemeColorOverride("font_color", FantasyTokens.Text); field.AddThemeColorOverride("font_placeholder_color", FantasyTokens.Muted); field.AddThemeFontSizeOverride("font_size", FantasyTokens.BodySize);
     }
@@ -75,7 +75,7 @@ public static class FantasyTheme
         var fill = variant == ButtonVariant.Ghost && !selected ? new Color(0, 0, 0, 0) : strong ? FantasyTokens.SurfaceRaised : FantasyTokens.Surface;
         var width = selected ? FantasyTokens.FocusWidth : variant == ButtonVariant.Ghost ? 0 : FantasyTokens.BorderWidth;
         using var normal = Box(fill, edge, FantasyTokens.RadiusSmall, width, FantasyTokens.Space); using var hover = Box(FantasyTokens.SurfaceRaised, edge.Lightened(.2f), FantasyTokens.RadiusSmall, Mathf.Max(width, 1), FantasyTokens.Space);
-        using var pressed = Box(FantasyTokens.SurfaceDeep, edge, FantasyTokens.RadiusSmall, Mathf.Max(width, 1), FantasyTokens.Space); using var disabled = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, FantasyTokens.RadiusSmall, 1, FantasyTokens.Space); using var focus = Box(new(0, 0, 0, 0), FantasyTokens.Focus, FantasyTokens.RadiusSmall, FantasyTokens.FocusWidth, FantasyTokens.Space);
+        using var pressed = Box(FantasyTokens.SurfaceDeep, edge, FantasyTokens.RadiusSmall, Mathf.Max(width, 1), FantasyTokens.Space); using var disabled = Box(FantasyTokens.SurfaceDeep, FantasyTokens.Border, FantasyTokens.RadiusSmall, FantasyTokens.BorderWidth, FantasyTokens.Space); using var focus = Box(new(0, 0, 0, 0), FantasyTokens.Focus, FantasyTokens.RadiusSmall, FantasyTokens.FocusWidth, FantasyTokens.Space);
         button.AddThemeStyleboxOverride("normal", normal); button.AddThemeStyleboxOverride("hover", hover); button.AddThemeStyleboxOverride("pressed", pressed); button.AddThemeStyleboxOverride("hover_pressed", pressed); button.AddThemeStyleboxOverride("disabled", disabled); button.AddThemeStyleboxOverride("focus", focus);
         button.AddThemeColorOverride("font_color", variant == ButtonVariant.Locked ? FantasyTokens.Disabled : strong ? FantasyTokens.GoldBright : FantasyTokens.Text); button.AddThemeColorOverride("font_hover_color", FantasyTokens.GoldBright); button.AddThemeColorOverride("font_pressed_color", FantasyTokens.GoldBright); button.AddThemeColorOverride("font_disabled_color", FantasyTokens.Disabled);
         button.MouseDefaultCursorShape = Control.CursorShape.PointingHand; FantasyMotion.AttachButton(button);

@@ -49,7 +49,7 @@ public static class GameShell
     {
         var button = GoldButton(name, text);
         // A 48×48 minimum keeps navigation buttons large enough to tap.
-        button.CustomMinimumSize = new Vector2(48, 48);
+        button.CustomMinimumSize = new Vector2(FantasyTokens.TouchTarget, FantasyTokens.TouchTarget);
         // Replaces the gold-action tag set by GoldButton.
         button.SetMeta("production_component", "compact-navigation");
         return button;
