@@ -37,7 +37,7 @@ public partial class AccountController : PlayableScreen
         // Start time for the load duration recorded at the end of _Ready and reported by
         // ProductionAudit as "load_ms".
         ulong start = Time.GetTicksMsec();
-        _backdrop = GameShell.Install(this, "res://assets/ui/production/enchanted-realm.webp", "Tożsamość", Valberex.UI.Design.FantasyTokens.Ether);
+        _backdrop = GameShell.Install(this, GameShell.RealmArtwork, "Tożsamość", Valberex.UI.Design.FantasyTokens.Ether);
         _composition = new Control { Name = "AccountComposition", MouseFilter = Control.MouseFilterEnum.Ignore };
         AddChild(_composition);
         _composition.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
@@ -149,17 +149,17 @@ public partial class AccountController : PlayableScreen
         float width = narrow ? Mathf.Max(220f, view.X - 32f) : Mathf.Min(480f, view.X * .43f);
         float x = narrow ? (view.X - width) * .5f : view.X * .53f;
         int top = narrow ? 76 : 100;
-        void Rect(string name, float px, float py, float w, float r) { var c = _composition.GetNode<Control>(name); c.Position = new(px, py); c.Size = new(w, r); }
+        void Rect(string name, float px, float py, float w, float h) { var c = _composition.GetNode<Control>(name); c.Position = new(px, py); c.Size = new(w, h); }
         Rect("Brand", 60, 16, view.X - 120, 24); Rect("Heading", 56, 43, view.X - 112, 38); Rect("BackButton", 12, 15, 48, 48);
         _portrait.Position = narrow ? new(view.X * .12f, top + 10) : new(view.X * .06f, 110);
         _portrait.Size = narrow ? new(view.X * .76f, offline ? Mathf.Min(370f, view.Y * .4f) : 136f) : new(view.X * .41f, view.Y - 150);
         _portrait.Modulate = new(1, 1, 1, narrow && !offline ? .53f : .9f);
-        float showingOffset = offline ? Mathf.Min(view.Y * .53f, 480) : 214;
+        float narrowModesY = offline ? Mathf.Min(view.Y * .53f, 480) : 214;
         // On wide screens the mode bar is fixed at y 150. On narrow screens it sits below the
         // portrait, whose height depends on the mode.
-        float offlineMenuY = narrow ? showingOffset : 150;
-        _modes.Position = new(x, offlineMenuY); _modes.Size = new(width, 48);
-        float scrollY = offlineMenuY + 58;
+        float modesY = narrow ? narrowModesY : 150;
+        _modes.Position = new(x, modesY); _modes.Size = new(width, 48);
+        float scrollY = modesY + 58;
         // The scroll area ends 125 above the usable height, leaving room for the status label and
         // the offline button. It is never shorter than 140. Example: usable 500 and scrollY 208
         // give max(140, 167) = 167.
@@ -185,7 +185,7 @@ public partial class AccountController : PlayableScreen
             ["fields"] = fields,
             ["keyboard_physical_height"] = NativeKeyboardHeight(),
             ["usable_height"] = _usableHeight,
-            ["focused_field"] = focus is LineEdit ? ((Node)focus).Name.ToString() : "",
+            ["focused_field"] = focus is LineEdit ? focus.Name.ToString() : "",
             ["focused_field_rect"] = focus is LineEdit field ? field.GetGlobalRect() : default,
             ["focused_field_above_keyboard"] = focus is not LineEdit focusedField || focusedField.GetGlobalRect().End.Y <= _usableHeight,
             ["art_ready"] = _backdrop.ArtworkReady,
@@ -243,7 +243,7 @@ public partial class AccountController : PlayableScreen
             {
                 // Maps _mode to its button name. Any value other than "Offline" or "Create"
                 // highlights the sign-in button.
-                bool active = ((Node)button).Name.ToString() == (_mode == "Offline" ? "ModeOfflineButton" : _mode == "Create" ? "CreateAccountModeButton" : "SignInModeButton");
+                bool active = button.Name.ToString() == (_mode == "Offline" ? "ModeOfflineButton" : _mode == "Create" ? "CreateAccountModeButton" : "SignInModeButton");
                 FantasyTheme.StyleButton(button, ButtonVariant.Choice, Valberex.UI.Design.FantasyTokens.Gold, active);
                 button.AddThemeFontSizeOverride("font_size", 12);
                 button.AutowrapMode = TextServer.AutowrapMode.Off;

@@ -78,7 +78,7 @@ public partial class CardCollectionController : PlayableScreen
             var artwork = GD.Load<Texture2D>(CardCatalogView.ThumbnailPath(card));
             if (artwork != null) _textures[card.Id] = artwork;
         }
-        GameShell.Install(this, "res://assets/ui/production/enchanted-realm.webp", "CHRONICLE", Gold);
+        GameShell.Install(this, GameShell.RealmArtwork, "CHRONICLE", Gold);
         BuildChronicle();
         Resized += Fit;
         Fit();

@@ -8,7 +8,7 @@ namespace Valberex.UI.Shell;
 /// <summary>Cached artwork layer with restrained ambient motion; disables motion when the user asks.</summary>
 public partial class LivingBackdrop : Control
 {
-    public string ArtworkPath { get; set; } = "res://assets/ui/production/enchanted-realm.webp";
+    public string ArtworkPath { get; set; } = GameShell.RealmArtwork;
     public Color Accent { get; set; } = FantasyTokens.Ether;
     public bool ArtworkReady => _art?.Texture != null;
     /// <summary>
