@@ -41,7 +41,7 @@ public partial class MagicCursor : CanvasLayer
     /// maps to CAMERA_DRAG.
     /// </summary>
     public static string NormalizeState(string state) => state.Trim().ToUpperInvariant().Replace(' ', '_') switch { "HOVER" or "SELECT" => "HOVER", "INTERACT" => "INTERACT", "CAMERA" or "CAMERA_DRAG" => "CAMERA_DRAG", "TEXT_INPUT" or "TEXT" => "TEXT_INPUT", "DISABLED" or "FORBIDDEN" => "FORBIDDEN", "BUSY" or "LOADING" => "LOADING", _ => "DEFAULT" };
-    public static string MapCursorShape(Control.CursorShape shape) => (int)shape switch { (int)Control.CursorShape.Ibeam => "TEXT_INPUT", (int)Control.CursorShape.PointingHand => "HOVER", (int)Control.CursorShape.Forbidden => "FORBIDDEN", (int)Control.CursorShape.Wait or (int)Control.CursorShape.Busy => "LOADING", (int)Control.CursorShape.Drag or (int)Control.CursorShape.Move => "CAMERA_DRAG", _ => "DEFAULT" };
+    public static string MapCursorShape(Control.CursorShape shape) => shape switch { Control.CursorShape.Ibeam => "TEXT_INPUT", Control.CursorShape.PointingHand => "HOVER", Control.CursorShape.Forbidden => "FORBIDDEN", Control.CursorShape.Wait or Control.CursorShape.Busy => "LOADING", Control.CursorShape.Drag or Control.CursorShape.Move => "CAMERA_DRAG", _ => "DEFAULT" };
     public static string MapControl(Control control)
     {
         // Walks up from the hovered control to its Control ancestors; the first rule matching at
@@ -113,10 +113,8 @@ public partial class MagicCursor : CanvasLayer
     { if (_glyph == null || _exiting) return; ulong scene = GetTree().CurrentScene?.GetInstanceId() ?? 0; if (scene != _sceneId) { _sceneId = scene; _context = "DEFAULT"; } if (_focused && !TouchMode && !GamepadMode) { _glyph.Position = GetViewport().GetMousePosition(); UpdateState(); } _glyph.Reduced = FantasyMotion.IsReduced(this); _glyph.Advance(delta); }
     public override void _Notification(int what)
     {
-        // The local named focused is true when focus is lost; it marks a focus-out notification,
-        // not the focused state.
-        bool focused = what == NotificationApplicationFocusOut || what == NotificationWMWindowFocusOut;
-        if (focused) { _focused = false; UpdateVisibility(); }
+        bool focusLost = what == NotificationApplicationFocusOut || what == NotificationWMWindowFocusOut;
+        if (focusLost) { _focused = false; UpdateVisibility(); }
         else if (what == NotificationApplicationFocusIn || what == NotificationWMWindowFocusIn) { _focused = true; if (_glyph != null) _glyph.Position = GetViewport().GetMousePosition(); UpdateVisibility(); }
         else if (what == NotificationWMCloseRequest) { if (_glyph != null) _glyph.Visible = false; Input.MouseMode = Input.MouseModeEnum.Visible; }
     }
