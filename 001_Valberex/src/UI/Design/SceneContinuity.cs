@@ -71,8 +71,8 @@ public partial class SceneContinuity : CanvasLayer
         using (var shot = graphical ? GetViewport().GetTexture().GetImage() : null)
         if (shot != null && !shot.IsEmpty()) {
             _snapshot = ImageTexture.CreateFromImage(shot);
-            var colour = new TextureRect { Texture = _snapshot, ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.Scale, MouseFilter = Control.MouseFilterEnum.Ignore };
-            _hold.AddChild(colour); colour.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+            var snapshotView = new TextureRect { Texture = _snapshot, ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.Scale, MouseFilter = Control.MouseFilterEnum.Ignore };
+            _hold.AddChild(snapshotView); snapshotView.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         } else { var rift = new ContinuityRift(); _hold.AddChild(rift); rift.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); }
         var veil = new ColorRect { Color = new Color(FantasyTokens.Ether, .1f), MouseFilter = Control.MouseFilterEnum.Ignore }; _hold.AddChild(veil); veil.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         // The outgoing scene is frozen but stays in the tree, so the catch block can restore its
@@ -94,7 +94,7 @@ public partial class SceneContinuity : CanvasLayer
             if (!GodotObject.IsInstanceValid(incoming) || !incoming.IsNodeReady()) throw new System.InvalidOperationException("Next scene did not become ready.");
             // A scene that declares presentation_ready must set it to true by now; if it is false,
             // the switch is abandoned and the old scene returns.
-            if (incoming.HasMeta("presentation_ready")) { var ready = incoming.GetMeta("presentation_ready", false); if (!ready.AsBool()) throw new System.InvalidOperationException("Next scene composition is incomplete."); }
+            if (incoming.HasMeta("presentation_ready")) { if (!incoming.GetMeta("presentation_ready", false).AsBool()) throw new System.InvalidOperationException("Next scene composition is incomplete."); }
             if (incoming is CanvasItem nextCanvas) nextCanvas.Visible = true;
             if (incoming is Node3D nextSpatial) nextSpatial.Visible = true;
             // The incoming scene is shown in the same step as the old one is hidden, so no frame

@@ -146,9 +146,9 @@ public partial class CreateEosController : Control
         ResizeComposition();
         // If the session already holds an identity, the screen opens straight on the summary and
         // skips the form, the focus choice and the reveal animation.
-        if (EosCreationSession.Current is { } onboarding)
+        if (EosCreationSession.Current is { } existing)
         {
-            ShowSuccess(onboarding);
+            ShowSuccess(existing);
             return;
         }
 
