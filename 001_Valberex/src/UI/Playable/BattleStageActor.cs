@@ -42,7 +42,7 @@ internal partial class BattleStageActor : Control
         _number.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         _number.Visible = false;
         // Test/debug facts: inspect the real living asset and health, never pixels
-        // alone or a drawn-body fallback (#81).
+        // alone or a drawn-body fallback.
         SetMeta("combatant_id", combatant.Id);
         SetMeta("main_bond", mainBond);
         SetMeta("element", combatant.Definition.Element.ToString());
