@@ -85,7 +85,7 @@ public partial class PersonalityRitualController : PlayableScreen
         _answerGroup = new VBoxContainer { Name = "Answers" };
         _answerGroup.AddThemeConstantOverride("separation", 10);
         Body.AddChild(_answerGroup);
-        for (var index = 0; index < 3; index++)
+        for (var index = 0; index < _answers.Length; index++)
         {
             var answer = index;
             var button = RitualPresentation.Action("Answer" + index, "", FantasyTokens.Ether, _reduceMotion);
@@ -164,7 +164,7 @@ public partial class PersonalityRitualController : PlayableScreen
             _continue.GrabFocus();
             return;
         }
-        for (var answer = 0; answer < 3; answer++)
+        for (var answer = 0; answer < _answers.Length; answer++)
         {
             _answers[answer].Text = "✧   " + Answers[index][answer];
             _answers[answer].Disabled = false;

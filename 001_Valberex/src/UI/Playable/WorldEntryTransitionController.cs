@@ -71,8 +71,7 @@ public partial class WorldEntryTransitionController : Control
         Fit();
         _fade!.Color = new Color(0f, 0f, 0f, 1f);
         _caption!.Modulate = new Color(1f, 1f, 1f, 0f);
-        var transitions = default(Variant);
-        transitions = GetMeta("transition_count", transitions);
+        var transitions = GetMeta("transition_count", default(Variant));
         SetMeta("transition_count", transitions.AsInt32() + 1);
         _ = _skip.CallDeferred(Control.MethodName.GrabFocus);
         SetProcess(true);
@@ -200,8 +199,7 @@ public partial class WorldEntryTransitionController : Control
         }
 
         _leaving = true;
-        var transitions = default(Variant);
-        transitions = GetMeta("transition_count", transitions);
+        var transitions = GetMeta("transition_count", default(Variant));
         SetMeta("transition_count", transitions.AsInt32() + 1);
         _skip!.Disabled = true;
         // The scene change is deferred so the tree is not swapped during input or process
