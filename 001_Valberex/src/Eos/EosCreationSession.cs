@@ -42,9 +42,9 @@ internal static class EosCreationSession
     internal static OnboardingResult CommitIdentity(EosAvatar avatar)
     {
         var profile = PlayerProfile.New(avatar);
-        var save = SaveIdentityIfSafe(profile);
-        if (!save.Success)
-            return save;
+        var saved = SaveIdentityIfSafe(profile);
+        if (!saved.Success)
+            return saved;
         Flow = new(Content, new GameSession(profile), Save);
         return new(true, "");
     }

@@ -129,18 +129,18 @@ public partial class BattleCharacterStage : Control
         for (int index = 0; index < enemies.Length; index++)
         {
             float top = Size.Y * .1f + index * 10;
-            float singleFitHeight = Mathf.Min(Size.Y * (enemies.Length == 1 ? .78f : .66f), portraitHeight - top);
-            float fitWidth = singleFitHeight * .69f;
+            float fitHeight = Mathf.Min(Size.Y * (enemies.Length == 1 ? .78f : .66f), portraitHeight - top);
+            float fitWidth = fitHeight * .69f;
             // A single enemy on a narrow stage is capped at 34% of the width, and its height is
             // recomputed to keep the 0.69 ratio.
-            if (stacked && enemies.Length == 1) { fitWidth = Mathf.Min(fitWidth, Size.X * .34f); singleFitHeight = fitWidth / .69f; }
-            if (enemies.Length > 2) { fitWidth = Mathf.Min(fitWidth, Size.X * .18f); singleFitHeight = fitWidth / .69f; }
+            if (stacked && enemies.Length == 1) { fitWidth = Mathf.Min(fitWidth, Size.X * .34f); fitHeight = fitWidth / .69f; }
+            if (enemies.Length > 2) { fitWidth = Mathf.Min(fitWidth, Size.X * .18f); fitHeight = fitWidth / .69f; }
             float overlap = enemies.Length > 2 ? Size.X * .085f : Size.X * .13f;
             var left = enemies.Length == 1 ? Size.X * (stacked ? .64f : .62f) : Size.X * .54f + index * overlap;
             // Keeps each enemy at least 8 px inside the right edge; this can pile crowded enemies
             // onto the same spot.
             left = Mathf.Min(left, Size.X - fitWidth - 8);
-            enemies[index].Place(new Vector2(left, top), new Vector2(fitWidth, singleFitHeight));
+            enemies[index].Place(new Vector2(left, top), new Vector2(fitWidth, fitHeight));
         }
         _enemy.Position = new Vector2(Size.X * .45f, 8); _enemy.Size = new Vector2(Size.X * .52f, 24);
         _bond.Position = new Vector2(14, Size.Y - 28); _bond.Size = new Vector2(Size.X - 28, 24);

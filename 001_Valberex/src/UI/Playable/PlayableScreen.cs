@@ -63,23 +63,23 @@ public partial class PlayableScreen : Control
         fit();
         Resized += fit;
         scroll.AddChild(margin);
-        var panel_ = new PanelContainer
+        var panel = new PanelContainer
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill
         };
         using (var style = FantasyTheme.Panel(PanelKind.Standard, margin: 16))
-            panel_.AddThemeStyleboxOverride("panel", style);
-        margin.AddChild(panel_);
+            panel.AddThemeStyleboxOverride("panel", style);
+        margin.AddChild(panel);
         Body = new VBoxContainer { Name = "Content" };
         Body.AddThemeConstantOverride("separation", 16);
-        panel_.AddChild(Body);
+        panel.AddChild(Body);
         var brand = Label("Brand", "V A E L O R I A   /   PIERWSZA WIĘŹ", 14);
         FantasyTheme.StyleLabel(brand, TextRole.Metadata, FantasyTokens.Gold);
         Body.AddChild(brand);
         Body.AddChild(Label("Heading", title, 28));
         Status = Label("Status", "", 16);
         Body.AddChild(Status);
-        FantasyMotion.Entrance(panel_);
+        FantasyMotion.Entrance(panel);
     }
     protected static Label Label(
         string name,

@@ -383,8 +383,8 @@ public partial class StarterSelectionController : PlayableScreen
         // Side margin centres a 1160-pixel-wide band: at width 1400, (1400 - 1160) / 2 = 120 per
         // side, clamped to 28..400. Below 700 wide a fixed 18 is used instead.
         int side = compact ? 18 : Mathf.Clamp((int)(Size.X - 1160) / 2, 28, 400);
-        foreach (string side_name in new[] { "left", "right" })
-            _margin.AddThemeConstantOverride("margin_" + side_name, side);
+        foreach (string horizontal in new[] { "left", "right" })
+            _margin.AddThemeConstantOverride("margin_" + horizontal, side);
         foreach (string vertical in new[] { "top", "bottom" })
             _margin.AddThemeConstantOverride("margin_" + vertical, compact ? 22 : 18);
         _stage.CustomMinimumSize = new Vector2(0,
@@ -432,7 +432,7 @@ public partial class StarterSelectionController : PlayableScreen
         foreach (var id in _ids)
         {
             _portals[id].Modulate = new Color(1, 1, 1, 0);
-            using var tween = _arrival
+            using var tweener = _arrival
                 .TweenProperty(_portals[id], "modulate:a", 1f, _reduceMotion ? .01 : .42)
                 .SetDelay(_reduceMotion ? 0 : index++ * .09);
         }

@@ -219,8 +219,7 @@ public partial class TutorialBattleController : PlayableScreen
         {
             // Copy the loop variable so each stone's closure keeps its own cell index.
             var index = i;
-            var button = new Button { Name = "Stone" + i, ClipText = true, MouseDefaultCursorShape = CursorShape.PointingHand };
-            var stone = button;
+            var stone = new Button { Name = "Stone" + i, ClipText = true, MouseDefaultCursorShape = CursorShape.PointingHand };
             stone.AddThemeFontSizeOverride("font_size", 13);
             stone.AddThemeColorOverride("font_color", FantasyTokens.Text);
             _runes.AddChild(stone);
@@ -326,7 +325,7 @@ public partial class TutorialBattleController : PlayableScreen
         // definition is not present.
         var main = b.SideA.Members.FirstOrDefault(c => c.Definition.Id == EosCreationSession.Flow.PrimaryBondDefinitionId) ?? b.SideA.Members[0];
         var companions = b.SideA.Members.Where(c => c.Id != main.Id).ToArray();
-        float mainH = Mathf.Min(portrait ? 225f : 310f, fieldHeight * .52f), pactH = mainH * .88f;
+        float mainH = Mathf.Min(portrait ? 225f : 310f, fieldHeight * .52f), companionH = mainH * .88f;
         // Math.Max(1, …) avoids dividing by zero when there are no companions.
         float mainW = Mathf.Min(portrait ? 142f : 222f, fieldWidth * .38f), companionW = Mathf.Min(portrait ? 108f : 190f, (fieldWidth - mainW - 18f) / Math.Max(1, companions.Length));
         float mainX = (fieldWidth - mainW) / 2, mainY = fieldHeight - mainH;
@@ -336,7 +335,7 @@ public partial class TutorialBattleController : PlayableScreen
             // The first companion goes left of the main card; the rest go to its right in order.
             // The clamp keeps every card inside the field.
             float x = c == 0 ? mainX - companionW - 7 : mainX + mainW + 7 + (c - 1) * (companionW + 4);
-            Place(_fighters[companions[c].Id], Mathf.Clamp(x, 0, fieldWidth - companionW), fieldHeight - pactH, companionW, pactH);
+            Place(_fighters[companions[c].Id], Mathf.Clamp(x, 0, fieldWidth - companionW), fieldHeight - companionH, companionW, companionH);
         }
         // The action lane sits halfway in the gap between the enemy row and the main card, but at
         // least 6px below the enemies.
@@ -508,10 +507,10 @@ public partial class TutorialBattleController : PlayableScreen
     private string ChainTarget()
     {
         var b = EosCreationSession.Flow.Battle;
-        var preview = _chain.Count > 0 ? b.Board.Cells[_chain[0]] : null;
+        var firstStone = _chain.Count > 0 ? b.Board.Cells[_chain[0]] : null;
         // Heal, magic and elemental stones support the acting creature; every other chain, or an
         // empty one, goes to the selected enemy. The first stone decides the kind.
-        return preview is Stone.Basic { Type: StoneType.Health or StoneType.Magic } or Stone.Elemental ? b.Turn.ActorId : _target;
+        return firstStone is Stone.Basic { Type: StoneType.Health or StoneType.Magic } or Stone.Elemental ? b.Turn.ActorId : _target;
     }
 
     /// <summary>Maps a known canonical rejection to concrete physical/tactical guidance.</summary>
@@ -542,13 +541,13 @@ public partial class TutorialBattleController : PlayableScreen
         _presentation = CreateTween();
         // Each action lasts one slot: 0.30s, or 0.08s with reduced motion. It is split 35%
         // anticipation and 65% impact, for example 0.105s and 0.195s.
-        double second = _reduceMotion ? .08 : .30;
+        double slotDuration = _reduceMotion ? .08 : .30;
         foreach (var action in actions)
         {
             PresentationLifetime.Callback(_presentation, () => PresentAction(action, false));
-            PresentationLifetime.Interval(_presentation, second * .35);
+            PresentationLifetime.Interval(_presentation, slotDuration * .35);
             PresentationLifetime.Callback(_presentation, () => PresentAction(action, true));
-            PresentationLifetime.Interval(_presentation, second * .65);
+            PresentationLifetime.Interval(_presentation, slotDuration * .65);
         }
         // The closing callback brings the cards back to the live battle state after the snapshots
         // have played.
@@ -622,24 +621,24 @@ public partial class TutorialBattleController : PlayableScreen
         PresentCurrent();
         for (var i=0;i<_stones.Count;i++)
         {
-            var cell = b.Board.Cells[i]; var selected = _chain.IndexOf(i);
+            var cell = b.Board.Cells[i]; var chainIndex = _chain.IndexOf(i);
             // Any basic stone that is not attack or heal is shown as MP. A null cell is shown as
             // "·".
             var kind = cell is Stone.Basic { Type: StoneType.Attack } ? "ATK" : cell is Stone.Basic { Type: StoneType.Health } ? "HP" : cell is Stone.Basic ? "MP" : cell is Stone.Elemental ? "ETER" : "·";
             // The selection order is shown 1-based above the kind.
-            _stones[i].Text = selected >= 0 ? (selected + 1) + "\n" + kind : kind;
+            _stones[i].Text = chainIndex >= 0 ? (chainIndex + 1) + "\n" + kind : kind;
             var style = _stoneStyles[kind];
-            _stones[i].AddThemeStyleboxOverride("normal", selected >= 0 ? style.Active : style.Normal);
-            _stones[i].AddThemeStyleboxOverride("hover", selected >= 0 ? style.Active : style.Hover);
+            _stones[i].AddThemeStyleboxOverride("normal", chainIndex >= 0 ? style.Active : style.Normal);
+            _stones[i].AddThemeStyleboxOverride("hover", chainIndex >= 0 ? style.Active : style.Hover);
             _stones[i].AddThemeStyleboxOverride("pressed", style.Active);
             _stones[i].AddThemeStyleboxOverride("hover_pressed", style.Active);
             _stones[i].AddThemeStyleboxOverride("disabled", style.Normal);
             _stones[i].AddThemeStyleboxOverride("focus", style.Active);
             // Empty cells and steps without the chain command cannot be tapped.
             _stones[i].Disabled = cell is null || !flow.Commands.HasFlag(TutorialCommands.Stones);
-            _stones[i].SetMeta("chain_order", selected + 1);
+            _stones[i].SetMeta("chain_order", chainIndex + 1);
             _stones[i].SetMeta("stone_kind", kind);
-            _stoneEngravings[i].Present(kind, style.Normal.BorderColor, selected >= 0);
+            _stoneEngravings[i].Present(kind, style.Normal.BorderColor, chainIndex >= 0);
         }
         _chainLabel.Text = _chain.Count == 0 ? "K A M I E N I E   W I Ę Z I" : "ŁAŃCUCH " + _chain.Count + "  ·  " + string.Join(" → ", _chain.Select(index => index + 1));
         SetMeta("chain_length", _chain.Count);

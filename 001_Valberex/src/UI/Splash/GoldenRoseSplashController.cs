@@ -73,11 +73,11 @@ public partial class GoldenRoseSplashController : Control
         }
         // Only press events count, so a release left over from an earlier screen cannot skip the
         // splash.
-        var button = @event is InputEventScreenTouch touch && touch.Pressed ||
+        var skipPressed = @event is InputEventScreenTouch touch && touch.Pressed ||
             @event is InputEventJoypadButton joyButton && joyButton.Pressed &&
                 joyButton.ButtonIndex is JoyButton.A or JoyButton.Start or JoyButton.B ||
             @event is InputEventMouseButton mouse && mouse.Pressed && mouse.ButtonIndex == MouseButton.Left;
-        if (!button) return;
+        if (!skipPressed) return;
         GetViewport().SetInputAsHandled();
         _ = Leave();
     }

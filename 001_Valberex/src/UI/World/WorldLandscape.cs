@@ -77,10 +77,10 @@ public partial class WorldLandscape : Control
     private void FitPhoto()
     {
         if(_photo?.Texture is null) return;
-        var texture = _photo.Texture.GetSize();
+        var textureSize = _photo.Texture.GetSize();
         // Height always fills the control; width is the larger of the control width and the
         // aspect-correct width. Example: a 1000x500 plate on 400x800 becomes 1600 wide.
-        _photo.Size = new Vector2(Mathf.Max(Size.X, Size.Y * texture.X / texture.Y), Size.Y);
+        _photo.Size = new Vector2(Mathf.Max(Size.X, Size.Y * textureSize.X / textureSize.Y), Size.Y);
         // Portrait screens: Ether keeps the right part of its plate in view.
         var anchor = IsEther && Size.X < Size.Y ? .86f : .5f;
         // Anchor 0.5 centres the overflow; at 0.86 most of it is pushed off the left edge, keeping
