@@ -9,7 +9,7 @@ namespace Valberex.Tests.Application;
 public sealed class Game : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public static string Data(string path) => File.ReadAllText(Path.Combine(Root, "001_Valberex", "data", path));
+    public static string Data(string path) => File.ReadAllText(Path.Combine(Root, "Valberex", "data", path));
     public static readonly ContentCatalog Content = ContentJson.Parse(Data("content/v1.json"));
     public static readonly Guid Guardian = Id(1), Lady = Id(2), Salamander = Id(3), Pegasus = Id(4), Cat = Id(5);
     /// <summary>CardCatalogView.Catalog: the two lore files and catalog.json over the content.</summary>

@@ -2,7 +2,7 @@ using Valberex.UI.Gestures;
 
 namespace Valberex.Tests.Game;
 
-// The game's own tap rule (001_Valberex), run without the engine: pointer 0 goes down at (100, 100) at 1000 ms, slop 12 px.
+// The game's own tap rule (Valberex), run without the engine: pointer 0 goes down at (100, 100) at 1000 ms, slop 12 px.
 public class CardTapRecognizerTests
 {
     private static CardTapRecognizer Pressed()
